@@ -1,0 +1,44 @@
+using Microsoft.Maui.Controls;
+using GalreBex.Utilities.Notifications.Local;
+
+namespace GalreBex
+{
+    /// <summary>
+    /// Thin facade; Initialize must run before Send or Cancel, or PlatformService is null.
+    /// </summary>
+    public static class LocalNotificationService
+    {
+        static ILocalNotificationService PlatformService { get; set; }
+                
+        #region Initialisation
+
+        public static void Initialize()
+        {
+            if (PlatformService == null)
+                PlatformService = DependencyService.Get<ILocalNotificationService>();
+
+            // Runs on every call, even when the service was already resolved.
+            PlatformService.Initialize();
+        }
+
+        #endregion
+
+        #region Services
+
+        public static void Send(string title, string body)
+        {
+            PlatformService.SendNotification(title, body);
+        }
+
+        public static void Send(AlarmNotification alarm)
+        {
+            PlatformService.SendNotification(alarm);
+        }
+        public static void Cancel(int id)
+        {
+            PlatformService.Cancel(id);
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,85 @@
+using System;
+using Microsoft.Maui.Controls;
+using OneSignalSDK.DotNet.Core;
+using System.Threading.Tasks;
+
+namespace GalreBex
+{
+    /// <summary>
+    /// Initialize must run first; NotificationsEnabled and the other members dereference
+    /// PlatformService.
+    /// </summary>
+    public static class RemoteNotificationService
+    {
+        static IRemoteNotificationService PlatformService { get; set; }
+
+        public static bool NotificationsEnabled
+        {
+            get
+            {
+                return PlatformService.NotificationsEnabled;
+            }
+        }
+
+        #region Initialisation
+
+        public static void Initialize()
+        {
+            if (PlatformService == null)
+                PlatformService = DependencyService.Get<IRemoteNotificationService>();
+        }
+
+        #endregion
+
+        #region Services
+
+        public static async Task<bool> SetSubscription(bool enabled)
+        {
+            return await PlatformService.SetSubscription(enabled);
+        }
+
+        public static void ShouldOpenFromNotification(NotificationOpenedResult result)
+        {
+            try
+            {
+                // Reads the body but does not use it.
+                var body = result.notification.body;
+                var additionalData = result.notification.additionalData;
+
+                AnalyticsService.TrackEvent(EventCategory.OpenedPushNotification, result.notification);
+
+                // Indexing throws when a key is missing from additionalData; the catch below logs
+                // that and skips RegisterNotification.
+                var PushAction = additionalData?["action"]?.ToString();
+                var lastSyncDate = additionalData?["lastSyncDate"]?.ToString();
+
+                LaunchManager.RegisterNotification(PushAction, lastSyncDate);
+
+            }
+            catch (Exception e)
+            {
+                Logger.Error(e, e.Message);
+            }
+        }
+
+        public static Notification NotificationReceived(Notification notification) {
+            
+            return notification;
+        }
+
+        /// <summary>
+        /// Only the user ID is stored; pushToken is ignored.
+        /// </summary>
+        public static void SetPlayerID(string userID, string pushToken)
+        {
+            Device.MetaData.OneSignalUID = userID;
+        }
+
+        public static void SendMessage(string message)
+        {
+            PlatformService.SendMessage(message);
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,18 @@
+#pragma warning disable 1591
+
+namespace LordeBex {
+	
+	
+	/// <summary>
+	/// Organizes constants by Android resource family to avoid symbol conflicts
+	/// </summary>
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.1.99.94")]
+	public partial class Resource {
+
+		static Resource() {
+			global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+		}
+
+
+	}
+}

@@ -1,0 +1,9 @@
+namespace PriviNix.Utilities
+{
+    public class CursorExtensions
+    {
+        public CursorExtensions()
+        {
+        }
+    }
+}
