@@ -230,11 +230,11 @@ namespace GalreBex
 					if (objectToReturn == null)
 					{
 						// if db schema doesn't have an Id == 0 default record for non-null foreign key fields, grab the next best default record
-						if (objectID is long LObjectId && System.Convert.ToInt64(LObjectId) == 0 && HasDefaultRecord)
+						if (objectID is long LObjectId && System.Convert.ToInt64(LObjectId) != 0 && HasDefaultRecord)
 						{
 							return GetObjectByID(0);
 						}
-						else if (objectID is int IObjectId && System.Convert.ToInt32(IObjectId) == 0 && HasDefaultRecord)
+						else if (objectID is int IObjectId && System.Convert.ToInt32(IObjectId) != 0 && HasDefaultRecord)
 						{
 							return GetObjectByID(0);
 						}

@@ -27,9 +27,10 @@ namespace GalreBex
         public bool Nullable { get => StrongType?.IsNullable() ?? true; }
 
         public DBColumnSchema() { }
-        public DBColumnSchema(bool PrimaryKey)
+        public DBColumnSchema(bool primaryKey = false, bool isUnique = false)
         {
-            IsPrimaryKey = PrimaryKey;
+            IsPrimaryKey = primaryKey;
+            _IsUnique = isUnique;
         }
 
         public DBColumnSchema(string name, bool PrimaryKey = false, bool Unique = false)
@@ -190,7 +191,7 @@ namespace GalreBex
             catch (Exception e)
             {
                 // Dupicate column exception is okay, don't log.
-                if (!(e is SqliteException && e.Message.Contains("dupicate", StringComparison.CurrentCultureIgnoreCase)))
+                if (!(e is SqliteException && e.Message.Contains("duplicate", StringComparison.CurrentCultureIgnoreCase)))
                     throw new MergeException("DBSingleRecordTable.MergeUpdate(): Failed to merge " + GetType().Name, e);
             }
         }

@@ -121,12 +121,12 @@ public static class UserSettings
 /// <summary>
 /// Key/value store of user parameters, loaded fully into memory once per service instance.
 /// </summary>
-[DBTableSchema("parameter", usesUUID: true)]
+[DBTableSchema("parameter", true)]
 public class DualParameters : DBTable<DualParameters>
 {
     private Dictionary<string, string> cache;
 
-    [DBColumnSchema(isUnique: true)]
+    [DBColumnSchema(primaryKey: true)]
     public string name { get; set; }
 
     [DBColumnSchema]

@@ -36,7 +36,7 @@ namespace GalreBex {
 
         #region Properties
         #region Serialized
-        [DBColumnSchema(isPrimaryKey: true)]
+        [DBColumnSchema(primaryKey: true)]
         [XmlElement ("resourceID")]
         public long resourceID { get; set; }
 
