@@ -48,12 +48,12 @@ namespace GalreBex
 			get {
 				// Deleted state lives in the JSON isDeleted field, so it survives a round trip
 				// through the json column.
-				return Convert.ToBoolean(jsonObj ["isDeleted"]);
+				return jsonObj != null ? Convert.ToBoolean(jsonObj ["isDeleted"]) : base.deleted;
 			}
 			set {
 				// Writes the base flag and the JSON field together so they stay in step.
 				base.deleted = value;
-				jsonObj ["isDeleted"] = value;
+				if (jsonObj != null) jsonObj ["isDeleted"] = value;
 			}
 		}
 

@@ -546,9 +546,8 @@ namespace GalreBex
 					catch (Exception)
 					{
 						// A field without a matching property takes its value from the unknown XML
-						// elements with the same name. First throws when no element has that name,
-						// and the MergeException below then wraps that error.
-						value = objectToSave.UnknownElements?.First((e) => e.Name == fieldName).InnerText;
+						// elements with the same name, or NULL when no element has that name.
+						value = objectToSave.UnknownElements?.FirstOrDefault((e) => e.Name == fieldName)?.InnerText;
 					}
 					// Null values are bound as DBNull, so they are stored as SQL NULL.
 					sqlParameters[index] = new SqliteParameter("@" + fieldName, value != null ? value : System.DBNull.Value);

@@ -265,9 +265,9 @@ namespace GalreBex
 
             PrimaryKey = Schema.PrimaryKey;
             TableName = Schema.TableName;
-            // This is a new set made by the schema's FieldNames getter, so columns added later
-            // through AddColumns stay on this instance only.
+            // The schema's columns plus those that AddColumns added to the table in an earlier run.
             FieldNames = Schema.FieldNames;
+            FieldNames.UnionWith(Database.ExecuteQuery($"PRAGMA table_info({TableName})").Select(row => row["name"].ToString()).ToList());
         }
 
         public void CreateIndex(string columnName, bool unique)

@@ -59,12 +59,13 @@ namespace GalreBex
 		[XmlElement ("receipt")]
 		public string receipt { get; set; }
 
+		[DBColumnSchema]
 		[JsonProperty ("consumableUnits")]
 		[XmlElement ("consumableUnits")]
 		public int consumableUnits {
 			get { return _consumableUnits; }
 			set { _consumableUnits = value; PersistMutations (); }
-		} [DBColumnSchema] int _consumableUnits;
+		} int _consumableUnits;
 
 		[JsonIgnore]
 		[XmlIgnore]

@@ -5,6 +5,7 @@ using System.Xml.Serialization;
 using Microsoft.Data.Sqlite;
 using GalreBex.Extensions;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using zs = GalreBex;
 
 namespace GalreBex

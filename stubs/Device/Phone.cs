@@ -1,0 +1,129 @@
+// Stand-in for the phone's platform parts that MAUI Essentials reads (app and device info, network, storage, launcher,
+// display, preferences, share, browser), installed through Essentials' own SetCurrent/SetDefault hooks.
+using System.Reflection;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.ApplicationModel.DataTransfer;
+using Microsoft.Maui.Devices;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Networking;
+using Microsoft.Maui.Storage;
+
+namespace Stubs.Device
+{
+    public static class Phone
+    {
+        /// <summary>What the app asked the phone to open (URIs, files, shares, browser pages), newest last.</summary>
+        public static readonly List<string> Opened = new List<string>();
+        public static event Action<string> OpenedChanged;
+        static bool installed;
+
+        public static void Install(string packageName = "com.mimetra.client")
+        {
+            if (installed) return;
+            installed = true;
+            DispatcherProvider.SetCurrent(UiThread.Instance);
+            Call(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => !UiThread.Instance.IsDispatchRequired), (Action<Action>)(a => UiThread.Instance.Dispatch(a)));
+            Call(typeof(AppInfo), "SetCurrent", new App(packageName));
+            Call(typeof(DeviceInfo), "SetCurrent", new Info());
+            Call(typeof(Connectivity), "SetCurrent", Network.Instance);
+            Call(typeof(FileSystem), "SetCurrent", new Files());
+            Call(typeof(DeviceDisplay), "SetCurrent", new Display());
+            Call(typeof(Preferences), "SetDefault", new Prefs());
+            Call(typeof(Launcher), "SetDefault", new Opener());
+            Call(typeof(Browser), "SetDefault", new Opener());
+            Call(typeof(Share), "SetDefault", new Opener());
+        }
+
+        static void Call(Type type, string method, params object[] args)
+        {
+            type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, args);
+        }
+
+        internal static void Open(string what)
+        {
+            lock (Opened) Opened.Add(what);
+            OpenedChanged?.Invoke(what);
+        }
+
+        sealed class App(string packageName) : IAppInfo
+        {
+            public string PackageName => packageName;
+            public string Name => "LordeBex";
+            public string VersionString => "2.0.3";
+            public Version Version => new Version(2, 0, 3);
+            public string BuildString => "1";
+            public void ShowSettingsUI() => Open("settings:" + packageName);
+            public AppTheme RequestedTheme => AppTheme.Light;
+            public AppPackagingModel PackagingModel => AppPackagingModel.Packaged;
+            public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
+        }
+
+        sealed class Info : IDeviceInfo
+        {
+            public string Model => "Device stand-in";
+            public string Manufacturer => "stubs";
+            public string Name => Environment.MachineName;
+            public string VersionString => "14";
+            public Version Version => new Version(14, 0);
+            public DevicePlatform Platform => DevicePlatform.Android;
+            public DeviceIdiom Idiom => DeviceIdiom.Phone;
+            public DeviceType DeviceType => DeviceType.Virtual;
+        }
+
+        /// <summary>The phone's network: Wi-Fi and internet until a test or the user switches it.</summary>
+        public sealed class Network : IConnectivity
+        {
+            public static readonly Network Instance = new Network();
+            NetworkAccess access = NetworkAccess.Internet;
+            ConnectionProfile[] profiles = { ConnectionProfile.WiFi };
+            public IEnumerable<ConnectionProfile> ConnectionProfiles => profiles;
+            public NetworkAccess NetworkAccess => access;
+            public event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged;
+
+            public void Set(NetworkAccess newAccess, params ConnectionProfile[] newProfiles)
+            {
+                access = newAccess;
+                profiles = newProfiles;
+                ConnectivityChanged?.Invoke(this, new ConnectivityChangedEventArgs(access, profiles));
+            }
+        }
+
+        sealed class Files : IFileSystem
+        {
+            static string Home => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            public string CacheDirectory => Directory.CreateDirectory(Path.Combine(Home, "cache")).FullName;
+            public string AppDataDirectory => Directory.CreateDirectory(Path.Combine(Home, "files")).FullName;
+            public Task<Stream> OpenAppPackageFileAsync(string filename) => Task.FromResult<Stream>(File.OpenRead(Path.Combine(AppContext.BaseDirectory, filename)));
+            public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(File.Exists(Path.Combine(AppContext.BaseDirectory, filename)));
+        }
+
+        sealed class Display : IDeviceDisplay
+        {
+            public bool KeepScreenOn { get; set; }
+            public DisplayInfo MainDisplayInfo => new DisplayInfo(1080, 1920, 2.625, DisplayOrientation.Portrait, DisplayRotation.Rotation0);
+            public event EventHandler<DisplayInfoChangedEventArgs> MainDisplayInfoChanged { add { } remove { } }
+        }
+
+        sealed class Prefs : IPreferences
+        {
+            readonly Dictionary<string, object> values = new Dictionary<string, object>();
+            public bool ContainsKey(string key, string sharedName) { lock (values) return values.ContainsKey(sharedName + "/" + key); }
+            public void Remove(string key, string sharedName) { lock (values) values.Remove(sharedName + "/" + key); }
+            public void Clear(string sharedName) { lock (values) foreach (var k in values.Keys.Where(k => k.StartsWith(sharedName + "/")).ToList()) values.Remove(k); }
+            public void Set<T>(string key, T value, string sharedName) { lock (values) values[sharedName + "/" + key] = value; }
+            public T Get<T>(string key, T defaultValue, string sharedName) { lock (values) return values.TryGetValue(sharedName + "/" + key, out var v) ? (T)v : defaultValue; }
+        }
+
+        sealed class Opener : ILauncher, IBrowser, IShare
+        {
+            public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
+            public Task<bool> OpenAsync(Uri uri) { Open(uri.ToString()); return Task.FromResult(true); }
+            public Task<bool> OpenAsync(OpenFileRequest request) { Open(request.File.FullPath); return Task.FromResult(true); }
+            public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
+            public Task<bool> OpenAsync(Uri uri, BrowserLaunchOptions options) => OpenAsync(uri);
+            public Task RequestAsync(ShareTextRequest request) { Open("share:" + (request.Uri ?? request.Text)); return Task.CompletedTask; }
+            public Task RequestAsync(ShareFileRequest request) { Open("share:" + request.File.FullPath); return Task.CompletedTask; }
+            public Task RequestAsync(ShareMultipleFilesRequest request) { Open("share:" + string.Join(",", request.Files.Select(f => f.FullPath))); return Task.CompletedTask; }
+        }
+    }
+}

@@ -1,0 +1,1 @@
+Stubs.Device.Phone.Install();
