@@ -21,12 +21,12 @@ namespace GalreBex
 
     public static class StringExtensions
     {
-        public static bool StartsWith(this string text, string value, bool ignoreCase)
+        public static bool StartsWith(this string text, string value, bool ignoreCase = false)
         {
             return text.StartsWith(value, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
         }
 
-        public static bool EndsWith(this string text, string value, bool ignoreCase)
+        public static bool EndsWith(this string text, string value, bool ignoreCase = false)
         {
             return text.EndsWith(value, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
         }

@@ -1,0 +1,58 @@
+using GalreBex;
+using Xunit;
+
+namespace Tests
+{
+    public class DataLayerTests
+    {
+        static AppModel Merge(string xml) => new AppModel(XMLUtil.DeserializeObject<AppModel>(xml));
+
+        [Fact]
+        public void SampleUpdateFillsANewDatabase()
+        {
+            TestApp.NewDatabase();
+            var model = Merge(TestApp.SampleModel());
+
+            Assert.Equal("guide.pdf", model.Tiles.GetObjectByID(102L).LinkedContent.BlobResource.fileName);
+            Assert.Equal(200, model.Tiles.GetObjectByID(100L).LinkedStage.stageID);
+            Assert.Contains(model.Stages.GetObjectByID(200L).Children, stageTile => stageTile.Tile.tileID == 105);
+            Assert.Equal("Sample App", model.Defaults.applicationName);
+        }
+
+        [Fact]
+        public void SecondMergeUpdatesChangedRowsAndDeletesRemovedOnes()
+        {
+            TestApp.NewDatabase();
+            var sample = TestApp.SampleModel();
+            Merge(sample);
+
+            var changed = sample.Replace("<title>Article (HTML)</title>", "<title>Article, revised</title>")
+                .Replace("<tileList>", "<tileList><tileIDToDelete>109</tileIDToDelete>");
+            var article = changed.IndexOf("<tileID>103</tileID>");
+            var modified = changed.IndexOf("<dateTimeModified>", article);
+            changed = changed.Remove(modified, "<dateTimeModified>2025-01-01 00:00:00".Length).Insert(modified, "<dateTimeModified>2025-02-01 00:00:00");
+            Merge(changed);
+
+            var reloaded = new AppModel(null);
+            Assert.Equal("Article, revised", reloaded.Tiles.GetObjectByID(103L).title);
+            Assert.Null(reloaded.Tiles.GetObjectByID(109L, true));
+            Assert.NotNull(reloaded.Tiles.GetObjectByID(108L, true));
+        }
+
+        [Fact]
+        public void AColumnAddedByTheServerKeepsItsRowsAcrossARestart()
+        {
+            var path = TestApp.NewDatabase();
+            var sample = TestApp.SampleModel();
+            string WithNewField(string date) => sample.Replace("<tileID>104</tileID>", $"<tileID>104</tileID><extraNote>{date}</extraNote>")
+                .Replace("<dateTimeModified>2025-01-01 00:00:00</dateTimeModified>", $"<dateTimeModified>{date}</dateTimeModified>");
+            Merge(WithNewField("2025-03-01 00:00:00"));
+
+            Database.InitializeNewDatabase(path);
+            var model = Merge(WithNewField("2025-04-01 00:00:00"));
+
+            Assert.Equal("2025-04-01 00:00:00", model.Tiles.GetObjectByID(104L).dateTimeModified);
+            Assert.Equal(14, new AppModel(null).Tiles.GetAllObjects().Count());
+        }
+    }
+}
