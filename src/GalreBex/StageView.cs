@@ -1,4 +1,4 @@
-using LordeBex.ViewModels.CustomModels;
+using HybridWebView = LordeBex.ViewModels.CustomModels.HybridWebView;
 using LordeBex.ViewModels.CSHTML;
 
 namespace GalreBex;

@@ -1,4 +1,4 @@
-using LordeBex.ViewModels.CustomModels;
+using HybridWebView = LordeBex.ViewModels.CustomModels.HybridWebView;
 
 namespace GalreBex;
 
@@ -48,7 +48,7 @@ public class WebLoginPage : Microsoft.Maui.Controls.ContentPage
                 HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.FillAndExpand,
                 VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.FillAndExpand,
                 Margin = new Microsoft.Maui.Thickness(0, 0, 0, 0),
-                Uri = new ViewModels.CSHTML.LoginView().GenerateString()
+                Source = new Microsoft.Maui.Controls.HtmlWebViewSource { Html = new LordeBex.ViewModels.CSHTML.LoginView().GenerateString() }
             };
         else
             Content = tilePage.Content;

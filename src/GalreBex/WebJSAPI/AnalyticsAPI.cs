@@ -5,36 +5,36 @@ using Newtonsoft.Json;
 namespace GalreBex.WebJSAPI {
     public class AnalyticsAPI: IJSInvokeable {
 
-        public void TrackEvent(string eventName, Dictionary<string,object> parameters = null) {
-            AnalyticsService.TrackCustomEvent(eventName, parameters);
+        public Task TrackEvent(string eventName, Dictionary<string,object> parameters = null) {
+            return AnalyticsService.TrackCustomEvent(eventName, parameters);
         }
 
-        public void TrackToAppsFlyer(string eventName, Dictionary<string, object> parameters = null) {
-            AnalyticsService.TrackCustomEvent(AnalyticsProvider.AppsFlyer, eventName, parameters);
+        public Task TrackToAppsFlyer(string eventName, Dictionary<string, object> parameters = null) {
+            return AnalyticsService.TrackCustomEvent(AnalyticsProvider.AppsFlyer, eventName, parameters);
         }
-        public void TrackToFirebase(string eventName, Dictionary<string, object> parameters = null) {
-            AnalyticsService.TrackCustomEvent(AnalyticsProvider.Firebase, eventName, parameters);
+        public Task TrackToFirebase(string eventName, Dictionary<string, object> parameters = null) {
+            return AnalyticsService.TrackCustomEvent(AnalyticsProvider.Firebase, eventName, parameters);
         }
 
-        public Task<JSResult> HandleRequest(Queue<string> invocationList, NameValueCollection args, MimetraAPI caller = null) {
+        public async Task<JSResult> HandleRequest(Queue<string> invocationList, NameValueCollection args, MimetraAPI caller = null) {
             JSResult result = null;
             invocationList.TryDequeue(out var next);
             var eventName = args["eventName"];
-            var parameters = JsonConvert.DeserializeObject<Dictionary<string, object>>(args["packetObject"]);
+            var parameters = args["packetObject"] == null ? null : JsonConvert.DeserializeObject<Dictionary<string, object>>(args["packetObject"]);
             switch (next) {
                 case "trackEvent":
-                    TrackEvent(eventName, parameters);
+                    await TrackEvent(eventName, parameters);
                     break;
                 case "trackToAppsFlyer":
-                    TrackToAppsFlyer(eventName, parameters);
+                    await TrackToAppsFlyer(eventName, parameters);
                     break;
                 case "trackToFirebase":
-                    TrackToFirebase(eventName, parameters);
+                    await TrackToFirebase(eventName, parameters);
                     break;
                 default:
                     throw new MissingMemberException("AnalyticsAPI does not contain member: " + next);
             }
-            return Task.FromResult(result);
+            return result;
         }
     }
 }

@@ -6,11 +6,11 @@ namespace GalreBex.WebJSAPI {
     public class AudioAPI: IJSInvokeable {
 
 
-        public AudioService.IAudioFile CreateAudioFile(Resource audioResource) {
+        public Utilities.AudioService.IAudioFile CreateAudioFile(Resource audioResource) {
             return AudioService.LoadAudioFile(audioResource.FilePath);
         }
 
-        public AudioService.IAudioFile CreateAudioFile(string audioFilePath) {
+        public Utilities.AudioService.IAudioFile CreateAudioFile(string audioFilePath) {
             return AudioService.LoadAudioFile(audioFilePath);
         }
 

@@ -112,7 +112,7 @@ namespace GalreBex.WebJSAPI {
                     default:
                         throw new MissingMemberException("CommsAPI does not contain member: " + next);
                 }
-            } catch(GalreBex.Exceptions.CommunicationErrorException cEx) {
+            } catch(CommunicationErrorException cEx) {
                 return ((Exception)cEx).ToJSResult();
             }
         }

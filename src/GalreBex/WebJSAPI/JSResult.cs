@@ -2,7 +2,6 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Reflection;
 using System.Threading.Tasks;
-using System.Web;
 using Newtonsoft.Json;
 
 namespace GalreBex.WebJSAPI {
@@ -29,9 +28,9 @@ namespace GalreBex.WebJSAPI {
         }
 
         public JSResult(Exception error) {
-            //If error passed was an aggregate exception type, flatten and return inner exception as a JSResult
-            if (error is AggregateException ex) {
-                error = ex.InnerException;
+            //If error passed was an aggregate or reflection invocation exception, return its inner exception as a JSResult
+            if (error is AggregateException || error is TargetInvocationException) {
+                error = error.InnerException;
             }
             IsError = true;
             JSStringResult = JsonConvert.SerializeObject(error.Message);
@@ -87,7 +86,7 @@ namespace GalreBex.WebJSAPI {
         }
 
         void SyncObjectToJS(object sender, PropertyChangedEventArgs args) {
-            Parent.RunScript.Invoke($"Mimetra.triggerObjectSync({GenerateJavascript(sender, false)})");
+            Parent?.RunScript.Invoke($"Mimetra.triggerObjectSync({GenerateJavascript(sender, false)})");
         }
 
         public void BindToAPI(MimetraAPI api) {
@@ -107,7 +106,7 @@ namespace GalreBex.WebJSAPI {
 
                     foreach (var param in method.GetParameters()) {
                         var arg = args.Get(i.ToString());
-                        var decodedParam = HttpUtility.UrlDecode(arg);
+                        var decodedParam = arg;
                         object argValue = null;
                         try {
                             argValue = Convert.ChangeType(decodedParam, param.ParameterType);
