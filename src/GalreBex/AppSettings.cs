@@ -39,12 +39,16 @@ namespace GalreBex
         public static string                AUTH_BASE_URL  = "https://client.mimetra.example/";
         public const string                    AppsFlyerID = "";
         public const string                    AppleAppID  = "";
-        public const string                    OktaOrgUrl  = "https://YOUR_OKTA_ORG.okta.com";
+        public static string                   OktaOrgUrl  = "https://YOUR_OKTA_ORG.okta.com";
         public const string               OktaAuthServerId = "default";
         public const string                 OktaClientSecret = null;
         public const string                   OktaClientID = "";
 
-        public const string        OktaScheme   = "com.oktapreview.YOUR_OKTA_ORG";
+        public const string        OktaScheme   = "com.oktapreview.your-okta-org";
+        public static string       FacebookLoginUrl = "https://www.facebook.com/v19.0";
+        public static string       AzureAdAuthority = "https://login.microsoftonline.com/common";
+        public const string        AzureAdClientID  = "YOUR_AZURE_AD_CLIENT_ID";
+        public const string        AzureAdScope     = "User.Read";
 
         /////    SYNCING    /////
         public static int    ParallelDownloadMax  = 6;
