@@ -36,6 +36,15 @@ sealed class Accounts
             {
                 user = named;
             }
+            // A provider's token names the provider's user: the first federated sign-in creates the account.
+            if (user == null && Value(creds, "AuthenticationType") is { } type && type != "Mimetra"
+                && Providers.UserOf(type, Value(creds, "AuthToken")) is { } federated)
+            {
+                user = FindUser(federated.Username);
+                if (user == null)
+                    State.Add(user = new XElement("user", new XElement("username", federated.Username),
+                        new XElement("firstname", federated.Firstname ?? ""), new XElement("uuid", Guid.NewGuid().ToString())));
+            }
             return user == null ? (401, null) : (200, Issue(user, creds));
         }
     }

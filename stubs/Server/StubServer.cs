@@ -41,6 +41,7 @@ public static class StubServer
         });
         app.UseRouting();
         backend.Map(app);
+        app.MapProviders();
         app.StartAsync().GetAwaiter().GetResult();
         Backends.AddOrUpdate(app, backend);
         return app;
