@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Alerts;
 using System.Xml;
 using System.Xml.Serialization;
 using GalreBex.Utilities.Authentication;
@@ -183,6 +182,7 @@ namespace GalreBex
                 {
                     throw new MergeException(exceptions);
                 }
+                UnknownElements = newModel?.UnknownElements;
                 LastUpdateDateTime = newModel?.LastUpdateAttemptDateTime!;
             }
         }
@@ -205,7 +205,9 @@ namespace GalreBex
             // Downloads from an earlier pass are cancelled first so a re-evaluation does not run
             // two sets at once.
             Resources.CancelAllDownloads();
+            Authentication.AuthStateChanged -= this.OnAuthChange;   // once per model, however often it updates
             Authentication.AuthStateChanged += this.OnAuthChange;
+            Device.NetworkTypeChanged -= this.OnNetworkStateChanged;
             Device.NetworkTypeChanged += this.OnNetworkStateChanged;
 
             SplashLoader.UpdateText("Checking New Content");
@@ -221,7 +223,7 @@ namespace GalreBex
                 .Concat<IDownloadable>(Resources.GetRequiredResources())
                 .Concat<IDownloadable>(NavHelper.CurrentDisplayedTile());
             var backgroundDownloadables = SideMenuItems.GetAllObjects()
-                .Concat<IDownloadable>(App.Navigation?.NavigationStack?.OfType<TilePage>().Select(p => p.DisplayedTile));
+                .Concat<IDownloadable>(App.Navigation?.NavigationStack?.OfType<TilePage>().Select(p => p.DisplayedTile) ?? Enumerable.Empty<Tile>());
 
             int counter = 0;
             var additionalTiles = Enumerable.Empty<IDownloadable>();

@@ -84,6 +84,7 @@ namespace GalreBex
 
 			// Create the account object for the credentials
 			CurrentAccount = new() { Credentials = _Subscriber };
+			CurrentAccount.Refresh();
 
 			// Authenticated reflects the credentials just loaded from the database, before any
 			// renew.
@@ -95,7 +96,7 @@ namespace GalreBex
 					await Renew();
 
 					SplashLoader.UpdateText("Retrieving Account");
-					await AppStoreService.Restore(false);   // Just initialized, so no sync required
+					try { await AppStoreService.Restore(false); } catch(System.Exception ex) { Logger.Error(ex, "Authentication.Initialize(): Store restore failed."); }   // Just initialized, so no sync required
 					await Sync();
 				}
 				catch(System.Exception ex)
@@ -149,6 +150,7 @@ namespace GalreBex
 				CurrentAuthenticator = authenticator;
 
 				await OnAuthenticationSuccess();
+				await AnalyticsService.TrackEvent(EventCategory.Login);
 			}
 			catch(System.Exception outerEx)
 			{
@@ -217,6 +219,7 @@ namespace GalreBex
 				CurrentAuthenticator = _authenticator;
 
 				await OnAuthenticationSuccess();
+				await AnalyticsService.TrackEvent(EventCategory.Registered);
 			}
 			catch(System.Exception ex)
 			{
@@ -295,7 +298,7 @@ namespace GalreBex
 			}
 			catch(System.Exception ex)
 			{
-				await HandleCommunicationException(ex, "Authentication.Renew()");
+				await HandleCommunicationException(ex, "Authentication.SignOut()");
 			}
 		}
 
@@ -381,7 +384,7 @@ namespace GalreBex
 
 		private static async Task OnAuthenticationSuccess()
 		{   // App is recently authenticated, retrieve purchases & entitlements from store
-			await AppStoreService.Restore(false);   // Sync will follow restore, No Sign-Out
+			try { await AppStoreService.Restore(false); } catch(System.Exception ex) { Logger.Error(ex, "Authentication.OnAuthenticationSuccess(): Store restore failed."); }   // Sync will follow restore, No Sign-Out
 			await Sync();   // Get entitlements
 
 			AuthStateChanged?.Invoke(null, new());

@@ -221,7 +221,7 @@ namespace GalreBex
     private List<Entitlement> GetPurchases()
     {
       // Gets all the items marked as a purchase - can also be refunds if the refunded tile still exists in database.
-      var query = $"SELECT * FROM {TableName} e WHERE source = {EntitlementSource.Purchase} OR source = {EntitlementSource.PurchaseAndroid};";
+      var query = $"SELECT * FROM {TableName} e WHERE source = {(int)EntitlementSource.Purchase} OR source = {(int)EntitlementSource.PurchaseAndroid};";
       return RunQuery(query);
     }
 
@@ -229,7 +229,7 @@ namespace GalreBex
     {
       var purchasedIds = new List<long>();
       // Get tile IDs of any products the user is entitled to
-      var query = $"SELECT tileID FROM {TableName} e INNER JOIN productTile p ON (source = {EntitlementSource.Purchase} OR source = {EntitlementSource.PurchaseAndroid}) AND (e.username = '{Username?.Replace("'", "''")}' OR e.username = '') AND e.sku = p.sku;";
+      var query = $"SELECT tileID FROM {TableName} e INNER JOIN productTile p ON (source = {(int)EntitlementSource.Purchase} OR source = {(int)EntitlementSource.PurchaseAndroid}) AND (e.username = '{Username?.Replace("'", "''")}' OR e.username = '') AND e.sku = p.sku;";
       try
       {
         var reader = Database.ExecuteQuery(query);

@@ -438,9 +438,9 @@ namespace GalreBex
         public string tileUuid => tile?.uuid ?? "";
 
         [XmlElement("eventType")]
-        public readonly EventCategory eventType;
+        public EventCategory eventType;
         [XmlElement("eventTimestamp")]
-        public readonly string eventTimestamp;
+        public string eventTimestamp;
 
         [XmlIgnore]
         public string notificationID { get; set; } = "";

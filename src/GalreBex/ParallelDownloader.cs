@@ -61,10 +61,9 @@ namespace GalreBex
         public string Name;
 
         /// <summary>
-        /// With no resources, both totals are set to 1 so this reads 100% instead of dividing by
-        /// zero.
+        /// Reads 100% once every resource has ended, also when all failed (nothing left to divide by).
         /// </summary>
-        public double DownloadPercentage { get { return (double)(TotalBitesDownloaded) / (double)TotalBiteSize; } }
+        public double DownloadPercentage { get { return IsCompleted ? 1 : (double)(TotalBitesDownloaded) / (double)TotalBiteSize; } }
 
         private bool PriorityDownload;
         private System.Timers.Timer AutoReporter;

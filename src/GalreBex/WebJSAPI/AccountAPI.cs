@@ -57,11 +57,11 @@ namespace GalreBex.WebJSAPI {
         }
 
         public async Task<bool> AttemptServiceAzureAdSignInInteractively() {
-            return await Authentication.ServiceSignIn(AuthenticationProvider.AzureAD, interactive: true);
+            return await Authentication.ServiceSignIn(AuthenticationProvider.AzureAD, interactively: true);
         }
 
         public async Task SignOut() {
-            await Authentication.SignOut(continueInBackground: true);
+            await Authentication.SignOut(persistAccount: true);
         }
 
         public async Task Sync() {

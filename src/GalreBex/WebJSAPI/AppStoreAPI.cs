@@ -10,7 +10,7 @@ namespace GalreBex.WebJSAPI {
         }
 
         public async Task Restore() {
-            await AppStoreService.Restore(feedback: true);
+            await AppStoreService.Restore(syncAccount: true);
         }
 
         public Task RequestReview(bool force) {
