@@ -419,7 +419,7 @@ namespace GalreBex {
 
                             // A forbidden response is not retried and skips the zip cleanup; the
                             // outer catch then cancels the token.
-                            if ((e is CommunicationErrorException accessEx) && accessEx.ErrorCode == System.Net.HttpStatusCode.Forbidden) {
+                            if ((e is CommunicationErrorException accessEx) && accessEx.ErrorCode == HttpStatusCode.Forbidden) {
                                 throw;
                             }
 
