@@ -99,8 +99,8 @@ namespace GalreBex
 							// IMPORTANT (Android): Google makes us acknowledge the purchase or it's refunded in 3 days.
 							// Verifying purchase only queues an acknowledgement, then Restore forces acknowledgement and takes care of pending.
 							// FinalizePurchaseAsync won't throw an error if purchase is pending, just won't finalize it, keeping it in current pending state.
-							await StoreService.VerifyPurchase(purchase.OriginalJson, purchase.Signature, purchase.ProductId, purchase.Id);
-							if(purchase != null && purchase.State == PurchaseState.Purchased) await Billing.FinalizePurchaseAsync(purchase.TransactionIdentifier);
+							// A purchase that fails verification is not acknowledged, so the store refunds it.
+							if(await StoreService.VerifyPurchase(purchase.OriginalJson, purchase.Signature, purchase.ProductId, purchase.Id) && purchase.State == PurchaseState.Purchased) await Billing.FinalizePurchaseAsync(purchase.TransactionIdentifier);
 							PurchaseEventInfo.SendCompleted(productID);
 						}
 					}

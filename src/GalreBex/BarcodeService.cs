@@ -13,7 +13,7 @@ namespace GalreBex
 	{
 		static BarcodeService()
 		{
-			// Assigned here but never read; scanning options use only the requested types.
+			// Used when a scan names no types.
 			DefaultFormats = Enum.GetValues(typeof(BarcodeFormat)).Cast<BarcodeFormat>().ToList();
 
 			// Rows of 0.5, 1 and 0.5 star weight: the middle half of the height stays clear as the
@@ -30,9 +30,9 @@ namespace GalreBex
 			ScanLine = new() { BackgroundColor = Microsoft.Maui.Graphics.Colors.OrangeRed, VerticalOptions = LayoutOptions.Center, HeightRequest = 3, Opacity = 0.8 };
 
 			// 'Focus box' - 2 black boxes (top and bottom) to allow 'focus box' in transparent middle
-			ScanOverlay.SetRow(new BoxView { BackgroundColor = Microsoft.Maui.Graphics.Colors.Black, Opacity = 0.5 }, 0);
-			ScanOverlay.SetRow(ScanLine, 1);	
-			ScanOverlay.SetRow(new BoxView { BackgroundColor = Microsoft.Maui.Graphics.Colors.Black, Opacity = 0.5 }, 2);
+			ScanOverlay.Add(new BoxView { BackgroundColor = Microsoft.Maui.Graphics.Colors.Black, Opacity = 0.5 }, 0, 0);
+			ScanOverlay.Add(ScanLine, 0, 1);	
+			ScanOverlay.Add(new BoxView { BackgroundColor = Microsoft.Maui.Graphics.Colors.Black, Opacity = 0.5 }, 0, 2);
 			ScanOverlay.BindingContext = ScanOverlay;
 		}
 
@@ -61,21 +61,17 @@ namespace GalreBex
 		private static ZXing.Net.Maui.BarcodeReaderOptions Options { get; set; }
 
         /// <summary>
-        /// Only the first requested format is used. An empty list leaves Options unchanged, so the
-        /// previous scan's options (or null on the first scan) apply.
+        /// Scans for any of the requested formats; an empty list scans for every format.
         /// </summary>
         public static async Task<string> Scan(IEnumerable<string> types)
         {
-            if (types.Any())
+            Options = new ZXing.Net.Maui.BarcodeReaderOptions
             {
-                Options = new ZXing.Net.Maui.BarcodeReaderOptions
-                {
-                    AutoRotate = false,
-                    TryInverted = true,
-                    Formats = ParseBarcodeTypes(types).First(),
-                    Multiple = true
-                };
-            }
+                AutoRotate = false,
+                TryInverted = true,
+                Formats = (types.Any() ? ParseBarcodeTypes(types) : DefaultFormats).Aggregate((a, b) => a | b),
+                Multiple = true
+            };
 
             return await Scan();
         }

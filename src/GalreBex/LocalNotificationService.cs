@@ -4,19 +4,16 @@ using GalreBex.Utilities.Notifications.Local;
 namespace GalreBex
 {
     /// <summary>
-    /// Thin facade; Initialize must run before Send or Cancel, or PlatformService is null.
+    /// Thin facade; the platform service is resolved on first use.
     /// </summary>
     public static class LocalNotificationService
     {
-        static ILocalNotificationService PlatformService { get; set; }
+        static ILocalNotificationService PlatformService => field ??= DependencyService.Get<ILocalNotificationService>();
                 
         #region Initialisation
 
         public static void Initialize()
         {
-            if (PlatformService == null)
-                PlatformService = DependencyService.Get<ILocalNotificationService>();
-
             // Runs on every call, even when the service was already resolved.
             PlatformService.Initialize();
         }

@@ -14,18 +14,23 @@ namespace GalreBex
     public static class PermissionService
     {
         /// <summary>
+        /// Checks (false) or requests (true) a permission; a host without MAUI's platform layer sets its own.
+        /// </summary>
+        public static Func<BasePermission, bool, Task<PermissionStatus>> Ask { get; set; } = (p, request) => request ? p.RequestAsync() : p.CheckStatusAsync();
+
+        /// <summary>
         /// Request only returns when permission is granted or a different status is reached. A
         /// denied permission that is not fixed in settings throws MissingPermissionException.
         /// </summary>
         public static async Task Require<TPermission>() where TPermission : BasePermission, new()
         {
-            if (await CheckStatusAsync<TPermission>() != PermissionStatus.Granted)
+            if (await Ask(new TPermission(), false) != PermissionStatus.Granted)
                 await Request<TPermission>();
         }
 
         public static async Task<bool> HasPermission<TPermission>() where TPermission : BasePermission, new()
         {
-            return await CheckStatusAsync<TPermission>() == PermissionStatus.Granted;
+            return await Ask(new TPermission(), false) == PermissionStatus.Granted;
         }
 
         static async Task Request<TPermission>() where TPermission : BasePermission, new()
@@ -37,12 +42,12 @@ namespace GalreBex
                 App.SuppressSleepResume = true;
                 var result = await Device.GetResultFromMainThread(async () =>
                 {
-                    return await RequestAsync<TPermission>();
+                    return await Ask(new TPermission(), true);
                 });
                 switch (result)
                 {
                     // Default and Granted fall through without error, so statuses like Unknown do
-                    // not throw. Disabled and Restricted only show an alert.
+                    // not throw. Disabled and Restricted show an alert and throw.
                     default:
                         break;
                     case PermissionStatus.Disabled:
@@ -50,7 +55,7 @@ namespace GalreBex
                         {
                             var msg = "It seems that the " + typeof(TPermission).Name + " service is disabled.\n\nPlease check your settings and enable it if required.";
                             ApplicationAPI.Interface.DisplayAlert("Feature Disabled", msg, "OK");
-                            break;
+                            throw new MissingPermissionException<TPermission>();
                         }
                     case PermissionStatus.Denied:
                         {
@@ -60,7 +65,6 @@ namespace GalreBex
                                 await Device.RunExternalTask(() =>
                                 {
                                     Device.OpenAppSettings();
-                                    Console.WriteLine("");
                                 });
 
                                 // Permission is checked again after returning from app settings.

@@ -6,12 +6,11 @@ using System.Threading.Tasks;
 namespace GalreBex
 {
     /// <summary>
-    /// Initialize must run first; NotificationsEnabled and the other members dereference
-    /// PlatformService.
+    /// The platform service is resolved on first use (or by Initialize).
     /// </summary>
     public static class RemoteNotificationService
     {
-        static IRemoteNotificationService PlatformService { get; set; }
+        static IRemoteNotificationService PlatformService => field ??= DependencyService.Get<IRemoteNotificationService>();
 
         public static bool NotificationsEnabled
         {
@@ -25,8 +24,7 @@ namespace GalreBex
 
         public static void Initialize()
         {
-            if (PlatformService == null)
-                PlatformService = DependencyService.Get<IRemoteNotificationService>();
+            _ = PlatformService;
         }
 
         #endregion

@@ -13,7 +13,7 @@ namespace PriviNix.ServiceImplementations.Calendar.Models
     /// <summary>
     /// Wraps one event row of the calendar provider together with its reminders.
     /// </summary>
-    public class ACEvent
+    public class ACEvent : CalendarEvent
     {
 
         private static Android.Content.Context Context => Android.App.Application.Context;
@@ -37,18 +37,7 @@ namespace PriviNix.ServiceImplementations.Calendar.Models
             CalendarContract.Events.InterfaceConsts.HasAlarm
         };
 
-        public string Id { get; set; }
         public string CalendarId { get; set; }
-        public string Subject { get; set; }
-        public string Note { get; set; }
-        public DateTimeOffset Start { get; set; }
-        public DateTimeOffset End { get; set; }
-        public List<TimeSpan> Alarms { get; set; } = new List<TimeSpan>();
-        /// <summary>
-        /// Derived from the alarm list, so it is true whenever at least one reminder was loaded or
-        /// given.
-        /// </summary>
-        public bool HasAlarm { get => Alarms.Any(); }
 
         private ACEvent() { }
 

@@ -1,0 +1,43 @@
+using ZXing;
+using ZXing.Net.Maui;
+
+namespace LordeBex.Shared.Utilities.BarcodeScanning
+{
+    /// <summary>
+    /// The scanner page: the overlay over the camera preview. Each camera frame handed to ProcessFrame while
+    /// IsScanning is decoded by ZXing.Net; a code found is reported through OnScanResult.
+    /// </summary>
+    public class ZXingScannerPage : ContentPage
+    {
+        private readonly BarcodeReaderGeneric Reader;
+
+        public event Action<Result> OnScanResult;
+
+        public bool IsScanning { get; set; }
+
+        public bool DefaultOverlayShowFlashButton { get; set; }
+
+        public ZXingScannerPage(BarcodeReaderOptions options = null, View customOverlay = null)
+        {
+            Content = customOverlay;
+            Reader = new BarcodeReaderGeneric { AutoRotate = options?.AutoRotate ?? false };
+            Reader.Options.TryInverted = options?.TryInverted ?? false;
+            Reader.Options.TryHarder = true;
+            var formats = options?.Formats ?? 0;
+            if (formats != 0)
+                Reader.Options.PossibleFormats = Enum.GetValues<ZXing.BarcodeFormat>()
+                    .Where(f => Enum.TryParse(f.ToString().Replace("_", ""), true, out ZXing.Net.Maui.BarcodeFormat m) && formats.HasFlag(m))
+                    .ToList();
+        }
+
+        public Result ProcessFrame(LuminanceSource frame)
+        {
+            if (!IsScanning)
+                return null;
+            var result = Reader.Decode(frame);
+            if (result != null)
+                OnScanResult?.Invoke(result);
+            return result;
+        }
+    }
+}
