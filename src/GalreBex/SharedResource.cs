@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using Common;
 using System.Linq;
 using System.Text;
-using Server;
 using System.Xml.Serialization;
-using Common_Shared;
 using System.Data;
 
 namespace GalreBex
