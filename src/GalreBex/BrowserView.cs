@@ -5,6 +5,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui;
 using LordeBex.ViewModels.CustomModels;
+using HybridWebView = LordeBex.ViewModels.CustomModels.HybridWebView;
 
 namespace GalreBex
 {

@@ -6,7 +6,6 @@ using Microsoft.Maui.Media;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 
-using Microsoft.Maui.Alerts;
 
 namespace GalreBex
 {

@@ -166,7 +166,7 @@ public class ExtendedProgressBar : ProgressBar, IDisposable
 
                 // Stopping the animation prevents strange behavior when new values are provided while
                 // the progress bar is still animating. It can cause a startup delay for the next animation.
-                ViewExtensions.CancelAnimations(this);
+                this.CancelAnimations();
                 CurrentAnimation = ProgressTo(Percentage, (uint)Duration, Easing.Linear);
             }
         }
@@ -185,7 +185,7 @@ public class ExtendedProgressBar : ProgressBar, IDisposable
         ManualUpdateCount = 0;
 
         UserPercentage = goalPercentage;
-        ViewExtensions.CancelAnimations(this);
+        this.CancelAnimations();
         CurrentAnimation = base.ProgressTo(Percentage, specificFrameTime, Easing.Linear);
 
         _ = Task.Run(CheckCompletion);

@@ -20,8 +20,8 @@ namespace GalreBex
 
 		protected override IEnumerable<Tile> GetRefreshContent()
 		{
-			// Favourites are sorted by display title.
-			return App.model.GetFavouriteTiles().OrderBy(o=>o.DisplayTitle);
+			// Favourites of tiles that no longer exist are left out; the rest are sorted by display title.
+			return App.model.GetFavouriteTiles().Where(t => t != null).OrderBy(o=>o.DisplayTitle);
 		}
 	}
 }

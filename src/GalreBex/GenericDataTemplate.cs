@@ -50,7 +50,7 @@ namespace GalreBex
             {
                 // Properties holding another DBObject are skipped and only logged, so nested
                 // objects get no row.
-                if(!propInfo.PropertyType.IsAssignableToType(typeof(DBObject)))
+                if(!propInfo.PropertyType.IsAssignableTo(typeof(DBObject)))
                 {
                     Label PropertyName = new Label()
                     {

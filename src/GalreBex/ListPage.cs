@@ -171,17 +171,18 @@ namespace GalreBex
             Content = layout;
             
 
-            // Selection navigation is wired only for Tile lists.
-            if (typeof(T) == typeof(Tile))
+            // A selected row opens the tile TileNavigator gives for it (the tile itself, or a note's tile),
+            // built off the UI thread, as building it waits on the UI thread.
+            if (TileNavigator != null)
             {
                 this.listView.ItemSelected += (sender, e) =>
                 {
                     if (listView.SelectedItem != null && e.SelectedItem is T)
                     {
                         var item1 = (T)e.SelectedItem;
-                        if (TileNavigator != null)
+                        if (TileNavigator(item1) is Tile tile)
                         {
-                            NavHelper.NavTo(TileNavigator(item1), false, true);
+                            _ = Task.Run(() => NavHelper.NavTo(tile, false, true));
                         }
                         // Clearing the selection lets the same row be tapped again. The resulting
                         // null selection event is ignored by the check above.

@@ -387,8 +387,8 @@ namespace GalreBex
             newTile.MergeUpdate(CurrentDisplayedTile());
             newTile.tileAction = "APPBROWSER";
             newTile.linkedUrl = newUrl;
-            // Turns a positive ID negative, for example 42 becomes -42. Zero stays zero.
-            newTile.tileID = 0 - Math.Abs(newTile.tileID); // Ensure ID is negative so we don't refresh the whole model
+            // Turns a positive ID negative, for example 42 becomes -42; with no source tile (or tile 0) it is -1.
+            newTile.tileID = -Math.Max(1, Math.Abs(newTile.tileID)); // Ensure ID is negative so we don't refresh the whole model
             newTile.enableFavouriteTool = false;
             newTile.enableNavBar = true;
             // Unlike NavTo(string), this also turns pull-to-refresh off.
@@ -411,7 +411,7 @@ namespace GalreBex
             newTile.MergeUpdate(CurrentDisplayedTile());
             newTile.tileAction = "APPBROWSER";
             newTile.linkedUrl = newUrl;
-            newTile.tileID = 0 - Math.Abs(newTile.tileID); // Ensure ID is negative so we don't refresh the whole model
+            newTile.tileID = -Math.Max(1, Math.Abs(newTile.tileID)); // Ensure ID is negative so we don't refresh the whole model
             newTile.enableFavouriteTool = false;
             newTile.enableNavBar = true;
             NavTo(newTile, false, false);

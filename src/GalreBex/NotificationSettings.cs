@@ -1,6 +1,5 @@
 using System;
 
-using ApplicationAPI;
 
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;

@@ -1,3 +1,5 @@
+using LordeBex.ViewModels.CustomModels;
+
 namespace GalreBex;
 
 /// <summary>

@@ -22,8 +22,8 @@ namespace GalreBex
         {
             Title = "Privacy";
 
-            // Always starts on, whatever the stored AllowHistory value is.
-            AllowHistory = new SwitchCell(true)
+            // Starts at the stored AllowHistory value.
+            AllowHistory = new SwitchCell(UserSettings.AllowHistory)
             {
                 Name = "Allow history tracking",
                 Description = "This data is only stored on your device, and is solely for your own convenience.",

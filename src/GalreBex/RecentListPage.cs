@@ -3,10 +3,10 @@ namespace GalreBex
     public sealed class RecentListPage : ListPage<Tile>
     {
         /// <summary>
-        /// Caps the list at 80 results; the last argument to InitializeView differs from the search
-        /// page, which passes false.
+        /// Rows of 80; the last argument to InitializeView differs from the search page, which
+        /// passes false.
         /// </summary>
-        public RecentListPage() : base(title: "Recent", MaximumResults: 80)
+        public RecentListPage() : base(title: "Recent", rowHeight: 80)
         {
             dataTemplate = new DataTemplate(typeof(RecentListViewCell));
             var SearchPlaceholder = "Search Recent";

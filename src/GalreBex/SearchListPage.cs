@@ -2,7 +2,7 @@ namespace GalreBex
 {
     public sealed class SearchListPage : ListPage<Tile>
     {
-        public SearchListPage() : base("Search", MaximumResults: 80)
+        public SearchListPage() : base("Search", rowHeight: 80)
         {
             dataTemplate = new DataTemplate(typeof(ListViewCell));
             var SearchPlaceholder = "Search Content";

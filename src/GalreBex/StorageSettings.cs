@@ -21,13 +21,14 @@ namespace GalreBex
         System.Timers.Timer Updater;
 
         int NoProgressCount;
+        long ShownBytes = -1;
 
         public StorageSettings() : base()
         {
             Title = "Storage";
 
-            // The progress maximum is the free space at construction and is not updated later.
-            UsedStorage = new ProgressCell(StorageService.GetFreeSpace())
+            // The progress maximum is the total space at construction and is not updated later.
+            UsedStorage = new ProgressCell(StorageService.GetTotalSpace())
             {
                 Name = "Available storage",
                 MaxValueString = "",
@@ -60,10 +61,10 @@ namespace GalreBex
             var usedString = StorageService.ConvertBitesToHumanReadable(usedBytes);
             var freeString = StorageService.ConvertBitesToHumanReadable(freeBytes);
 
-            // Compares against the displayed value, which is set on the main thread and may lag
-            // one tick behind.
-            if (usedBytes != (long) UsedStorage.CurrentValue)
+            // Compares against the last value sent to the display.
+            if (usedBytes != ShownBytes)
             {
+                ShownBytes = usedBytes;
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     UsedStorage.MaxValueString = freeString + " free";
@@ -90,7 +91,7 @@ namespace GalreBex
 
                 // Enabled = true already starts the timer, so the Start call after it repeats the
                 // start.
-                Updater = new Timer()
+                Updater = new System.Timers.Timer()
                 {
                     AutoReset = true,
                     Interval = 3000,

@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using LordeBex.ViewModels.CustomModels;
 
 namespace GalreBex
 {
@@ -316,7 +317,7 @@ namespace GalreBex
                 {
                     if (await NavHelper.DisplayBlockingAlert("Quit", "Really quit?", "Yes", "No"))
                     {
-                        Java.Lang.JavaSystem.Exit(0);
+                        Application.Current?.Quit();
                     }
                 });
             }
@@ -410,12 +411,12 @@ namespace GalreBex
                                 {
                                     var content = DisplayedTile.LinkedContent;
 
-                                    // Missing or not yet downloaded content leaves the page, or
-                                    // shows the offline view at the root. The return skips the
+                                    // Missing or not yet downloaded content leaves the page when it is
+                                    // shown, otherwise shows the offline view. The return skips the
                                     // accessed date, but the finally block still runs.
                                     if (content == null || !content.BlobResource.IsDownloaded)
                                     {
-                                        if (NavHelper.CanGoBack)
+                                        if (NavHelper.CanGoBack && NavHelper.NavigationStack.Contains(this))
                                         {
                                             NavHelper.GoBack(true);
                                         }
@@ -461,7 +462,7 @@ namespace GalreBex
             }
             finally
             { 
-                _ = InternalContent.LoadTask; //NOTE: For some reason, having this in here prevents a crash.
+                _ = InternalContent?.LoadTask; //NOTE: For some reason, having this in here prevents a crash.
                 IsLoading = false;
             }
         }

@@ -1,4 +1,5 @@
 using LordeBex.ViewModels.CustomModels;
+using HybridWebView = LordeBex.ViewModels.CustomModels.HybridWebView;
 
 namespace GalreBex;
 
