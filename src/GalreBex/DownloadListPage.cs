@@ -421,10 +421,10 @@ namespace GalreBex
         {
             try
             {
-                // The filter and ItemsSource assignment run on a worker thread. The try/catch only
-                // covers starting the task, so an exception thrown inside the task never reaches
-                // the catch below.
-                Task.Run(() =>
+                // The filter and ItemsSource assignment run on the main thread, as they change what
+                // the list shows. The try/catch only covers posting the action, so an exception
+                // thrown inside it never reaches the catch below.
+                Device.BeginInvokeOnMainThread(() =>
                 {
                     StatusManager.Downloads.Filter(shouldShow);
                     // ItemsSource is assigned only on the first call. After that, Filter changes
@@ -493,7 +493,7 @@ namespace GalreBex
             {
                 foreach (Tile tile in ContentTiles)
                 {
-                    Resource r = tile.LinkedContent.BlobResource;
+                    Resource r = tile.LinkedContent?.BlobResource;
                     if (r != null)
                     {
                         // Several tiles can share one Resource, so the list is created the first
@@ -528,7 +528,7 @@ namespace GalreBex
             // The finalizer runs only after nothing references this manager. While the resources
             // still hold TriggerMove, they keep it reachable.
             foreach (Tile tile in ContentTiles)
-                if (tile.LinkedContent.BlobResource != null)
+                if (tile.LinkedContent?.BlobResource != null)
                     tile.LinkedContent.BlobResource.StatusChanged -= TriggerMove;
         }
 

@@ -344,6 +344,8 @@ namespace GalreBex
 
         public static void NavToModal(Page newPage, bool animate = true, bool hasBackButton = true)
         {
+            if (newPage == null)
+                return; // TilePage.Create gives no page for refused, external or instruction tiles
             Device.BeginInvokeOnMainThread(() =>
             {
                 if (hasBackButton)

@@ -168,7 +168,8 @@ public class OfflineView : Microsoft.Maui.Controls.Compatibility.RelativeLayout,
             OnFail();
     }
 
-    public Task Refresh(Tile newTile) => SetMessage(true);
+    // Until Initialize has built the labels and button, Initialize sets the message itself.
+    public Task Refresh(Tile newTile) => Retry == null ? Task.CompletedTask : SetMessage(true);
 
     public void OnFail() => Device.BeginInvokeOnMainThread(async () =>
     {
