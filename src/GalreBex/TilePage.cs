@@ -188,7 +188,7 @@ namespace GalreBex
                             }
                             break;
                         case "APPBROWSER":
-                            string url = tile.linkedUrl;
+                            string url = tile.linkedUrl ?? "";
                             // These schemes open outside the app rather than in a browser view.
                             if (url.StartsWith("mailto", false) || url.StartsWith("tel", false) || url.StartsWith("sms", false) || url.StartsWith("geo", false) || url.StartsWith("maps", false))
                             {

@@ -17,7 +17,7 @@ namespace GalreBex.ViewModels.Cells
 
             var icon = menuItem.IconResource?.IsDownloaded == true ? menuItem.IconResource.FilePath
                 : string.IsNullOrEmpty(menuItem.iconName) ? null : AppSettings.AssetPath + menuItem.iconName;
-            this.Add(new MenuImage { Source = icon, ForegroundColor = App.model.Colors.MenuText, WidthRequest = 30, HeightRequest = 30, VerticalOptions = LayoutOptions.Center });
+            this.Add(new MenuImage { Source = icon == null ? null : ImageSource.FromFile(icon), ForegroundColor = App.model.Colors.MenuText, WidthRequest = 30, HeightRequest = 30, VerticalOptions = LayoutOptions.Center });
             this.Add(new Label
             {
                 Text = menuItem.displayText,
