@@ -4,7 +4,6 @@ using System.Web;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui;
-using LordeBex.ViewModels.CustomModels;
 using HybridWebView = LordeBex.ViewModels.CustomModels.HybridWebView;
 
 namespace GalreBex

@@ -1,5 +1,3 @@
-using LordeBex.ViewModels.CustomModels;
-
 namespace GalreBex;
 
 /// <summary>

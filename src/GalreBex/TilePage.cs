@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using LordeBex.ViewModels.CustomModels;
 
 namespace GalreBex
 {

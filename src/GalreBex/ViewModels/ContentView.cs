@@ -1,4 +1,3 @@
-using LordeBex.ViewModels.CustomModels;
 using HybridWebView = LordeBex.ViewModels.CustomModels.HybridWebView;
 
 namespace GalreBex.ViewModels;
