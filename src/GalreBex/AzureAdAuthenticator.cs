@@ -88,7 +88,7 @@ namespace GalreBex.Utilities.Authentication
             if (Result != null)
             {
                 credentials.ServiceAuthToken = Result.AccessToken;
-                credentials.ServiceAuthTokenExpiryDate = Result.ExpiresOn.UtcDateTime;
+                credentials.ServiceAuthTokenExpiryDate = DateUtil.ToSqlDateString(Result.ExpiresOn.UtcDateTime);
             }
             else if (current != null)
             {

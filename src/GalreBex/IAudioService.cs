@@ -34,8 +34,3 @@ namespace GalreBex.Utilities.AudioService
         void Seek(double seconds);
     }
 }
-
-// Imported by the platform's audio file; it holds no types.
-namespace GalreBex.Utilities.AudioService.EventArgs
-{
-}

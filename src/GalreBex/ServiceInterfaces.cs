@@ -9,6 +9,19 @@ namespace GalreBex.Utilities.Communication
         Task LoadCookiesForUri(Uri uri);
         Task PersistCookies(Uri uri = null);
     }
+
+    public static class CookieExtensions
+    {
+        /// <summary>
+        /// The cookie as a Set-Cookie header value, as a web view's cookie store takes it.
+        /// </summary>
+        public static string ToHeaderString(this Cookie cookie)
+        {
+            return $"{cookie.Name}={cookie.Value}; Domain={cookie.Domain}; Path={cookie.Path}"
+                + (cookie.Expires == DateTime.MinValue ? "" : $"; Expires={cookie.Expires.ToUniversalTime():R}")
+                + (cookie.Secure ? "; Secure" : "") + (cookie.HttpOnly ? "; HttpOnly" : "");
+        }
+    }
 }
 
 namespace GalreBex

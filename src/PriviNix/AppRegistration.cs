@@ -14,7 +14,6 @@ using PriviNix.ServiceImplementations.Calendar;
 using PriviNix.ServiceImplementations.Notifications.Local;
 using PriviNix.ServiceImplementations.SharePdfService;
 using PriviNix.Utilities;
-using HybridWebView = LordeBex.ViewModels.CustomModels.HybridWebView;
 
 namespace PriviNix
 {

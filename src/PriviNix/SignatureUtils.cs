@@ -9,6 +9,7 @@ using static Android.Provider.Telephony;
 using System;
 using System.Linq;
 using GalreBex;
+using Plugin.InAppBilling;
 
 namespace PriviNix
 {

@@ -65,7 +65,7 @@ namespace PriviNix.Renderers.WebViewHandlers
 			jsBridgeHandler = new JSBridge(this);
 			var displayInfo = DeviceDisplay.Current.MainDisplayInfo;
 
-			var MimetraWebView = new WebView(Context)
+			var MimetraWebView = new WebView(this.Context)
 			{
 				Settings =
 				{

@@ -10,7 +10,6 @@ using PriviNix.Renderers.WebViewHandlers;
 using GalreBex;
 using XamarinWebView = Microsoft.Maui.Controls.WebView;
 using WebView = Android.Webkit.WebView;
-using PriviNix.Common;
 using Microsoft.Maui.ApplicationModel;
 using LordeBex.ViewModels.CustomModels;
 using Microsoft.Maui.Controls;

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using Android.Media;
 
 using GalreBex.Utilities.AudioService;
-using GalreBex.Utilities.AudioService.EventArgs;
 
 using Microsoft.Maui.ApplicationModel;
 
