@@ -5,7 +5,7 @@ namespace Tests
 {
     public class DataLayerTests
     {
-        static AppModel Merge(string xml) => new AppModel(XMLUtil.DeserializeObject<AppModel>(xml));
+        static AppModel Merge(string xml) => App.model = new AppModel(XMLUtil.DeserializeObject<AppModel>(xml));
 
         [Fact]
         public void SampleUpdateFillsANewDatabase()
@@ -33,7 +33,7 @@ namespace Tests
             changed = changed.Remove(modified, "<dateTimeModified>2025-01-01 00:00:00".Length).Insert(modified, "<dateTimeModified>2025-02-01 00:00:00");
             Merge(changed);
 
-            var reloaded = new AppModel(null);
+            var reloaded = App.model = new AppModel(null);
             Assert.Equal("Article, revised", reloaded.Tiles.GetObjectByID(103L).title);
             Assert.Null(reloaded.Tiles.GetObjectByID(109L, true));
             Assert.NotNull(reloaded.Tiles.GetObjectByID(108L, true));
