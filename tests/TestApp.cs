@@ -21,6 +21,36 @@ namespace Tests
             Phone.Install();
         }
 
+        static Microsoft.AspNetCore.Builder.WebApplication server;
+
+        /// <summary>The server stand-in on a free loopback port; the phone's network sends the app's hosts to it.</summary>
+        public static Microsoft.AspNetCore.Builder.WebApplication Server()
+        {
+            if (server == null)
+            {
+                server = StubServer.Start(0);
+                Environment.SetEnvironmentVariable("STUB_SERVER_URL", $"http://127.0.0.1:{server.Port()}");
+            }
+            return server;
+        }
+
+        static Task started;
+
+        /// <summary>Starts the app once as Android does (MainApplication, MainActivity) and waits for its root page.</summary>
+        public static Task StartApp()
+        {
+            return started ??= Task.Run(async () =>
+            {
+                Server();
+                await Launch.Start();
+                for (var waited = 0; !(Launch.Window.Page is RootPage); waited += 100)
+                {
+                    if (waited > 60000) throw new TimeoutException("The root page did not show");
+                    await Task.Delay(100);
+                }
+            });
+        }
+
         public static string NewDatabase()
         {
             var path = Path.Combine(Home, Guid.NewGuid() + ".sqlite");

@@ -434,7 +434,7 @@ namespace Xamarin.Android.Net
                 }
             }
             request.Headers.Host = uri.IsDefaultPort ? uri.Host : uri.Authority;
-            request.RequestUri = new System.Uri(new System.Uri(server), uri.PathAndQuery);
+            request.RequestUri = new System.Uri(server.TrimEnd('/') + uri.PathAndQuery);
             HttpResponseMessage response;
             try
             {

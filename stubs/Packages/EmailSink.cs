@@ -31,16 +31,16 @@ namespace Serilog.Sinks.Email
         public async Task EmitBatchAsync(IReadOnlyCollection<LogEvent> batch)
         {
             var server = Environment.GetEnvironmentVariable("STUB_SMTP_SERVER")?.Split(':');
+            var text = new StringWriter();
+            foreach (var logEvent in batch)
+                formatter.Format(logEvent, text);
             if (server == null)
             {
-                SelfLog.WriteLine("Email sink: no STUB_SMTP_SERVER, {0} events not mailed", batch.Count);
+                SelfLog.WriteLine("Email sink: no STUB_SMTP_SERVER, not mailed:\n{0}", text);
                 return;
             }
             try
             {
-                var text = new StringWriter();
-                foreach (var logEvent in batch)
-                    formatter.Format(logEvent, text);
 
                 var message = new MimeMessage { Subject = info.EmailSubject, Body = new TextPart("plain") { Text = text.ToString() } };
                 message.From.Add(MailboxAddress.Parse(info.FromEmail));
