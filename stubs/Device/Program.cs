@@ -1,1 +1,29 @@
-Stubs.Device.Phone.Install();
+// The start: plays Android's part for the app. Usage: dotnet run --project stubs/Device -- [server URL, default http://127.0.0.1:5080]
+using Stubs.Device;
+
+var home = Environment.GetEnvironmentVariable("DEVICE_HOME") ?? Path.Combine(Path.GetTempPath(), "lordebex-device");
+Environment.SetEnvironmentVariable("HOME", home);
+Directory.CreateDirectory(Path.Combine(home, "Documents"));
+Environment.SetEnvironmentVariable("STUB_SERVER_URL", args.FirstOrDefault() ?? Environment.GetEnvironmentVariable("STUB_SERVER_URL") ?? "http://127.0.0.1:5080");
+Java.Lang.JavaSystem.Exited += code => Environment.Exit(code);
+Phone.Install();
+Phone.OpenedChanged += what => Console.WriteLine($"(the phone opens {what})");
+await Launch.Start();
+
+var shown = "";
+_ = Task.Run(async () =>
+{
+    while (true)
+    {
+        var screen = await UiThread.Instance.Run(() => Task.FromResult(Screen.Render()));
+        if (screen != shown)
+            Console.Write((shown = screen) + "> ");
+        await Task.Delay(300);
+    }
+});
+
+string line;
+while ((line = Console.ReadLine()) != null && await Screen.Touch(line))
+{
+    await Task.Delay(500);
+}
