@@ -126,7 +126,7 @@ public class ExtendedProgressBar : ProgressBar, IDisposable
     private void UpdateFrame(object? sender, EventArgs args)
     {
         FakeUpdateCount++;
-        CurrentAnimation = base.ProgressTo(Percentage, AUTO_FRAME_TIME, Easing.Linear);
+        CurrentAnimation = ProgressTo(Percentage, AUTO_FRAME_TIME, Easing.Linear);
     }
 
     private double AverageFrameTime => TotalFrameTime > 0
@@ -186,10 +186,21 @@ public class ExtendedProgressBar : ProgressBar, IDisposable
 
         UserPercentage = goalPercentage;
         this.CancelAnimations();
-        CurrentAnimation = base.ProgressTo(Percentage, specificFrameTime, Easing.Linear);
+        CurrentAnimation = ProgressTo(Percentage, specificFrameTime, Easing.Linear);
 
         _ = Task.Run(CheckCompletion);
         return CurrentAnimation;
+    }
+
+    /// <summary>
+    /// A bar not on screen (no handler) has nothing to animate it: it takes the value at once.
+    /// </summary>
+    public new Task<bool> ProgressTo(double value, uint length, Easing easing)
+    {
+        if (Handler != null)
+            return base.ProgressTo(value, length, easing);
+        Progress = value;
+        return Task.FromResult(true);
     }
 
     public void Start()

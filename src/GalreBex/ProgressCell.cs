@@ -10,10 +10,10 @@ namespace GalreBex
 
         /// <summary>
         /// The bar stores a 0 to 1 fraction; with MaxValue 50, setting 25 animates to 0.5 over 200
-        /// ms and the getter then returns 25. A MaxValue of zero makes the fraction infinite or
+        /// ms (at once when not on screen) and the getter then returns 25. A MaxValue of zero makes the fraction infinite or
         /// NaN.
         /// </summary>
-        public double CurrentValue { get { return Control.Progress * MaxValue; } set { Device.BeginInvokeOnMainThread(() => Control.ProgressTo(value / MaxValue, 200, Easing.CubicInOut)); } }
+        public double CurrentValue { get { return Control.Progress * MaxValue; } set { Device.BeginInvokeOnMainThread(() => { if (Control.Handler == null) Control.Progress = value / MaxValue; else Control.ProgressTo(value / MaxValue, 200, Easing.CubicInOut); }); } }
 
         private readonly double MaxValue;
 
