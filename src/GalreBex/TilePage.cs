@@ -316,7 +316,7 @@ namespace GalreBex
                 {
                     if (await NavHelper.DisplayBlockingAlert("Quit", "Really quit?", "Yes", "No"))
                     {
-                        Application.Current?.Quit();
+                        Java.Lang.JavaSystem.Exit(0);
                     }
                 });
             }

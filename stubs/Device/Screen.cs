@@ -110,6 +110,13 @@ namespace Stubs.Device
                     Launch.Connect(web);
                     var platform = web.Handler?.PlatformView as Android.Webkit.WebView;
                     list.Add(new Item($"web: {platform?.Url ?? (web.Source as UrlWebViewSource)?.Url ?? "page"}"));
+                    // The page's tiles: a tap runs what the tile's onclick asks the app for (no script engine runs the page itself).
+                    foreach (System.Text.RegularExpressions.Match tile in System.Text.RegularExpressions.Regex.Matches(platform?.Data ?? "",
+                        "<div class=\"tile\"\\s*(?:onclick=\"[^\"]*?navTo\\((\\d+)\\)[^\"]*\")?[^>]*>\\s*<div class=\"contentContainer\">\\s*(?:<span class=\"heading\">([^<]*)</span>)?"))
+                    {
+                        var id = tile.Groups[1].Value;
+                        list.Add(new Item($"tile: {tile.Groups[2].Value}", id == "" ? null : () => platform.CallInterface("jsBridge", "invokeRequest", $"device-{++requests}", $"navigation.navTo?tileID={id}")));
+                    }
                     foreach (var script in platform?.Scripts.TakeLast(3) ?? Enumerable.Empty<string>())
                         list.Add(new Item($"  script: {(script.Length > 100 ? script[..100] + "..." : script)}"));
                     return;
