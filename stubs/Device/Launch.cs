@@ -33,7 +33,39 @@ namespace Stubs.Device
                 ((IWindow)Window).Created();
                 ((IWindow)Window).Activated();
                 ((IWindow)Window).Resumed();
+                _ = Draw();
             });
+        }
+
+        /// <summary>Raised with the screen's text whenever it changes.</summary>
+        public static event Action<string> Drawn;
+
+        /// <summary>The phone redraws its screen: the shown pages and web views get their handlers, and a changed screen is reported.</summary>
+        static async Task Draw()
+        {
+            var shown = "";
+            while (true)
+            {
+                var screen = Screen.Render();
+                if (screen != shown)
+                    Drawn?.Invoke(shown = screen);
+                await Task.Delay(200);
+            }
+        }
+
+        /// <summary>A page being drawn is platform enabled, as on the phone, so its alerts and animations run.</summary>
+        public static void Attach(Page page)
+        {
+            if (page == null || page.Handler != null || Context == null)
+                return;
+            var handler = new PageStandIn();
+            handler.SetMauiContext(Context);
+            page.Handler = handler;
+        }
+
+        sealed class PageStandIn() : ViewHandler<IView, object>(new PropertyMapper<IView, PageStandIn>())
+        {
+            protected override object CreatePlatformView() => new object();
         }
 
         /// <summary>Gives each view of this type its registered handler, as the platform does when it draws the view.</summary>

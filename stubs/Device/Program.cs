@@ -10,17 +10,7 @@ Phone.Install();
 Phone.OpenedChanged += what => Console.WriteLine($"(the phone opens {what})");
 await Launch.Start();
 
-var shown = "";
-_ = Task.Run(async () =>
-{
-    while (true)
-    {
-        var screen = await UiThread.Instance.Run(() => Task.FromResult(Screen.Render()));
-        if (screen != shown)
-            Console.Write((shown = screen) + "> ");
-        await Task.Delay(300);
-    }
-});
+Launch.Drawn += screen => Console.Write(screen + "> ");
 
 string line;
 while ((line = Console.ReadLine()) != null && await Screen.Touch(line))

@@ -48,9 +48,11 @@ namespace Stubs.Device
         {
             Page page = Launch.Window?.Page;
             if (page == null) return null;
+            Launch.Attach(page);
             page = page.Navigation.ModalStack.LastOrDefault() ?? page;
             while (true)
             {
+                Launch.Attach(page);
                 switch (page)
                 {
                     case FlyoutPage flyout: page = flyout.IsPresented ? flyout.Flyout : flyout.Detail; break;
