@@ -46,12 +46,17 @@ namespace GalreBex.Utilities.Authentication
         }
 
         /// <summary>
-        /// Merges the server's answer: signed-in credentials, each list, and the custom data when sent.
+        /// Merges the server's answer: signed-in credentials (keeping the provider's service token unless sent), each list,
+        /// and the custom data when sent.
         /// </summary>
         public void MergeUpdate(MimetraAccountData update)
         {
             if (update.Credentials?.Authenticated == true)
+            {
+                update.Credentials.ServiceAuthToken ??= Credentials.ServiceAuthToken;
+                update.Credentials.ServiceAuthTokenExpiryDate ??= Credentials.ServiceAuthTokenExpiryDate;
                 Credentials.MergeUpdate(update.Credentials);
+            }
             Refresh();
             Entitlements.MergeUpdate(update.Entitlements);
             Favourites.MergeUpdate(update.Favourites);

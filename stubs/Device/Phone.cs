@@ -32,6 +32,7 @@ namespace Stubs.Device
             Call(typeof(Launcher), "SetDefault", new Opener());
             Call(typeof(Browser), "SetDefault", new Opener());
             Call(typeof(Share), "SetDefault", new Opener());
+            Call(typeof(Microsoft.Maui.Authentication.WebAuthenticator), "SetDefault", new WebBrowser());
         }
 
         static void Call(Type type, string method, params object[] args)

@@ -1,0 +1,48 @@
+// Stand-in for the phone's browser that MAUI's WebAuthenticator opens for a sign-in: it loads the provider's login page
+// over the phone's network, fills its form with what the user types, sends it and hands back the redirect to the app's
+// callback URL. A login page that does not send the user back ends as the user closing the browser (cancelled).
+using System.Net;
+using System.Text.RegularExpressions;
+using Microsoft.Maui.Authentication;
+using Xamarin.Android.Net;
+
+namespace Stubs.Device
+{
+    public sealed class WebBrowser : IWebAuthenticator
+    {
+        /// <summary>What the user types into a login form.</summary>
+        public static string Username { get; set; }
+        public static string Password { get; set; }
+
+        public Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions options) => AuthenticateAsync(options, CancellationToken.None);
+
+        public async Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions options, CancellationToken cancellationToken)
+        {
+            Phone.Open(options.Url.ToString());
+            using var client = new HttpClient(new AndroidClientHandler { AllowAutoRedirect = false });
+            var page = await client.GetStringAsync(options.Url, cancellationToken);
+            var form = Regex.Match(page, "<form[^>]*>(.*?)</form>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            var action = Attribute(form.Value, "action");
+            var fields = Regex.Matches(form.Groups[1].Value, "<input[^>]*>", RegexOptions.IgnoreCase).Where(i => Attribute(i.Value, "name") != null)
+                .ToDictionary(i => Attribute(i.Value, "name"), i => Attribute(i.Value, "type") switch
+                {
+                    "password" => Password,
+                    "hidden" => Attribute(i.Value, "value"),
+                    _ => Username,
+                });
+            using var answer = await client.PostAsync(action == null ? options.Url : new Uri(options.Url, action), new FormUrlEncodedContent(fields), cancellationToken);
+            var location = answer.Headers.Location;
+            if (location == null || !location.IsAbsoluteUri || location.GetLeftPart(UriPartial.Path) != options.CallbackUrl.GetLeftPart(UriPartial.Path))
+            {
+                throw new TaskCanceledException();
+            }
+            return new WebAuthenticatorResult(location, options.ResponseDecoder);
+        }
+
+        static string Attribute(string tag, string name)
+        {
+            var match = Regex.Match(tag, $"\\s{name}=\"([^\"]*)\"", RegexOptions.IgnoreCase);
+            return match.Success ? WebUtility.HtmlDecode(match.Groups[1].Value) : null;
+        }
+    }
+}
