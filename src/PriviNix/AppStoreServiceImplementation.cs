@@ -25,7 +25,8 @@ namespace PriviNix
         public async Task RestorePurchases()
         {
             await using var purchaseSession = await AppStoreSession.Start();
-            _ = await CrossInAppBilling.Current.GetPurchasesAsync(Plugin.InAppBilling.ItemType.Subscription);
+            foreach (var purchase in await CrossInAppBilling.Current.GetPurchasesAsync(Plugin.InAppBilling.ItemType.Subscription))
+                await VerifyPurchase(purchase.OriginalJson, purchase.Signature, purchase.ProductId, purchase.Id);
         }
 
         public Task<bool> VerifyPurchase(string signedData, string signature, string productId = null, string transactionId = null)

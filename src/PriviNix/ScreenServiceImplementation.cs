@@ -10,7 +10,7 @@ namespace PriviNix
 
         public bool IsSleepAllowed => (Context.Window.Attributes.Flags & WindowManagerFlags.KeepScreenOn) != WindowManagerFlags.KeepScreenOn;
 
-        public bool IsFullScreen => (Context.Window.Attributes.Flags & WindowManagerFlags.Fullscreen) != WindowManagerFlags.Fullscreen;
+        public bool IsFullScreen => (Context.Window.Attributes.Flags & WindowManagerFlags.Fullscreen) == WindowManagerFlags.Fullscreen;
 
         public OrientationLock OrientationLock
         {

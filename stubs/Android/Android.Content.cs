@@ -459,7 +459,6 @@ namespace Android.Provider
                 public const string EventTimezone = "eventTimezone";
                 public const string EventEndTimezone = "eventEndTimezone";
                 public const string HasAlarm = "hasAlarm";
-                public const string AccessLevel = "accessLevel";
                 public const string Deleted = "deleted";
             }
         }

@@ -79,7 +79,6 @@ namespace PriviNix.ServiceImplementations.Calendar.Models
         {
             var cv = new ContentValues();
             cv.Put(CalendarContract.Events.InterfaceConsts.CalendarId, appCal.Id);
-            cv.Put(CalendarContract.Events.InterfaceConsts.AccessLevel, appCal.Id);
             cv.Put(CalendarContract.Events.InterfaceConsts.Title, calEvent.Subject);
             cv.Put(CalendarContract.Events.InterfaceConsts.Description, calEvent.Note);
             // Start and end are stored as UTC epoch milliseconds; the device default time zone is
