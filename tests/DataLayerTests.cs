@@ -3,8 +3,17 @@ using Xunit;
 
 namespace Tests
 {
-    public class DataLayerTests
+    public class DataLayerTests : IDisposable
     {
+        readonly AppModel appModel = App.model;
+
+        /// <summary>Each test works on its own database; the app's own database and model come back after it.</summary>
+        public void Dispose()
+        {
+            Database.InitializeNewDatabase(AppSettings.DatabaseFilePath);
+            App.model = appModel;
+        }
+
         static AppModel Merge(string xml) => App.model = new AppModel(XMLUtil.DeserializeObject<AppModel>(xml));
 
         [Fact]

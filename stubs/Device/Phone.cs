@@ -4,6 +4,7 @@ using System.Reflection;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Devices;
+using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Networking;
 using Microsoft.Maui.Storage;
@@ -32,6 +33,14 @@ namespace Stubs.Device
             Call(typeof(Launcher), "SetDefault", new Opener());
             Call(typeof(Browser), "SetDefault", new Opener());
             Call(typeof(Share), "SetDefault", new Opener());
+            Call(typeof(Geolocation), "SetDefault", new Gps());
+            Call(typeof(Geocoding), "SetCurrent", new Gps());
+            Call(typeof(Map), "SetDefault", new Opener());
+            Call(typeof(HapticFeedback), "SetDefault", new Opener());
+            // The phone's user has granted the app's permissions; the fingerprint sensor asks through a dialog.
+            GalreBex.PermissionService.Ask = (permission, request) => Task.FromResult(PermissionStatus.Granted);
+            LordeBex.Shared.Utilities.Authentication.Biometric.BiometricAuthentication.Prompt =
+                async () => await Dialogs.Show("Fingerprint", "Touch the sensor", "Match", "No match") == "Match";
             Call(typeof(Microsoft.Maui.Authentication.WebAuthenticator), "SetDefault", new WebBrowser());
         }
 
@@ -115,8 +124,37 @@ namespace Stubs.Device
             public T Get<T>(string key, T defaultValue, string sharedName) { lock (values) return values.TryGetValue(sharedName + "/" + key, out var v) ? (T)v : defaultValue; }
         }
 
-        sealed class Opener : ILauncher, IBrowser, IShare
+        /// <summary>
+        /// The phone's position, from DEVICE_LOCATION ("latitude,longitude"). No geocoding service can be had here: addresses
+        /// and places are found only where the text is itself a "latitude,longitude" pair.
+        /// </summary>
+        sealed class Gps : IGeolocation, IGeocoding
         {
+            static Location Here => Parse(Environment.GetEnvironmentVariable("DEVICE_LOCATION") ?? "52.5163,13.3777");
+            static Location Parse(string text) => text.Split(',') is [var lat, var lon] && double.TryParse(lat, System.Globalization.CultureInfo.InvariantCulture, out var a)
+                && double.TryParse(lon, System.Globalization.CultureInfo.InvariantCulture, out var b) ? new Location(a, b) { Timestamp = DateTimeOffset.UtcNow } : null;
+            public Task<Location> GetLastKnownLocationAsync() => Task.FromResult(Here);
+            public Task<Location> GetLocationAsync(GeolocationRequest request, CancellationToken cancelToken) => Task.FromResult(Here);
+            public Task<bool> StartListeningForegroundAsync(GeolocationListeningRequest request) => Task.FromResult(false);
+            public void StopListeningForeground() { }
+            public bool IsListeningForeground => false;
+            public bool IsEnabled => true;
+            public event EventHandler<GeolocationLocationChangedEventArgs> LocationChanged { add { } remove { } }
+            public event EventHandler<GeolocationListeningFailedEventArgs> ListeningFailed { add { } remove { } }
+            public Task<IEnumerable<Placemark>> GetPlacemarksAsync(double latitude, double longitude) =>
+                Task.FromResult<IEnumerable<Placemark>>(new[] { new Placemark { Location = new Location(latitude, longitude) } });
+            public Task<IEnumerable<Location>> GetLocationsAsync(string address) =>
+                Task.FromResult(Parse(address) is { } found ? new[] { found } : Enumerable.Empty<Location>());
+        }
+
+        sealed class Opener : ILauncher, IBrowser, IShare, IMap, IHapticFeedback
+        {
+            public Task OpenAsync(double latitude, double longitude, MapLaunchOptions options) { Open($"map:{latitude},{longitude}"); return Task.CompletedTask; }
+            public Task OpenAsync(Placemark placemark, MapLaunchOptions options) => OpenAsync(placemark.Location.Latitude, placemark.Location.Longitude, options);
+            public Task<bool> TryOpenAsync(double latitude, double longitude, MapLaunchOptions options) => OpenAsync(latitude, longitude, options).ContinueWith(_ => true);
+            public Task<bool> TryOpenAsync(Placemark placemark, MapLaunchOptions options) => OpenAsync(placemark, options).ContinueWith(_ => true);
+            public bool IsSupported => true;
+            public void Perform(HapticFeedbackType type) { }
             public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
             public Task<bool> OpenAsync(Uri uri) { Open(uri.ToString()); return Task.FromResult(true); }
             public Task<bool> OpenAsync(OpenFileRequest request) { Open(request.File.FullPath); return Task.FromResult(true); }
