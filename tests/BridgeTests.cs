@@ -69,7 +69,7 @@ namespace Tests
         {
             await TestApp.StartApp();
 
-            Assert.StartsWith("Mimetra.resolveRequest(\"r1\", \"Error with url: ", await Ask("mimetra-rch-khi:log.error?msg=at 10:30"));
+            Assert.Matches(@"^Mimetra\.resolveRequest\(""r1"", ""Error with url: .*"", true\);$", await Ask("mimetra-rch-khi:log.error?msg=at 10:30"));
             Assert.Equal("Mimetra.resolveRequest(\"r1\", \"MimetraAPI does not contain member: nowhere\", true);", await Ask("nowhere.go"));
             Assert.Equal("Mimetra.resolveRequest(\"r1\", \"MimetraAPI does not contain object: 123\", true);", await Ask("123.Play"));
         }
