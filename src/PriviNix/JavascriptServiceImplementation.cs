@@ -21,6 +21,8 @@ namespace PriviNix
             Control.Settings.DomStorageEnabled = true;
             Control.Settings.JavaScriptEnabled = true;
             Control.Settings.AllowUniversalAccessFromFileURLs = true;
+            // jsBridge and the injected client exist only once a page has loaded.
+            Control.LoadUrl("about:blank");
 
             API = new MimetraAPI(RunScript);
             API.InitializeMimetraAPI();
