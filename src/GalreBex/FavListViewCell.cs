@@ -27,11 +27,11 @@ public class FavListViewCell : ListViewCell
     public void OnDelete(object sender, EventArgs e)
     {
 
-        // The cell's binding context is used as the parameter; the tile is unfavourited and then
-        // taken out of the parent list.
+        // The cell's binding context is used as the parameter; the tile is unfavourited and the
+        // parent list is rebuilt, so a search in progress no longer shows it either.
         Tile tile = ((MenuItem)sender).CommandParameter as Tile;
         tile.ToggleFavourite();
 
-        ((ResultListView<Tile>)(object)this.Parent).ParentList.ListCollection.Remove(tile);
+        ((ResultListView<Tile>)(object)this.Parent).ParentList.BuildListCollection();
     }
 }

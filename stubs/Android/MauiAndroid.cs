@@ -1,6 +1,7 @@
 // Stands in for MAUI's Android-only surface (Microsoft.Maui.Core/Controls/Essentials for net-android) on plain net10.0:
 // Platform.CurrentActivity, a handler's Context, Color.ToPlatform(), MauiApplication, MauiAppCompatActivity,
-// AndroidLifecycle.OnActivityResult, and the compatibility renderers NavigationPageRenderer and TextCellRenderer.
+// AndroidLifecycle.OnActivityResult, the compatibility renderers NavigationPageRenderer and TextCellRenderer, and the
+// named font sizes (Device.GetNamedSize) that MAUI's Android controls register.
 using System.ComponentModel;
 using Android.App;
 using Android.Content;
@@ -68,10 +69,23 @@ namespace Microsoft.Maui
 
         public override void OnCreate()
         {
+            Microsoft.Maui.Controls.DependencyService.Register<Microsoft.Maui.Controls.Internals.IFontNamedSizeService, NamedSizes>();
             Services = CreateMauiApp().Services;
             Application = Services.GetRequiredService<IApplication>();
             base.OnCreate();
         }
+    }
+
+    sealed class NamedSizes : Microsoft.Maui.Controls.Internals.IFontNamedSizeService
+    {
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+        {
+            NamedSize.Micro => 10,
+            NamedSize.Small => 12,
+            NamedSize.Medium => 16,
+            NamedSize.Large => 22,
+            _ => 14,
+        };
     }
 
     public class MauiAppCompatActivity : Activity

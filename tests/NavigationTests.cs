@@ -1,0 +1,230 @@
+using System.Collections.Concurrent;
+using GalreBex;
+using GalreBex.ViewModels.Cells;
+using Microsoft.Maui.Controls;
+using Stubs.Device;
+using Xunit;
+using HybridWebView = LordeBex.ViewModels.CustomModels.HybridWebView;
+
+namespace Tests
+{
+    /// <summary>The app's pages as its side menu, tile pages and lists join them, each test ending on the home page.</summary>
+    public class NavigationTests
+    {
+        /// <summary>
+        /// The sample's side menu, hiding notes, downloads, purchases and pre-flight until their settings are on (purchases also
+        /// need a signed-in user); each entry opens its page, and Notes while notes are off shows the "Disabled" alert instead.
+        /// </summary>
+        [Fact]
+        public async Task TheSideMenuListsItsEntriesAndEachOpensItsPage()
+        {
+            await TestApp.StartApp();
+            Assert.IsType<MenuPage>(await Ui(() => App.RootPage.Flyout));
+            Assert.Equal(["NAVTO", "FAVOURITES", "NEWEST", "RECENT", "SEARCH", "SETTINGS", "SIGN_IN"], await Ui(() => MenuCells().Select(c => c.MenuItem.enumText)));
+
+            var pages = new Dictionary<string, Func<Page, bool>>
+            {
+                ["NAVTO"] = p => p is TilePage { DisplayedTile.tileID: 101 },
+                ["FAVOURITES"] = p => p is FavoriteListPage,
+                ["NEWEST"] = p => p is NewestListPage,
+                ["RECENT"] = p => p is RecentListPage,
+                ["SEARCH"] = p => p is SearchListPage,
+                ["NOTES"] = p => p is NotesListPage,
+                ["DOWNLOADS"] = p => p is DownloadListPage,
+                ["PURCHASES"] = p => p is PurchaseListPage,
+                ["SETTINGS"] = p => p is SettingsPage,
+                ["SIGN_IN"] = p => p is WebLoginPage,
+                ["PREFLIGHT_LOGIN"] = p => p is PreFlightLoginPage,
+            };
+            AppSettings.NotesEnabled = AppSettings.DownloadsEnabled = AppSettings.PurchaseEnabled = AppSettings.PreFlightModeEnabled = true;
+            try
+            {
+                Assert.EndsWith(", true, false);", await Send("account.attemptSignIn?username=test@example.com&password=password1"));
+                await Until(() => MenuCells().Length == pages.Count, "the signed-in menu with every setting on");
+                var cells = await Ui(() => MenuCells());
+                Assert.Equal(pages.Keys, cells.Select(c => c.MenuItem.enumText));
+                foreach (var cell in cells)
+                {
+                    await Ui(() => Tap(cell));
+                    await Shown(pages[cell.MenuItem.enumText], cell.MenuItem.enumText);
+                    await Home();
+                }
+
+                AppSettings.NotesEnabled = false;
+                await Ui(() => Tap(cells.Single(c => c.MenuItem.enumText == "NOTES")));
+                var alert = await Alert();
+                Assert.Equal("Disabled", alert.Title);
+                Dialogs.Answer("OK");
+                Assert.Equal(1, await Ui(() => NavHelper.StackCount()));
+            }
+            finally
+            {
+                AppSettings.NotesEnabled = AppSettings.DownloadsEnabled = AppSettings.PurchaseEnabled = AppSettings.PreFlightModeEnabled = false;
+                await Send("account.signOut");
+                await Home();
+            }
+            Assert.False(Authentication.Authenticated);
+        }
+
+        /// <summary>The heart on a tile page adds the tile to Favourites; deleting it there, also with a search typed, takes it off the list.</summary>
+        [Fact]
+        public async Task AFavouriteToggledOnATileShowsInFavouritesUntilDeletedThere()
+        {
+            await TestApp.StartApp();
+            try
+            {
+                var tile = App.model.Tiles.GetObjectByID(104L);
+                await Task.Run(() => NavHelper.NavTo(104L));
+                var page = await Shown(p => p is TilePage { DisplayedTile.tileID: 104 } t && t.ToolbarItems.Any(i => i.Text == "favOff"), "tile 104 with its heart");
+                await Ui(() => ((IMenuItemController)page.ToolbarItems.Single(i => i.Text == "favOff")).Activate());
+                await Until(() => page.ToolbarItems.Any(i => i.Text == "favOn"), "the heart on");
+
+                await Menu("FAVOURITES");
+                var list = await Shown(p => p is FavoriteListPage && Rows(p).Contains(tile), "favourites listing tile 104");
+                await Ui(() => Find<SearchBar>(list).Text = "picture");
+                var row = await Ui(() => Cells(list).Single(c => c.BindingContext == tile));
+                await Ui(() => ((IMenuItemController)row.ContextActions.Single(a => a.Text == "Delete")).Activate());
+                await Until(() => !Rows(list).Contains(tile), "the deleted favourite off the list");
+                Assert.False(tile.IsFavourite);
+            }
+            finally
+            {
+                await Home();
+            }
+        }
+
+        /// <summary>Search lists nothing until text is typed, then finds a tile by its title; opened from there, it heads the recent list.</summary>
+        [Fact]
+        public async Task SearchFindsATileByTitleAndOnceOpenedItIsRecent()
+        {
+            await TestApp.StartApp();
+            try
+            {
+                App.model.Tiles.ClearAccessTimes();
+                await Menu("SEARCH");
+                var search = await Shown(p => p is SearchListPage, "search");
+                Assert.Empty(await Ui(() => Rows(search)));
+                await Ui(() => Find<SearchBar>(search).Text = "article");
+                Assert.Equal([103L], await Ui(() => Rows(search).Select(t => ((Tile)t).tileID)));
+
+                await Ui(() => Find<ListView>(search).NotifyRowTapped(0, Cells(search)[0]));
+                await Shown(p => p is TilePage { DisplayedTile.tileID: 103 }, "tile 103");
+                await Menu("RECENT");
+                var recent = await Shown(p => p is RecentListPage, "recent");
+                Assert.Equal([103L], await Ui(() => Rows(recent).Select(t => ((Tile)t).tileID)));
+            }
+            finally
+            {
+                await Home();
+            }
+        }
+
+        /// <summary>A note saved by a tile's page is listed under Notes, and tapping it opens the tile it was made on.</summary>
+        [Fact]
+        public async Task ANoteTappedInTheNotesListOpensItsTile()
+        {
+            await TestApp.StartApp();
+            AppSettings.NotesEnabled = true;
+            Task<string> Save(string deleted) => Send("account.annotation.save?jsonData=" + Uri.EscapeDataString(Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
+                $"{{\"n\":{{\"annotationID\":9501,\"tileUUID\":\"t-103\",\"text\":\"remember this\",\"quote\":\"short\",\"isDeleted\":{deleted}}}}}"))));
+            try
+            {
+                Assert.EndsWith(", null, false);", await Save("false"));
+                await Ui(() => NavHelper.NavTo(new NotesListPage()));
+                var notes = await Shown(p => p is NotesListPage && Rows(p).OfType<Annotation>().Any(a => a.ID == 9501), "the note listed");
+                await Ui(() =>
+                {
+                    var cells = Cells(notes);
+                    var index = Array.FindIndex(cells, c => ((Annotation)c.BindingContext).ID == 9501);
+                    Find<ListView>(notes).NotifyRowTapped(index, cells[index]);
+                });
+                await Shown(p => p is TilePage { DisplayedTile.tileID: 103 }, "the note's tile");
+            }
+            finally
+            {
+                await Save("true");
+                AppSettings.NotesEnabled = false;
+                await Home();
+            }
+        }
+
+        /// <summary>A link tapped on the sign-in page, which shows no tile, opens in the app's browser rather than the offline view.</summary>
+        [Fact]
+        public async Task ALinkFromAPageWithoutATileOpensInTheBrowser()
+        {
+            await TestApp.StartApp();
+            const string link = "https://client.mimetra.example/pages/browser.html";
+            try
+            {
+                await Menu("SIGN_IN");
+                var login = await Shown(p => p is WebLoginPage && Find<HybridWebView>(p)?.Handler != null, "the sign-in page drawn");
+                await Ui(() => ((Android.Webkit.WebView)Find<HybridWebView>(login).Handler.PlatformView).NavigateFromPage(link, Android.Webkit.HitTestResult.SrcAnchor));
+                var page = (TilePage)await Shown(p => p is TilePage, "the link's page");
+                Assert.Equal(link, await Ui(() => (page.WebView?.Source as UrlWebViewSource)?.Url));
+            }
+            finally
+            {
+                await Home();
+            }
+        }
+
+        static MenuCell[] MenuCells() => ((Layout)((ScrollView)App.RootPage.menuPage.Content).Content).Children.OfType<MenuCell>().ToArray();
+
+        static Cell[] Cells(Page page) => ((ITemplatedItemsView<Cell>)Find<ListView>(page)).TemplatedItems.ToArray();
+
+        /// <summary>The rows the page's list shows.</summary>
+        static object[] Rows(Page page) => Cells(page).Select(c => c.BindingContext).ToArray();
+
+        static T Find<T>(Element element) where T : Element => element as T
+            ?? ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>().Select(Find<T>).FirstOrDefault(f => f != null);
+
+        static void Tap(View view) => view.GestureRecognizers.OfType<TapGestureRecognizer>().Single().Command.Execute(null);
+
+        /// <summary>Taps the side-menu entry of this kind.</summary>
+        static Task Menu(string kind) => Ui(() => Tap(MenuCells().Single(c => c.MenuItem.enumText == kind)));
+
+        static Task<T> Ui<T>(Func<T> read) => UiThread.Instance.Run(() => Task.FromResult(read()));
+
+        static Task Ui(Action act) => UiThread.Instance.Run(act);
+
+        static async Task<string> Send(string instruction)
+        {
+            var scripts = new ConcurrentQueue<string>();
+            await new MimetraAPI(scripts.Enqueue).HandleRequest(instruction, "r1");
+            return Assert.Single(scripts);
+        }
+
+        static async Task Until(Func<bool> done, string what, Func<string> seen = null)
+        {
+            for (var waited = 0; !await Ui(done); waited += 100)
+            {
+                Assert.True(waited < 20000, $"Timed out waiting for {what} {seen?.Invoke()}");
+                await Task.Delay(100);
+            }
+        }
+
+        static async Task<Page> Shown(Func<Page, bool> shown, string what)
+        {
+            Page page = null;
+            await Until(() => shown(page = Screen.TopPage()), what, () => "(on top: " + page?.GetType().Name + ")");
+            return page;
+        }
+
+        static async Task<Dialogs.Dialog> Alert()
+        {
+            await Until(() => Dialogs.Current != null, "an alert");
+            return Dialogs.Current;
+        }
+
+        /// <summary>Back to the home page as the back key takes it there.</summary>
+        static async Task Home()
+        {
+            for (var waited = 0; await Ui(() => NavHelper.StackCount()) > 1; waited += 100)
+            {
+                Assert.True(waited < 20000, "the app did not return to its home page");
+                NavHelper.GoBack(false);
+                await Task.Delay(100);
+            }
+        }
+    }
+}
