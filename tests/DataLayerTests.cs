@@ -14,6 +14,13 @@ namespace Tests
             App.model = appModel;
         }
 
+        /// <summary>The update with the record that starts with this element modified at the given time.</summary>
+        static string Modified(string xml, string record, string date)
+        {
+            var modified = xml.IndexOf("<dateTimeModified>", xml.IndexOf(record));
+            return xml.Remove(modified, "<dateTimeModified>2025-01-01 00:00:00".Length).Insert(modified, $"<dateTimeModified>{date}");
+        }
+
         static AppModel Merge(string xml) => App.model = new AppModel(XMLUtil.DeserializeObject<AppModel>(xml));
 
         [Fact]
@@ -37,10 +44,7 @@ namespace Tests
 
             var changed = sample.Replace("<title>Article (HTML)</title>", "<title>Article, revised</title>")
                 .Replace("<tileList>", "<tileList><tileIDToDelete>109</tileIDToDelete>");
-            var article = changed.IndexOf("<tileID>103</tileID>");
-            var modified = changed.IndexOf("<dateTimeModified>", article);
-            changed = changed.Remove(modified, "<dateTimeModified>2025-01-01 00:00:00".Length).Insert(modified, "<dateTimeModified>2025-02-01 00:00:00");
-            Merge(changed);
+            Merge(Modified(changed, "<tileID>103</tileID>", "2025-02-01 00:00:00"));
 
             var reloaded = App.model = new AppModel(null);
             Assert.Equal("Article, revised", reloaded.Tiles.GetObjectByID(103L).title);
@@ -53,8 +57,7 @@ namespace Tests
         {
             var path = TestApp.NewDatabase();
             var sample = TestApp.SampleModel();
-            string WithNewField(string date) => sample.Replace("<tileID>104</tileID>", $"<tileID>104</tileID><extraNote>{date}</extraNote>")
-                .Replace("<dateTimeModified>2025-01-01 00:00:00</dateTimeModified>", $"<dateTimeModified>{date}</dateTimeModified>");
+            string WithNewField(string date) => Modified(sample.Replace("<tileID>104</tileID>", $"<tileID>104</tileID><extraNote>{date}</extraNote>"), "<tileID>104</tileID>", date);
             Merge(WithNewField("2025-03-01 00:00:00"));
 
             Database.InitializeNewDatabase(path);
