@@ -18,8 +18,9 @@ namespace GalreBex
 		[XmlIgnore]
 		public override long ID { get { 
 				// A favourite without a server ID gets a stable negative ID from subscriber and
-				// tile, so favouriting the same tile twice maps to one record.
-				if (favouriteID == 0) {
+				// tile, so favouriting the same tile twice maps to one record; none before its tile
+				// is known (the server's XML sets the ID after the fields whose setters read it).
+				if (favouriteID == 0 && tileUUID != null) {
 				    	favouriteID= HashingUtil.HashToNegativeLong (Authentication.Subscriber.Uuid+tileUUID);
 				}
 				return  favouriteID;

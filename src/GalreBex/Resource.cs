@@ -103,8 +103,8 @@ namespace GalreBex {
                 // EventThreshold is in percent of bites, so with the default of 100 an event fires
                 // only when a single jump covers the whole file or the count reaches bites. For
                 // example, with bites = 1000 and nothing reported yet, 500 gives 50 and stays
-                // silent, while 1000 fires.
-                if (Math.Abs((value - LastReportedBites) * 100 / bites) >= EventThreshold || value >= this.bites) {
+                // silent, while 1000 fires; a size of 0 fires without dividing.
+                if (value >= this.bites || Math.Abs((value - LastReportedBites) * 100 / bites) >= EventThreshold) {
                     ProgressChanged?.Invoke(this, new DownloadPercentageEventArgs(LastReportedBites, value));
                     LastReportedBites = value;
                 }

@@ -136,7 +136,7 @@ sealed class Accounts
                 }
                 var since = Value(request, "lastSyncDateTime");
                 answer.Add(new XElement(listName, new XElement("username", uuid), new XElement("lastSyncDateTime", now),
-                    stored.Elements(itemName).Where(i => string.IsNullOrEmpty(since) || string.CompareOrdinal(Value(i, "dateTimeModified"), since) > 0),
+                    stored.Elements(itemName).Where(i => string.IsNullOrEmpty(since) || string.CompareOrdinal(Value(i, "dateTimeModified"), since) >= 0),
                     deletes.Where(d => d != 0).Distinct().Select(d => new XElement(itemName + "IDToDelete", d))));
             }
             if (!string.IsNullOrEmpty(Value(data, "customData")))

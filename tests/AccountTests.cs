@@ -1,0 +1,168 @@
+using GalreBex;
+using GalreBex.Utilities.Authentication;
+using Microsoft.Data.Sqlite;
+using Stubs.Server;
+using Xunit;
+
+namespace Tests
+{
+    public class AccountTests
+    {
+        const string User = "test@example.com", Password = "password1";
+
+        /// <summary>The reply script the page gets for one bridge instruction.</summary>
+        static async Task<string> Page(string instruction)
+        {
+            var scripts = new Queue<string>();
+            await new MimetraAPI(scripts.Enqueue).HandleRequest(instruction, "r");
+            return scripts.Single();
+        }
+
+        [Fact]
+        public async Task TheTestUserSignsInAndAWrongPasswordIsRefused()
+        {
+            await TestApp.StartApp();
+
+            var refused = await Page($"account.attemptSignIn?username={User}&password=wrong");
+            if (!refused.Contains("401")) File.AppendAllText("/tmp/t3refused.txt", refused + "\n");
+            Assert.Contains("401", refused);
+            Assert.EndsWith(", true);", refused);
+            Assert.False(Authentication.Authenticated);
+
+            Assert.Equal("Mimetra.resolveRequest(\"r\", true, false);", await Page($"account.attemptSignIn?username={User}&password={Password}"));
+            Assert.Equal((string)TestApp.Server().User(User).Element("uuid"), Authentication.Subscriber.Uuid);
+            await Authentication.SignOut();
+        }
+
+        static IEnumerable<System.Xml.Linq.XElement> ServerFavourites() =>
+            TestApp.Server().Account(User).Element("favouriteList").Elements("favourite");
+
+        [Fact]
+        public async Task AFavouriteAddedWhileSignedInReachesTheServerWithAServerIDAndItsRemovalFollows()
+        {
+            await TestApp.StartApp();
+            Assert.True(await Authentication.SignIn(User, Password));
+            try
+            {
+                await Page("account.favourite.add?tileID=103");
+                await Authentication.Sync();
+
+                var favourite = Assert.Single(Authentication.CurrentAccount.Favourites.GetAllObjects(), f => f.tileUUID == "t-103");
+                Assert.True(favourite.favouriteID > 0);
+                Assert.Contains(ServerFavourites(), f => (long)f.Element("favouriteID") == favourite.favouriteID && (string)f.Element("tileUUID") == "t-103");
+
+                await Page("account.favourite.remove?tileID=103");
+                await Authentication.Sync();
+                Assert.DoesNotContain(ServerFavourites(), f => (string)f.Element("tileUUID") == "t-103");
+            }
+            finally
+            {
+                await Authentication.SignOut();
+            }
+        }
+
+        [Fact]
+        public async Task TheStartFilledANewDatabaseAndUnzippedTheRequiredResources()
+        {
+            await TestApp.StartApp();
+
+            using var db = new SqliteConnection("Data Source=" + AppSettings.DatabaseFilePath);
+            db.Open();
+            using var count = db.CreateCommand();
+            count.CommandText = "SELECT COUNT(*) FROM tile WHERE tileID > 0";
+            Assert.Equal(14L, (long)count.ExecuteScalar());
+            foreach (var (uuid, file) in new[] { ("r-501-guide", "guide.pdf"), ("r-504-policy", "policy.html") })
+            {
+                Assert.Equal(File.ReadAllBytes(Path.Combine(ServerData(), "resources", uuid, file)),
+                    File.ReadAllBytes(Path.Combine(AppSettings.ResourceLibraryPath, uuid, file)));
+            }
+        }
+
+        static string ServerData()
+        {
+            var dir = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs", "Server", "data")))
+                dir = Path.GetDirectoryName(dir);
+            return Path.Combine(dir, "stubs", "Server", "data", "client");
+        }
+
+        [Fact]
+        public async Task SignOutClearsTheAccount()
+        {
+            await TestApp.StartApp();
+            Assert.True(await Authentication.SignIn(User, Password));
+            await Page("account.favourite.add?tileID=104");
+            await Authentication.Sync();
+            var signedIn = Authentication.Subscriber.AuthToken;
+
+            Assert.Equal("Mimetra.resolveRequest(\"r\", null, false);", await Page("account.signOut"));
+
+            Assert.False(Authentication.Authenticated);
+            Assert.Equal("", Authentication.CurrentAccount.Favourites.Username);
+            Assert.DoesNotContain(Authentication.CurrentAccount.Favourites.GetAllObjects(), f => f.tileUUID == "t-104");
+            Assert.Null(Authentication.CurrentAccount.CustomData);
+            var refused = await Assert.ThrowsAsync<CommunicationErrorException>(() => new MimetraAuthenticator().Renew(new Credentials { AuthToken = signedIn }));
+            Assert.Equal(GalreBex.HttpStatusCode.Unauthorized, refused.ErrorCode);
+
+            Assert.True(await Authentication.SignIn(User, Password));
+            await Page("account.favourite.remove?tileID=104");
+            await Authentication.SignOut();
+        }
+
+        [Fact]
+        public async Task ATokenTheServerRevokedSignsOutLocallyOnSync()
+        {
+            await TestApp.StartApp();
+            Assert.True(await Authentication.SignIn(User, Password));
+            await new MimetraAuthenticator().SignOut(Authentication.Subscriber);
+            try
+            {
+                Assert.EndsWith(", true);", await Page("account.sync"));
+                Assert.False(Authentication.Authenticated);
+                Assert.Equal("", Authentication.CurrentAccount.Favourites.Username);
+            }
+            finally
+            {
+                await Authentication.SignOut();
+            }
+        }
+
+        [Fact]
+        public async Task TheAccountSurvivesARestart()
+        {
+            await TestApp.StartApp();
+            Assert.True(await Authentication.SignIn(User, Password));
+            var tile = App.model.GetTileByID(105L);
+            try
+            {
+                tile.ToggleFavourite();
+                await Authentication.Sync();
+
+                await Authentication.Initialize();
+
+                Assert.Equal(User, Authentication.Subscriber.Username);
+                Assert.True(Authentication.Authenticated);
+                Assert.True(Assert.Single(Authentication.CurrentAccount.Favourites.GetAllObjects(), f => f.tileUUID == "t-105").favouriteID > 0);
+            }
+            finally
+            {
+                Authentication.CurrentAccount.Favourites.Remove(tile);
+                await Authentication.SignOut();
+            }
+        }
+
+        [Fact]
+        public async Task RequiredDownloadsThatAllFailStillFillTheLoadBar()
+        {
+            await TestApp.StartApp();
+            var unknown = new Resource { resourceID = -1, resourceUUID = "r-unknown", fileName = "gone.pdf", bites = 100, required = true };
+            var sizeless = new Resource { resourceID = -2, resourceUUID = "r-sizeless", fileName = "gone.pdf", required = true };
+            var notifier = new ProgressNotifier(true, new IDownloadable[] { unknown, sizeless });
+
+            var downloads = notifier.Start();
+            Assert.Same(downloads, await Task.WhenAny(downloads, Task.Delay(30000)));
+            Assert.Equal(1, notifier.DownloadPercentage);
+            Assert.Equal(2, notifier.FailedResources.Count);
+        }
+    }
+}
