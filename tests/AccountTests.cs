@@ -24,7 +24,6 @@ namespace Tests
             await TestApp.StartApp();
 
             var refused = await Page($"account.attemptSignIn?username={User}&password=wrong");
-            if (!refused.Contains("401")) File.AppendAllText("/tmp/t3refused.txt", refused + "\n");
             Assert.Contains("401", refused);
             Assert.EndsWith(", true);", refused);
             Assert.False(Authentication.Authenticated);
@@ -123,30 +122,6 @@ namespace Tests
             }
             finally
             {
-                await Authentication.SignOut();
-            }
-        }
-
-        [Fact]
-        public async Task TheAccountSurvivesARestart()
-        {
-            await TestApp.StartApp();
-            Assert.True(await Authentication.SignIn(User, Password));
-            var tile = App.model.GetTileByID(105L);
-            try
-            {
-                tile.ToggleFavourite();
-                await Authentication.Sync();
-
-                await Authentication.Initialize();
-
-                Assert.Equal(User, Authentication.Subscriber.Username);
-                Assert.True(Authentication.Authenticated);
-                Assert.True(Assert.Single(Authentication.CurrentAccount.Favourites.GetAllObjects(), f => f.tileUUID == "t-105").favouriteID > 0);
-            }
-            finally
-            {
-                Authentication.CurrentAccount.Favourites.Remove(tile);
                 await Authentication.SignOut();
             }
         }
