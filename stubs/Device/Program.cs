@@ -8,9 +8,8 @@ Environment.SetEnvironmentVariable("STUB_SERVER_URL", args.FirstOrDefault() ?? E
 Java.Lang.JavaSystem.Exited += code => Environment.Exit(code);
 Phone.Install();
 Phone.OpenedChanged += what => Console.WriteLine($"(the phone opens {what})");
-await Launch.Start();
-
 Launch.Drawn += screen => Console.Write(screen + "> ");
+await Launch.Start();
 
 string line;
 while ((line = Console.ReadLine()) != null && await Screen.Touch(line))
