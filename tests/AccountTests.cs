@@ -69,7 +69,7 @@ namespace Tests
             db.Open();
             using var count = db.CreateCommand();
             count.CommandText = "SELECT COUNT(*) FROM tile WHERE tileID > 0";
-            Assert.Equal(14L, (long)count.ExecuteScalar());
+            Assert.Equal(15L, (long)count.ExecuteScalar());
             foreach (var (uuid, file) in new[] { ("r-501-guide", "guide.pdf"), ("r-504-policy", "policy.html") })
             {
                 Assert.Equal(File.ReadAllBytes(Path.Combine(ServerData(), "resources", uuid, file)),

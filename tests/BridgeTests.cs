@@ -155,6 +155,17 @@ namespace Tests
         }
 
         [Fact]
+        public async Task AScriptInstructionTileRunsItsScriptAndCompletes()
+        {
+            await TestApp.StartApp();
+
+            await ApplicationAPI.ExecuteAppInstruction(App.model.Tiles.GetObjectByID(107L)).WaitAsync(TimeSpan.FromSeconds(20));
+
+            await Until(() => Dialogs.Current?.Title == "Hello");
+            Dialogs.Answer("OK");
+        }
+
+        [Fact]
         public async Task ThePageOfARealWebViewGetsItsReplyEvaluated()
         {
             await TestApp.StartApp();

@@ -65,7 +65,7 @@ namespace Tests
 
             Assert.Equal("2025-04-01 00:00:00", model.Tiles.GetObjectByID(104L).dateTimeModified);
             Assert.Equal("2025-04-01 00:00:00", Database.ExecuteQuery("SELECT extraNote FROM tile WHERE tileID = 104").Select(row => row["extraNote"].ToString()).Single());
-            Assert.Equal(14, new AppModel(null).Tiles.GetAllObjects().Count());
+            Assert.Equal(15, new AppModel(null).Tiles.GetAllObjects().Count());
         }
     }
 }

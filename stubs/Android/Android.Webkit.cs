@@ -1,8 +1,15 @@
-// Stands in for Mono.Android's Android.Webkit. There is no browser engine: the WebView records what it loads and the
-// scripts it is given, runs the client callbacks a page load causes, and lets the page side (the device stand-in or a
-// test) call its registered JavaScript interfaces, follow a link or open a window.
+// Stands in for Mono.Android's Android.Webkit. There is no browser: each page of a WebView gets one script engine (the
+// served Jint), where its JavaScript interfaces are globals and `window` is the global object, with no document. The
+// WebView runs the inline scripts of a page loaded as data and the scripts it is given, fetches a page loaded by http(s)
+// URL over the phone's network, runs the client callbacks a page load causes, and lets the page side (the device stand-in
+// or a test) call its interfaces, run an onclick, follow a link or open a window.
 using System.Net;
 using System.Reflection;
+using System.Text.RegularExpressions;
+using Jint;
+using Jint.Native;
+using Jint.Native.Json;
+using Jint.Runtime.Interop;
 using Android.Content;
 using Android.Graphics;
 using Android.OS;
@@ -43,6 +50,7 @@ namespace Android.Webkit
         WebViewClient client;
         WebChromeClient chromeClient;
         HitTestResult hitType;
+        Engine page;
 
         public WebView(Context context) : base(context)
         {
@@ -57,16 +65,13 @@ namespace Android.Webkit
 
         public WebSettings Settings { get; } = new WebSettings();
         public string Url { get; private set; }
-        // The data given to LoadDataWithBaseURL for the current page (null after LoadUrl).
+        // The current page's HTML: the data given to LoadDataWithBaseURL, or what an http(s) URL answered.
         public string Data { get; private set; }
         public int Progress { get; private set; }
         public int ContentHeight { get; set; }
 
-        // Scripts run in this view, in order.
+        // Scripts the app ran in this view, in order.
         public List<string> Scripts { get; } = new List<string>();
-
-        // The value EvaluateJavascript hands back for a script (JSON text); "null" when unset or when it returns null.
-        public Func<string, string> ScriptResult { get; set; }
 
         public void SetWebViewClient(WebViewClient client) => this.client = client;
 
@@ -100,9 +105,91 @@ namespace Android.Webkit
             Url = url;
             Data = data;
             Progress = 0;
+            page = NewPage();
             client?.OnPageStarted(this, url, null);
+            if (data == null && Regex.IsMatch(url, "^https?:", RegexOptions.IgnoreCase))
+            {
+                _ = Fetch(url);
+                return;
+            }
+            foreach (Match script in Regex.Matches(data ?? "", @"<script(?![^>]*\bsrc=)[^>]*>(.*?)</script>", RegexOptions.Singleline | RegexOptions.IgnoreCase))
+            {
+                Evaluate(script.Groups[1].Value);
+            }
             Progress = 100;
             client?.OnPageFinished(this, url);
+        }
+
+        async Task Fetch(string url)
+        {
+            string content = null;
+            try
+            {
+                using var http = new HttpClient(new Xamarin.Android.Net.AndroidClientHandler());
+                content = await http.GetStringAsync(url).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine($"[web view] {url}: {e.Message}");
+            }
+            Looper.Post(() =>
+            {
+                if (Url != url || Progress == 100) return;
+                Data = content;
+                Progress = 100;
+                client?.OnPageFinished(this, url);
+            });
+        }
+
+        // A new page: a fresh engine with the interfaces as globals, `window` as the global object and a console.
+        Engine NewPage()
+        {
+            var js = new Engine();
+            js.SetValue("window", js.Global);
+            var console = new JsObject(js);
+            foreach (var level in new[] { "log", "info", "warn", "error" })
+                console.Set(level, new ClrFunction(js, level, (_, args) =>
+                {
+                    Console.Error.WriteLine($"[web console] {string.Join(" ", args.Select(a => a.ToString()))}");
+                    return JsValue.Undefined;
+                }));
+            js.SetValue("console", console);
+            lock (interfaces)
+            {
+                foreach (var (name, target) in interfaces)
+                {
+                    var exported = new JsObject(js);
+                    // Each exported method takes strings (as the app's do); a missing, null or undefined argument is null.
+                    foreach (var m in Exported(target))
+                        exported.Set(MethodName(m), new ClrFunction(js, MethodName(m), (_, args) => JsValue.FromObject(js, m.Invoke(target,
+                            m.GetParameters().Select((_, i) => args.ElementAtOrDefault(i) is { } a && !a.IsNull() && !a.IsUndefined() ? a.ToString() : null).ToArray<object>()))));
+                    js.SetValue(name, exported);
+                }
+            }
+            return js;
+        }
+
+        static IEnumerable<MethodInfo> Exported(Java.Lang.Object target) => target.GetType().GetMethods().Where(x => x.GetCustomAttribute<JavascriptInterfaceAttribute>() != null);
+
+        static string MethodName(MethodInfo m) => m.GetCustomAttribute<ExportAttribute>()?.Name ?? m.Name;
+
+        // Runs a script in the current page; its value as JSON text, "null" for undefined, null or a failed script (its error printed).
+        string Evaluate(string script)
+        {
+            var js = page ??= NewPage();
+            lock (js)
+            {
+                try
+                {
+                    var json = new JsonSerializer(js).Serialize(js.Evaluate(script));
+                    return json.IsString() ? json.ToString() : "null";
+                }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine($"[web view {Url}] {e.Message}");
+                    return "null";
+                }
+            }
         }
 
         public void EvaluateJavascript(string script, IValueCallback resultCallback)
@@ -118,7 +205,13 @@ namespace Android.Webkit
                 Scripts.Add(script);
             }
             ScriptRun?.Invoke(this, script);
-            return ScriptResult?.Invoke(script) ?? "null";
+            return Evaluate(script);
+        }
+
+        // A tap on an element of the page: its onclick attribute runs as the handler, given a click event.
+        public void Click(string onclick)
+        {
+            Evaluate($"(function (event) {{ {onclick}\n}})({{ type: 'click', preventDefault: function () {{}} }});");
         }
 
         // The page calls interfaceName.method(args): the [JavascriptInterface] method exported under that name.
@@ -132,9 +225,7 @@ namespace Android.Webkit
                     throw new KeyNotFoundException($"No JavaScript interface '{interfaceName}'");
                 }
             }
-            var m = target.GetType().GetMethods().First(x => x.GetCustomAttribute<JavascriptInterfaceAttribute>() != null
-                && (x.GetCustomAttribute<ExportAttribute>()?.Name ?? x.Name) == method);
-            return m.Invoke(target, args);
+            return Exported(target).First(x => MethodName(x) == method).Invoke(target, args);
         }
 
         // The page navigates (a tapped link, location.href, a form): the client may take the URL over, else it loads here.

@@ -1,5 +1,5 @@
 // The phone's screen and touch: the top page's visible texts, numbered, and typed lines acting on them
-// (`tap N`, `type N text`, `back`, `js <instruction>`, `quit`), as a finger would on the real screen.
+// (`tap N`, `type N text`, `back`, `js <instruction>`, `scroll`, `quit`), as a finger would on the real screen.
 using System.Reflection;
 using System.Text;
 using Microsoft.Maui;
@@ -112,12 +112,19 @@ namespace Stubs.Device
                     Launch.Connect(web);
                     var platform = web.Handler?.PlatformView as Android.Webkit.WebView;
                     list.Add(new Item($"web: {platform?.Url ?? (web.Source as UrlWebViewSource)?.Url ?? "page"}"));
-                    // The page's tiles: a tap runs what the tile's onclick asks the app for (no script engine runs the page itself).
+                    // The page's tiles and links: a tap runs the tile's onclick in the page, or follows the link through the web view's client.
                     foreach (System.Text.RegularExpressions.Match tile in System.Text.RegularExpressions.Regex.Matches(platform?.Data ?? "",
-                        "<div class=\"tile\"\\s*(?:onclick=\"[^\"]*?navTo\\((\\d+)\\)[^\"]*\")?[^>]*>\\s*<div class=\"contentContainer\">\\s*(?:<span class=\"heading\">([^<]*)</span>)?"))
+                        "<div class=\"tile\"\\s*(?:onclick=\"([^\"]*)\")?[^>]*>\\s*<div class=\"contentContainer\">\\s*(?:<span class=\"heading\">([^<]*)</span>)?"))
                     {
-                        var id = tile.Groups[1].Value;
-                        list.Add(new Item($"tile: {tile.Groups[2].Value}", id == "" ? null : () => platform.CallInterface("jsBridge", "invokeRequest", $"device-{++requests}", $"navigation.navTo?tileID={id}")));
+                        var onclick = System.Net.WebUtility.HtmlDecode(tile.Groups[1].Value);
+                        list.Add(new Item($"tile: {tile.Groups[2].Value}", onclick == "" ? null : () => platform.Click(onclick)));
+                    }
+                    foreach (System.Text.RegularExpressions.Match link in System.Text.RegularExpressions.Regex.Matches(platform?.Data ?? "",
+                        "<a\\s[^>]*?href=\"([^\"]*)\"[^>]*>(.*?)</a>", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                    {
+                        if (Uri.TryCreate(new Uri(platform.Url), System.Net.WebUtility.HtmlDecode(link.Groups[1].Value), out var url))
+                            list.Add(new Item($"link: {System.Text.RegularExpressions.Regex.Replace(link.Groups[2].Value, "<[^>]*>", "").Trim()}",
+                                () => platform.NavigateFromPage(url.ToString(), Android.Webkit.HitTestResult.SrcAnchor)));
                     }
                     foreach (var script in platform?.Scripts.TakeLast(3) ?? Enumerable.Empty<string>())
                         list.Add(new Item($"  script: {(script.Length > 100 ? script[..100] + "..." : script)}"));
@@ -183,11 +190,37 @@ namespace Stubs.Device
                         var web = Find<HybridWebView>(TopPage());
                         if (web == null) { Console.WriteLine("(no web view on this page)"); return; }
                         Launch.Connect(web);
-                        ((Android.Webkit.WebView)web.Handler.PlatformView).CallInterface("jsBridge", "invokeRequest", $"device-{++requests}", instruction);
+                        // The app's reply to this request, printed whole when the page gets it.
+                        var id = $"device-{++requests}";
+                        EventHandler<string> reply = null;
+                        reply = (_, script) =>
+                        {
+                            if (!script.StartsWith($"Mimetra.resolveRequest(\"{id}\"")) return;
+                            Android.Webkit.WebView.ScriptRun -= reply;
+                            Console.WriteLine($"reply: {script}");
+                        };
+                        Android.Webkit.WebView.ScriptRun += reply;
+                        ((Android.Webkit.WebView)web.Handler.PlatformView).CallInterface("jsBridge", "invokeRequest", id, instruction);
+                    });
+                    break;
+                case "scroll":
+                    await UiThread.Instance.Run(() =>
+                    {
+                        var web = Find<HybridWebView>(TopPage());
+                        if (web == null) { Console.WriteLine("(no web view on this page)"); return; }
+                        Launch.Connect(web);
+                        var platform = (Android.Webkit.WebView)web.Handler.PlatformView;
+                        // Laid out to the screen if nothing laid it out yet, then scrolled to the end of its content, as a fling does.
+                        var display = Microsoft.Maui.Devices.DeviceDisplay.Current.MainDisplayInfo;
+                        if (platform.Height == 0)
+                            platform.Layout(0, 0, (int)display.Width, (int)display.Height);
+                        if (web.Height <= 0)
+                            ((IView)web).Arrange(new Microsoft.Maui.Graphics.Rect(0, 0, platform.Width / display.Density, platform.Height / display.Density));
+                        platform.ScrollTo(0, Math.Max(0, (int)(platform.ContentHeight * display.Density) - platform.Height));
                     });
                     break;
                 default:
-                    Console.WriteLine("tap N | type N text | back | js <instruction> | quit");
+                    Console.WriteLine("tap N | type N text | back | js <instruction> | scroll | quit");
                     break;
             }
             return true;
