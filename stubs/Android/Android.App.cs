@@ -24,7 +24,36 @@ namespace Android.App
         // What the OS calls when it creates the activity (the device stand-in plays the OS).
         public void PerformCreate(Bundle savedInstanceState) => OnCreate(savedInstanceState);
 
+        // What the OS calls when another screen covers the activity (paused, then stopped) and when the user comes back to it.
+        public void PerformStop()
+        {
+            OnPause();
+            OnStop();
+        }
+
+        public void PerformRestart()
+        {
+            OnRestart();
+            OnResume();
+        }
+
         protected virtual void OnCreate(Bundle savedInstanceState)
+        {
+        }
+
+        protected virtual void OnPause()
+        {
+        }
+
+        protected virtual void OnStop()
+        {
+        }
+
+        protected virtual void OnRestart()
+        {
+        }
+
+        protected virtual void OnResume()
         {
         }
 

@@ -101,6 +101,15 @@ namespace Microsoft.Maui
             MauiWindow = app.Application.CreateWindow(new ActivationState(new MauiContext(app.Services)));
         }
 
+        // The window follows the activity's lifecycle as MAUI's Android lifecycle events make it (App.OnSleep / App.OnResume).
+        protected override void OnPause() => MauiWindow?.Deactivated();
+
+        protected override void OnStop() => MauiWindow?.Stopped();
+
+        protected override void OnRestart() => MauiWindow?.Resumed();
+
+        protected override void OnResume() => MauiWindow?.Activated();
+
         protected override void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data)
         {
             base.OnActivityResult(requestCode, resultCode, data);

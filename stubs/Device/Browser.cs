@@ -1,6 +1,7 @@
 // Stand-in for the phone's browser that MAUI's WebAuthenticator opens for a sign-in: it loads the provider's login page
 // over the phone's network, fills its form with what the user types, sends it and hands back the redirect to the app's
-// callback URL. A login page that does not send the user back ends as the user closing the browser (cancelled).
+// callback URL, which brings the user back to the app. A login page that does not send the user back ends as the user
+// closing the browser (cancelled).
 using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.Maui.Authentication;
@@ -19,6 +20,12 @@ namespace Stubs.Device
         public async Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions options, CancellationToken cancellationToken)
         {
             Phone.Open(options.Url.ToString());
+            try { return await SignIn(options, cancellationToken); }
+            finally { Phone.Return(); } // the callback URL brings the user back to the app
+        }
+
+        static async Task<WebAuthenticatorResult> SignIn(WebAuthenticatorOptions options, CancellationToken cancellationToken)
+        {
             using var client = new HttpClient(new AndroidClientHandler { AllowAutoRedirect = false });
             var page = await client.GetStringAsync(options.Url, cancellationToken);
             var form = Regex.Match(page, "<form[^>]*>(.*?)</form>", RegexOptions.Singleline | RegexOptions.IgnoreCase);

@@ -1,5 +1,6 @@
 // Stand-in for the phone's platform parts that MAUI Essentials reads (app and device info, network, storage, launcher,
-// display, preferences, share, browser), installed through Essentials' own SetCurrent/SetDefault hooks.
+// display, preferences, share, browser), installed through Essentials' own SetCurrent/SetDefault hooks; what the app opens
+// (a URI, a map, a share sheet, another app's screen) is shown instead of the app, which is in the background meanwhile.
 using System.Reflection;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -42,6 +43,12 @@ namespace Stubs.Device
             LordeBex.Shared.Utilities.Authentication.Biometric.BiometricAuthentication.Prompt =
                 async () => await Dialogs.Show("Fingerprint", "Touch the sensor", "Match", "No match") == "Match";
             Call(typeof(Microsoft.Maui.Authentication.WebAuthenticator), "SetDefault", new WebBrowser());
+            // An intent for another app's screen (settings, store, share sheet) opens that screen over the app.
+            Android.Content.Context.ActivityStarted += (_, intent) =>
+            {
+                if (intent.Component == null)
+                    Open(string.Join(" ", new[] { intent.Action, intent.Data?.ToString(), intent.GetStringExtra("app_package") }.Where(s => s != null)));
+            };
         }
 
         static void Call(Type type, string method, params object[] args)
@@ -49,10 +56,30 @@ namespace Stubs.Device
             type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, args);
         }
 
+        /// <summary>The phone's screen that is shown instead of the app (null while the app is shown).</summary>
+        public static string Away => away;
+        static string away;
+
+        /// <summary>Another screen of the phone opens over the app, which goes to the background until the user comes back.</summary>
         internal static void Open(string what)
         {
             lock (Opened) Opened.Add(what);
             OpenedChanged?.Invoke(what);
+            Leave(what);
+        }
+
+        /// <summary>The user leaves the app for another screen: its activity is paused and stopped, as Android does.</summary>
+        public static void Leave(string screen)
+        {
+            if (Launch.Activity is { } app && Interlocked.Exchange(ref away, screen) == null)
+                UiThread.Instance.Dispatch(app.PerformStop);
+        }
+
+        /// <summary>The user comes back to the app: its activity is restarted and resumed.</summary>
+        public static void Return()
+        {
+            if (Interlocked.Exchange(ref away, null) != null)
+                UiThread.Instance.Dispatch(Launch.Activity.PerformRestart);
         }
 
         sealed class App(string packageName) : IAppInfo

@@ -8,6 +8,7 @@ Environment.SetEnvironmentVariable("STUB_SERVER_URL", args.FirstOrDefault() ?? E
 Java.Lang.JavaSystem.Exited += code => Environment.Exit(code);
 Phone.Install();
 Phone.OpenedChanged += what => Console.WriteLine($"(the phone opens {what})");
+Android.App.NotificationManager.Posted += (_, n) => Console.WriteLine($"(notification: {n.Title}: {n.Text})");
 Launch.Drawn += screen => Console.Write(screen + "> ");
 await Launch.Start();
 

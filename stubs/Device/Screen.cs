@@ -1,5 +1,6 @@
 // The phone's screen and touch: the top page's visible texts, numbered, and typed lines acting on them
-// (`tap N`, `type N text`, `back`, `js <instruction>`, `quit`), as a finger would on the real screen.
+// (`tap N`, `type N text`, `hold N`, `pull`, `back`, `background`, `foreground`, `js <instruction>`, `push <json>`, `quit`),
+// as a finger would on the real screen.
 using System.Reflection;
 using System.Text;
 using Microsoft.Maui;
@@ -10,7 +11,7 @@ namespace Stubs.Device
 {
     public static class Screen
     {
-        sealed record Item(string Text, Action Tap = null, Action<string> Type = null);
+        sealed record Item(string Text, Action Tap = null, Action<string> Type = null, Action Hold = null);
 
         static List<Item> items = new List<Item>();
         static int requests;
@@ -20,7 +21,13 @@ namespace Stubs.Device
         {
             var list = new List<Item>();
             var text = new StringBuilder();
-            if (Dialogs.Current is { } dialog)
+            if (Phone.Away is { } away)
+            {
+                text.AppendLine($"=== {away} ===  (back returns to the app)");
+                if (away.Contains("NOTIFICATION_SETTINGS"))
+                    list.Add(new Item($"Allow notifications ({(Android.App.NotificationManager.Enabled ? "on" : "off")})", () => Android.App.NotificationManager.Enabled ^= true));
+            }
+            else if (Dialogs.Current is { } dialog)
             {
                 text.AppendLine($"=== {dialog.Title} ===");
                 if (!string.IsNullOrEmpty(dialog.Message)) text.AppendLine(dialog.Message);
@@ -93,11 +100,24 @@ namespace Stubs.Device
                     return;
                 case ListView listView:
                     var cells = ((ITemplatedItemsView<Cell>)listView).TemplatedItems;
-                    for (int i = 0; i < cells.Count; i++)
+                    Item Row(Cell cell, Action tap) => new Item(string.Join(" ", CellTexts(cell)), tap, null, HoldAction(cell));
+                    for (int g = 0; g < cells.Count; g++)
                     {
-                        var cell = cells[i];
-                        var index = i;
-                        list.Add(new Item(string.Join(" ", CellTexts(cell)), () => listView.NotifyRowTapped(index, cell)));
+                        var group = g;
+                        if (!listView.IsGroupingEnabled)
+                        {
+                            var cell = cells[g];
+                            list.Add(Row(cell, () => listView.NotifyRowTapped(group, cell)));
+                            continue;
+                        }
+                        // A grouped list shows each group's header (where it has a text), then the group's rows.
+                        var rows = cells.GetGroup(g);
+                        if (CellTexts(rows.HeaderContent).Any()) list.Add(Row(rows.HeaderContent, null));
+                        for (int i = 0; i < rows.Count; i++)
+                        {
+                            var (index, cell) = (i, rows[i]);
+                            list.Add(Row(cell, () => listView.NotifyRowTapped(group, index, cell)));
+                        }
                     }
                     return;
                 case TableView table:
@@ -131,7 +151,17 @@ namespace Stubs.Device
         {
             SwitchCell toggle => new Item($"{toggle.Text} ({(toggle.On ? "on" : "off")})", () => toggle.On = !toggle.On),
             EntryCell entry => new Item($"{entry.Label} <{entry.Text ?? entry.Placeholder}>", null, typed => { entry.Text = typed; entry.SendCompleted(); }),
+            // A row that holds a button or a switch: the finger presses or flips that control.
+            ViewCell row when Find<Button>(row.View) is { } button => new Item(string.Join(" ", CellTexts(cell)), () => ((IButtonController)button).SendClicked()),
+            ViewCell row when Find<Switch>(row.View) is { IsEnabled: true } toggle => new Item(string.Join(" ", CellTexts(cell)), () => toggle.IsToggled = !toggle.IsToggled),
             _ => new Item(string.Join(" ", CellTexts(cell)), () => typeof(Cell).GetMethod("OnTapped", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(cell, null)),
+        };
+
+        /// <summary>Holding a row with context actions shows them, as Android's action bar does, and runs the one chosen.</summary>
+        static Action HoldAction(Cell cell) => cell.ContextActions.Count == 0 ? null : async () =>
+        {
+            var chosen = await Dialogs.Show(string.Join(" ", CellTexts(cell)), null, cell.ContextActions.Select(a => a.Text).Append("Cancel").ToArray());
+            (cell.ContextActions.FirstOrDefault(a => a.Text == chosen) as IMenuItemController)?.Activate();
         };
 
         static IEnumerable<string> CellTexts(Cell cell) => cell switch
@@ -167,8 +197,42 @@ namespace Stubs.Device
             {
                 case "quit":
                     return false;
+                case "back" when Phone.Away != null:
+                case "foreground":
+                    Phone.Return();
+                    break;
+                case "background":
+                    Phone.Leave("home screen");
+                    break;
                 case "back":
-                    await UiThread.Instance.Run(() => ((IWindow)Launch.Window).BackButtonClicked());
+                    // An open side menu is closed by the drawer itself, as on Android; otherwise the window gets the back button.
+                    await UiThread.Instance.Run(() =>
+                    {
+                        if (Launch.Window.Page is FlyoutPage { IsPresented: true } flyout && !Launch.Window.Navigation.ModalStack.Any())
+                            flyout.IsPresented = false;
+                        else
+                            ((IWindow)Launch.Window).BackButtonClicked();
+                    });
+                    break;
+                case "pull":
+                    // The finger pulls the top page's RefreshView down: it refreshes (and runs its command) where the page lets it.
+                    await UiThread.Instance.Run(() =>
+                    {
+                        if (Find<RefreshView>(TopPage()) is { IsEnabled: true, IsRefreshEnabled: true } refresh)
+                            refresh.IsRefreshing = true;
+                    });
+                    break;
+                case "hold" when words.Length > 1 && int.TryParse(words[1], out var n) && n > 0 && n <= items.Count:
+                    await UiThread.Instance.Run(() => items[n - 1].Hold?.Invoke());
+                    break;
+                case "push":
+                    // The user taps a push notification in the shade: OneSignal reports it opened, with its additional data.
+                    try
+                    {
+                        var data = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(words.Length > 1 ? line.Trim()[5..] : "{}");
+                        OneSignalSDK.DotNet.OneSignal.Default.RaiseOpened(new OneSignalSDK.DotNet.Core.Notification { notificationId = Guid.NewGuid().ToString(), additionalData = data });
+                    }
+                    catch (System.Text.Json.JsonException e) { Console.WriteLine("(push: " + e.Message + ")"); }
                     break;
                 case "tap" when words.Length > 1 && int.TryParse(words[1], out var n) && n > 0 && n <= items.Count:
                     await UiThread.Instance.Run(() => items[n - 1].Tap?.Invoke());
@@ -187,7 +251,7 @@ namespace Stubs.Device
                     });
                     break;
                 default:
-                    Console.WriteLine("tap N | type N text | back | js <instruction> | quit");
+                    Console.WriteLine("tap N | type N text | hold N | pull | back | background | foreground | js <instruction> | push <json> | quit");
                     break;
             }
             return true;

@@ -1,4 +1,5 @@
-// Stands in for Plugin.StoreReview: there is no store app here, so a request is only recorded (LastRequest).
+// Stands in for Plugin.StoreReview: on Android it opens the store app's page of the app (market://details), which the
+// phone shows over the app.
 namespace Plugin.StoreReview.Abstractions
 {
     public interface IStoreReview
@@ -10,6 +11,7 @@ namespace Plugin.StoreReview.Abstractions
 
 namespace Plugin.StoreReview
 {
+    using Android.Content;
     using Plugin.StoreReview.Abstractions;
 
     public static class CrossStoreReview
@@ -19,10 +21,9 @@ namespace Plugin.StoreReview
 
     public class StoreReviewImplementation : IStoreReview
     {
-        public (string Page, string AppId) LastRequest { get; private set; }
+        public void OpenStoreListing(string appId) =>
+            Android.App.Application.Context.StartActivity(new Intent("android.intent.action.VIEW").SetData(Android.Net.Uri.Parse("market://details?id=" + appId)));
 
-        public void OpenStoreListing(string appId) => LastRequest = ("listing", appId);
-
-        public void OpenStoreReviewPage(string appId) => LastRequest = ("review", appId);
+        public void OpenStoreReviewPage(string appId) => OpenStoreListing(appId);
     }
 }
