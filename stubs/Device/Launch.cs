@@ -32,7 +32,6 @@ namespace Stubs.Device
                 Window.Handler = handler;
                 ((IWindow)Window).Created();
                 ((IWindow)Window).Activated();
-                ((IWindow)Window).Resumed();
                 _ = Draw();
             });
         }
