@@ -20,19 +20,17 @@ namespace Tests
         public async Task TheProvidersUserIsSignedInAndSynced(string instruction)
         {
             await TestApp.StartApp();
-            var settings = (AppSettings.FacebookLoginUrl, AppSettings.OktaOrgUrl, AppSettings.AzureAdAuthority, AppSettings.USE_AUTH_MICRO);
-            AppSettings.FacebookLoginUrl = "https://login.mimetra.example/v19.0";
-            AppSettings.OktaOrgUrl = "https://login.mimetra.example";
-            AppSettings.AzureAdAuthority = "https://login.mimetra.example/common";
+            var authMicro = AppSettings.USE_AUTH_MICRO;
             AppSettings.USE_AUTH_MICRO = true;
-            WebBrowser.Username = "test@example.com";
+            var password = "wrong";
+            Action<Dialogs.Dialog> typing = dialog => { Dialogs.Typed = dialog.Message == "Password" ? password : "test@example.com"; Dialogs.Answer("OK"); };
+            Dialogs.Opened += typing;
             try
             {
-                WebBrowser.Password = "wrong";
                 Assert.DoesNotContain(", true, false);", await Send(string.Format(instruction, "wrong")));
                 Assert.False(Authentication.Authenticated);
 
-                WebBrowser.Password = "password1";
+                password = "password1";
                 Assert.EndsWith(", true, false);", await Send(string.Format(instruction, "password1")));
                 Assert.Equal("test@example.com", Authentication.Subscriber.Username);
                 Assert.EndsWith(", null, false);", await Send("account.sync"));
@@ -42,8 +40,8 @@ namespace Tests
             finally
             {
                 await Send("account.signOut");
-                (AppSettings.FacebookLoginUrl, AppSettings.OktaOrgUrl, AppSettings.AzureAdAuthority, AppSettings.USE_AUTH_MICRO) = settings;
-                WebBrowser.Username = WebBrowser.Password = null;
+                AppSettings.USE_AUTH_MICRO = authMicro;
+                Dialogs.Opened -= typing;
             }
             Assert.False(Authentication.Authenticated);
         }

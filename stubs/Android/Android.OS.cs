@@ -401,12 +401,12 @@ namespace Android.Hardware.Camera2
 
 namespace Xamarin.Android.Net
 {
-    // Requests to hosts ending in ".mimetra.example" go to the server named by STUB_SERVER_URL (e.g. http://127.0.0.1:5080),
-    // with the original Host header, https becoming http, and cookies kept under the original URL, as the phone's DNS would
-    // send them. Every other host goes out unchanged.
+    // Requests to the app's hosts (ending in ".mimetra.example") and to the sign-in providers' hosts (Facebook, an Okta org,
+    // Azure AD) go to the server named by STUB_SERVER_URL (e.g. http://127.0.0.1:5080), with the original Host header, https
+    // becoming http, and cookies kept under the original URL, as the phone's DNS would send them. Every other host goes out unchanged.
     public class AndroidClientHandler : HttpClientHandler
     {
-        const string ServerDomain = ".mimetra.example";
+        static readonly string[] ServerDomains = { ".mimetra.example", "www.facebook.com", ".okta.com", "login.microsoftonline.com" };
 
         HttpMessageInvoker stubServer;
 
@@ -419,7 +419,7 @@ namespace Xamarin.Android.Net
         {
             var server = Environment.GetEnvironmentVariable("STUB_SERVER_URL");
             var uri = request.RequestUri;
-            if (string.IsNullOrEmpty(server) || !uri.Host.EndsWith(ServerDomain, StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrEmpty(server) || !ServerDomains.Any(d => uri.Host.EndsWith(d, StringComparison.OrdinalIgnoreCase)))
             {
                 return await base.SendAsync(request, cancellationToken);
             }
