@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Android.App;
 using Android.Content;
@@ -7,6 +8,7 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Newtonsoft.Json.Linq;
 using Plugin.InAppBilling;
+using SkiaSharp;
 using Stubs.Device;
 using Xunit;
 
@@ -189,6 +191,30 @@ namespace Tests
             Assert.Equal(("null", false), await page.Send($"{id}.Play"));
 
             await Until(() => page.Scripts.Any(s => Regex.IsMatch(s, $@"^Mimetra\.triggerObjectSync\(\{{Id: {id}, .*""Position"":[1-9]")));
+        }
+
+        [Fact]
+        public async Task AScanAnswersTheCodeTheCameraSees()
+        {
+            await TestApp.StartApp();
+            using var page = new Page();
+            var camera = Directory.CreateTempSubdirectory("camera").FullName;
+            var code = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = new() { Width = 240, Height = 240 } }.Write("Hello from the camera");
+            using (var picture = new SKBitmap(new SKImageInfo(code.Width, code.Height, SKColorType.Bgra8888)))
+            {
+                Marshal.Copy(code.Pixels, 0, picture.GetPixels(), code.Pixels.Length);
+                File.WriteAllBytes(Path.Combine(camera, "code.png"), picture.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+            }
+            Environment.SetEnvironmentVariable("DEVICE_CAMERA_DIR", camera);
+            try
+            {
+                Assert.Equal(("\"Hello from the camera\"", false), await page.Send("utility.scanBarcode?0=QrCode").WaitAsync(TimeSpan.FromSeconds(30)));
+                await Until(() => NavHelper.CurrentDisplayedPage() is not LordeBex.Shared.Utilities.BarcodeScanning.ZXingScannerPage);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DEVICE_CAMERA_DIR", null);
+            }
         }
 
         [Fact]

@@ -19,7 +19,12 @@ namespace LordeBex.Shared.Utilities.BarcodeScanning
 
         public ZXingScannerPage(BarcodeReaderOptions options = null, View customOverlay = null)
         {
-            Content = customOverlay;
+            var camera = new ZXing.Net.Maui.Controls.CameraView();
+            camera.FrameReady += (_, frame) => ProcessFrame(new PlanarYUVLuminanceSource(frame.Data.Data, (int)frame.Data.Size.Width, (int)frame.Data.Size.Height,
+                0, 0, (int)frame.Data.Size.Width, (int)frame.Data.Size.Height, false));
+            Content = new Grid { camera };
+            if (customOverlay != null)
+                ((Grid)Content).Add(customOverlay);
             Reader = new BarcodeReaderGeneric { AutoRotate = options?.AutoRotate ?? false };
             Reader.Options.TryInverted = options?.TryInverted ?? false;
             Reader.Options.TryHarder = true;

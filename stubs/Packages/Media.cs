@@ -92,8 +92,11 @@ namespace Plugin.Media
         public Task<MediaFile> PickPhotoAsync(PickMediaOptions options = null) =>
             Task.FromResult(Newest() is string path ? new MediaFile(path) : null);
 
-        private static string Newest() => !Directory.Exists(Folder) ? null : new DirectoryInfo(Folder).EnumerateFiles()
+        private static string Newest() => Pictures().FirstOrDefault();
+
+        /// <summary>The pictures in the camera's folder, newest first (the scanner's camera sees each of them).</summary>
+        internal static IEnumerable<string> Pictures() => !Directory.Exists(Folder) ? [] : new DirectoryInfo(Folder).EnumerateFiles()
             .Where(f => PictureTypes.Contains(f.Extension.ToLowerInvariant()))
-            .OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()?.FullName;
+            .OrderByDescending(f => f.LastWriteTimeUtc).Select(f => f.FullName);
     }
 }
