@@ -21,18 +21,18 @@ namespace Stubs.Device
         {
             var list = new List<Item>();
             var text = new StringBuilder();
-            if (Phone.Away is { } away)
-            {
-                text.AppendLine($"=== {away} ===  (back returns to the app)");
-                if (away.Contains("NOTIFICATION_SETTINGS"))
-                    list.Add(new Item($"Allow notifications ({(Android.App.NotificationManager.Enabled ? "on" : "off")})", () => Android.App.NotificationManager.Enabled ^= true));
-            }
-            else if (Dialogs.Current is { } dialog)
+            if (Dialogs.Current is { } dialog)
             {
                 text.AppendLine($"=== {dialog.Title} ===");
                 if (!string.IsNullOrEmpty(dialog.Message)) text.AppendLine(dialog.Message);
                 foreach (var button in dialog.Buttons)
                     list.Add(new Item($"[{button}]", () => Dialogs.Answer(button), typed => Dialogs.Typed = typed));
+            }
+            else if (Phone.Away is { } away)
+            {
+                text.AppendLine($"=== {away} ===  (back returns to the app)");
+                if (away.Contains("NOTIFICATION_SETTINGS"))
+                    list.Add(new Item($"Allow notifications ({(Android.App.NotificationManager.Enabled ? "on" : "off")})", () => Android.App.NotificationManager.Enabled ^= true));
             }
             else
             {
