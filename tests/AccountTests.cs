@@ -61,6 +61,31 @@ namespace Tests
         }
 
         [Fact]
+        public async Task AnAcceptedPolicyIsStoredOnceWithTheServerIDAndMarkedSynced()
+        {
+            await TestApp.StartApp();
+            Assert.True(await Authentication.SignIn(User, Password));
+            try
+            {
+                await Page("account.policy.accept?tileID=105");
+                await Authentication.Sync();
+
+                using var db = new SqliteConnection("Data Source=" + AppSettings.DatabaseFilePath);
+                db.Open();
+                using var rows = db.CreateCommand();
+                rows.CommandText = "SELECT policyAcceptanceID, synced FROM policyAcceptance WHERE tileUUID = 't-105'";
+                using var row = rows.ExecuteReader();
+                Assert.True(row.Read() && row.GetInt64(0) > 0 && row.GetBoolean(1));
+                Assert.False(row.Read());
+                Assert.Empty(Authentication.CurrentAccount.AcceptedPolicies._ObjectsToLoad);
+            }
+            finally
+            {
+                await Authentication.SignOut();
+            }
+        }
+
+        [Fact]
         public async Task TheStartFilledANewDatabaseAndUnzippedTheRequiredResources()
         {
             await TestApp.StartApp();

@@ -13,8 +13,9 @@ namespace GalreBex
 		[XmlIgnore]
 		public override long ID { get { 
 				// A missing ID is derived from subscriber and tile UUID, giving one acceptance per
-				// subscriber and policy tile.
-				if (policyAcceptanceID == 0) {
+				// subscriber and policy tile; none before its tile is known (the server's XML sets
+				// the ID after the fields whose setters read it).
+				if (policyAcceptanceID == 0 && tileUUID != null) {
 				    	policyAcceptanceID= HashingUtil.HashToNegativeLong (Authentication.Subscriber.Uuid+tileUUID);
 				}
 				return  policyAcceptanceID;

@@ -52,8 +52,9 @@ namespace GalreBex
           // Note that username cannot be empty before calling this method since we can't attribute the policy acceptance to the user
           policyAcceptance = new PolicyAcceptance(policyTile);
           // An existing acceptance is returned unchanged, so accepting twice stores one record.
-          SaveRecord(policyAcceptance);
+          // Caching reads its ID first, so the saved row holds that ID rather than 0.
           CacheObject(policyAcceptance);
+          SaveRecord(policyAcceptance);
         }
 
         return policyAcceptance;
