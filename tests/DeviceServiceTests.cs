@@ -201,5 +201,20 @@ namespace Tests
             Assert.False(got.IsError, got.Result);
             Assert.Contains("A page served by the stub server", got.Result);
         }
+
+        [Fact]
+        public async Task TheSameFileDownloadedTwiceAnswersItsPathBothTimes()
+        {
+            await TestApp.StartApp();
+            using var page = new Page();
+            var url = Uri.EscapeDataString(Environment.GetEnvironmentVariable("STUB_SERVER_URL") + "/pages/browser.html");
+
+            foreach (var overwrite in new[] { "true", "false" })
+            {
+                var got = await page.Send($"comms.downloadFile?url={url}&fileName=twice.html&overwrite={overwrite}");
+                Assert.False(got.IsError, got.Result);
+                Assert.Contains("A page served by the stub server", File.ReadAllText(got.Result.Trim('"')));
+            }
+        }
     }
 }

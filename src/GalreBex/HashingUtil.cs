@@ -8,14 +8,22 @@ namespace GalreBex.Utilities
     /// </summary>
     public static class HashingUtil
     {
+        /// <summary>
+        /// A local resource's ID, the same as ResourceManager's lookup of that file name gives.
+        /// </summary>
         public static long HashToLong(string text)
         {
-            return BitConverter.ToInt64(SHA256.HashData(Encoding.UTF8.GetBytes(text ?? "")), 0) & long.MaxValue;
+            return HashToLong(text, 1000000000, 0);
         }
 
         public static long HashToLong(string text, long max, long min)
         {
-            return min + HashToLong(text) % (max - min);
+            return min + Hash(text) % (max - min);
+        }
+
+        static long Hash(string text)
+        {
+            return BitConverter.ToInt64(SHA256.HashData(Encoding.UTF8.GetBytes(text ?? "")), 0) & long.MaxValue;
         }
 
         /// <summary>
@@ -23,7 +31,7 @@ namespace GalreBex.Utilities
         /// </summary>
         public static long HashToNegativeLong(string text)
         {
-            return -1 - HashToLong(text) % (long.MaxValue - 1);
+            return -1 - Hash(text) % (long.MaxValue - 1);
         }
     }
 }
