@@ -20,7 +20,7 @@ namespace Tests
         {
             await TestApp.StartApp();
             Assert.IsType<MenuPage>(await Ui(() => App.RootPage.Flyout));
-            Assert.Equal(["NAVTO", "FAVOURITES", "NEWEST", "RECENT", "SEARCH", "SETTINGS", "SIGN_IN"], await Ui(() => MenuCells().Select(c => c.MenuItem.enumText)));
+            Assert.Equal(["NAVTO", "FAVOURITES", "NEWEST", "RECENT", "SEARCH", "SETTINGS", "SIGN_IN", "DEVELOPER"], await Ui(() => MenuCells().Select(c => c.MenuItem.enumText)));
 
             var pages = new Dictionary<string, Func<Page, bool>>
             {
@@ -35,6 +35,7 @@ namespace Tests
                 ["SETTINGS"] = p => p is SettingsPage,
                 ["SIGN_IN"] = p => p is WebLoginPage,
                 ["PREFLIGHT_LOGIN"] = p => p is PreFlightLoginPage,
+                ["DEVELOPER"] = p => p is DeveloperPage,
             };
             AppSettings.NotesEnabled = AppSettings.DownloadsEnabled = AppSettings.PurchaseEnabled = AppSettings.PreFlightModeEnabled = true;
             try

@@ -55,6 +55,7 @@ namespace GalreBex.ViewModels.Cells
                     case "SEARCH": NavHelper.NavTo(new SearchListPage()); break;
                     case "SETTINGS": NavHelper.NavTo(new SettingsPage()); break;
                     case "PREFLIGHT_LOGIN": NavHelper.NavTo(new PreFlightLoginPage()); break;
+                    case "DEVELOPER": NavHelper.NavTo(new DeveloperPage()); break;
                     default:
                         Logger.Information("MenuCell: no page for menu kind " + MenuItem.enumText);
                         break;
