@@ -149,6 +149,36 @@ namespace Tests
             }
         }
 
+        /// <summary>Once the policy's web view reports that it reached the bottom, Accept stores the acceptance and closes the page.</summary>
+        [Fact]
+        public async Task APolicyScrolledToTheBottomIsAcceptedWithItsButton()
+        {
+            await TestApp.StartApp();
+            try
+            {
+                await Send("navigation.navTo?tileID=105");
+                var page = await Shown(p => p is TilePage { DisplayedTile.tileID: 105 } && Find<HybridWebView>(p)?.Handler != null, "the policy drawn");
+                var accept = await Ui(() => Find<PolicyView>(page).Children.OfType<Button>().Single());
+                await Ui(() =>
+                {
+                    var web = Find<HybridWebView>(page);
+                    ((IView)web).Arrange(new Rect(0, 0, 400, 800));
+                    var platform = (Android.Webkit.WebView)web.Handler.PlatformView;
+                    platform.Layout(0, 0, 400, 800);
+                    platform.ContentHeight = 2000;
+                    platform.ScrollTo(0, 1200);
+                });
+                Assert.True(await Ui(() => accept.IsEnabled));
+                await Ui(() => ((IButtonController)accept).SendClicked());
+                await Shown(p => p is TilePage { DisplayedTile.tileID: 100 }, "the home page");
+                Assert.True(Authentication.CurrentAccount.AcceptedPolicies.IsAccepted(App.model.GetTileByID(105L)));
+            }
+            finally
+            {
+                await Home();
+            }
+        }
+
         /// <summary>A link tapped on the sign-in page, which shows no tile, opens in the app's browser rather than the offline view.</summary>
         [Fact]
         public async Task ALinkFromAPageWithoutATileOpensInTheBrowser()

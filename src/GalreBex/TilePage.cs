@@ -545,7 +545,7 @@ namespace GalreBex
             refreshLayout.RefreshColor = App.model.Colors.RefreshSpinner;
             refreshLayout.BackgroundColor = App.model.Colors.DefaultBackground;
 
-            refreshLayout.IsEnabled = RefreshEnabled;
+            refreshLayout.IsRefreshEnabled = RefreshEnabled;
 
             return refreshLayout;
         }
@@ -712,7 +712,7 @@ namespace GalreBex
                 {
                     try
                     {
-                        RefreshLayout.IsEnabled = RefreshEnabled;
+                        RefreshLayout.IsRefreshEnabled = RefreshEnabled;
                     }
                     catch (ObjectDisposedException e)
                     {
