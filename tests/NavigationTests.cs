@@ -20,7 +20,7 @@ namespace Tests
         {
             await TestApp.StartApp();
             Assert.IsType<MenuPage>(await Ui(() => App.RootPage.Flyout));
-            Assert.Equal(["NAVTO", "FAVOURITES", "NEWEST", "RECENT", "SEARCH", "SETTINGS", "SIGN_IN"], await Ui(() => MenuCells().Select(c => c.MenuItem.enumText)));
+            Assert.Equal(["NAVTO", "FAVOURITES", "NEWEST", "RECENT", "SEARCH", "SETTINGS", "SIGN_IN", "DEVELOPER"], await Ui(() => MenuCells().Select(c => c.MenuItem.enumText)));
 
             var pages = new Dictionary<string, Func<Page, bool>>
             {
@@ -35,6 +35,7 @@ namespace Tests
                 ["SETTINGS"] = p => p is SettingsPage,
                 ["SIGN_IN"] = p => p is WebLoginPage,
                 ["PREFLIGHT_LOGIN"] = p => p is PreFlightLoginPage,
+                ["DEVELOPER"] = p => p is DeveloperPage,
             };
             AppSettings.NotesEnabled = AppSettings.DownloadsEnabled = AppSettings.PurchaseEnabled = AppSettings.PreFlightModeEnabled = true;
             try
@@ -144,6 +145,36 @@ namespace Tests
             {
                 await Save("true");
                 AppSettings.NotesEnabled = false;
+                await Home();
+            }
+        }
+
+        /// <summary>Once the policy's web view reports that it reached the bottom, Accept stores the acceptance and closes the page.</summary>
+        [Fact]
+        public async Task APolicyScrolledToTheBottomIsAcceptedWithItsButton()
+        {
+            await TestApp.StartApp();
+            try
+            {
+                await Send("navigation.navTo?tileID=105");
+                var page = await Shown(p => p is TilePage { DisplayedTile.tileID: 105 } && Find<HybridWebView>(p)?.Handler != null, "the policy drawn");
+                var accept = await Ui(() => Find<PolicyView>(page).Children.OfType<Button>().Single());
+                await Ui(() =>
+                {
+                    var web = Find<HybridWebView>(page);
+                    ((IView)web).Arrange(new Rect(0, 0, 400, 800));
+                    var platform = (Android.Webkit.WebView)web.Handler.PlatformView;
+                    platform.Layout(0, 0, 400, 800);
+                    platform.ContentHeight = 2000;
+                    platform.ScrollTo(0, 1200);
+                });
+                Assert.True(await Ui(() => accept.IsEnabled));
+                await Ui(() => ((IButtonController)accept).SendClicked());
+                await Shown(p => p is TilePage { DisplayedTile.tileID: 100 }, "the home page");
+                Assert.True(Authentication.CurrentAccount.AcceptedPolicies.IsAccepted(App.model.GetTileByID(105L)));
+            }
+            finally
+            {
                 await Home();
             }
         }
