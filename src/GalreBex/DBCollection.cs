@@ -717,6 +717,8 @@ namespace GalreBex
 		/// </summary>
 		public static SqliteTransaction BeginTransaction()
 		{
+			lock (ReadLock)
+			{
 			if (CurrentTransaction == null)
 			{
 				OpenConnection();
@@ -724,6 +726,7 @@ namespace GalreBex
 			}
 
 			return CurrentTransaction;
+			}
 		}
 
 		/// <summary>
@@ -731,6 +734,8 @@ namespace GalreBex
 		/// </summary>
 		public static void CommitTransaction()
 		{
+			lock (ReadLock)
+			{
 			if (CurrentTransaction != null)
 			{
 				CurrentTransaction.Commit();
@@ -738,16 +743,20 @@ namespace GalreBex
 			}
 
 			CloseConnection();
+			}
 		}
 
 		public static void RollbackTransaction()
 		{
+			lock (ReadLock)
+			{
 			if (CurrentTransaction != null)
 			{
 				CurrentTransaction.Rollback();
 				CurrentTransaction = null;
 			}
 			CloseConnection();
+			}
 		}
 
 		private static object ReadLock = new object();
@@ -802,10 +811,10 @@ namespace GalreBex
 				// afterwards. Work queued before the read is therefore already committed, and a
 				// later rollback cannot undo it.
 				bool hadTransaction = HasActiveTransaction;
-				if (hadTransaction)
-					CommitTransaction();
 				try
 				{
+					if (hadTransaction)
+						CommitTransaction();
 					using (Command = Connection.CreateCommand())
 					{
 						bool needToClose = OpenConnection();
