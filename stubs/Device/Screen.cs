@@ -251,9 +251,7 @@ namespace Stubs.Device
                     var instruction = line.Trim()[3..];
                     await UiThread.Instance.Run(() =>
                     {
-                        var web = Find<HybridWebView>(TopPage());
-                        if (web == null) { Console.WriteLine("(no web view on this page)"); return; }
-                        Launch.Connect(web);
+                        if (ShownWebView() is not { } web) return;
                         // The app's reply to this request, printed whole when the page gets it.
                         var id = $"device-{++requests}";
                         EventHandler<string> reply = null;
@@ -270,9 +268,7 @@ namespace Stubs.Device
                 case "scroll":
                     await UiThread.Instance.Run(() =>
                     {
-                        var web = Find<HybridWebView>(TopPage());
-                        if (web == null) { Console.WriteLine("(no web view on this page)"); return; }
-                        Launch.Connect(web);
+                        if (ShownWebView() is not { } web) return;
                         var platform = (Android.Webkit.WebView)web.Handler.PlatformView;
                         // Laid out to the screen if nothing laid it out yet, then scrolled to the end of its content, as a fling does.
                         var display = Microsoft.Maui.Devices.DeviceDisplay.Current.MainDisplayInfo;
@@ -288,6 +284,15 @@ namespace Stubs.Device
                     break;
             }
             return true;
+        }
+
+        /// <summary>The top page's web view, given its handler; null (and said) where the page has none.</summary>
+        static HybridWebView ShownWebView()
+        {
+            var web = Find<HybridWebView>(TopPage());
+            if (web == null) Console.WriteLine("(no web view on this page)");
+            else Launch.Connect(web);
+            return web;
         }
 
         static T Find<T>(Element element) where T : Element
