@@ -1,8 +1,9 @@
 // Stands in for Mono.Android's Android.Webkit. There is no browser: each page of a WebView gets one script engine (the
-// served Jint), where its JavaScript interfaces are globals and `window` is the global object, with no document. The
-// WebView runs the inline scripts of a page loaded as data and the scripts it is given, fetches a page loaded by http(s)
-// URL over the phone's network, runs the client callbacks a page load causes, and lets the page side (the device stand-in
-// or a test) call its interfaces, run an onclick, follow a link or open a window.
+// served Jint), where its JavaScript interfaces are globals and `window` is the global object; its `document` only answers
+// getElementById with the element's `value` and `textContent`. The WebView fetches a page loaded by http(s) URL over the
+// phone's network and reads a file:// URL from the app's assets or the phone's storage, runs the inline scripts of each page
+// and the scripts it is given, runs the client callbacks a page load causes, and lets the page side (the device stand-in
+// or a test) call its interfaces, fill in an element, fire an onclick or onsubmit, follow a link or open a window.
 using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -51,6 +52,8 @@ namespace Android.Webkit
         WebChromeClient chromeClient;
         HitTestResult hitType;
         Engine page;
+        // The current page's elements that have an id, as document.getElementById answers them.
+        Dictionary<string, JsObject> elements = new Dictionary<string, JsObject>();
 
         public WebView(Context context) : base(context)
         {
@@ -65,8 +68,11 @@ namespace Android.Webkit
 
         public WebSettings Settings { get; } = new WebSettings();
         public string Url { get; private set; }
-        // The current page's HTML: the data given to LoadDataWithBaseURL, or what an http(s) URL answered.
+        // The current page's HTML: the data given to LoadDataWithBaseURL, what an http(s) URL answered or a file:// URL held.
         public string Data { get; private set; }
+        public string Title { get; private set; }
+        // Why the current page could not be shown (as the error page says), or null.
+        public string Error { get; private set; }
         public int Progress { get; private set; }
         public int ContentHeight { get; set; }
 
@@ -104,6 +110,7 @@ namespace Android.Webkit
         {
             Url = url;
             Data = data;
+            Title = Error = null;
             Progress = 0;
             page = NewPage();
             client?.OnPageStarted(this, url, null);
@@ -112,12 +119,43 @@ namespace Android.Webkit
                 _ = Fetch(url);
                 return;
             }
+            if (data == null && url.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
+            {
+                // As Android reads it: file:///android_asset/... from the app's assets, any other path from the phone's storage.
+                var path = System.Uri.UnescapeDataString(url.Substring("file://".Length).Split('?', '#')[0]);
+                if (path.StartsWith("/android_asset/"))
+                    path = System.IO.Path.Combine(AppContext.BaseDirectory, "assets", path.Substring("/android_asset/".Length));
+                if (File.Exists(path))
+                    data = File.ReadAllText(path);
+                else
+                    Error = "net::ERR_FILE_NOT_FOUND";
+            }
+            Show(data);
+        }
+
+        // The page's HTML is in: its elements and inline scripts go into the page, its title to the chrome client, and it has finished.
+        void Show(string data)
+        {
+            Data = data;
+            elements = new Dictionary<string, JsObject>();
+            lock (page)
+            {
+                foreach (Match element in Regex.Matches(data ?? "", "<(\\w+)\\s[^>]*?\\bid=\"([^\"]*)\"[^>]*>"))
+                {
+                    elements[element.Groups[2].Value] = new JsObject(page);
+                    elements[element.Groups[2].Value].Set("value", element.Groups[1].Value == "input" ? WebUtility.HtmlDecode(Regex.Match(element.Value, "\\bvalue=\"([^\"]*)\"").Groups[1].Value) : "");
+                    elements[element.Groups[2].Value].Set("textContent", "");
+                }
+            }
             foreach (Match script in Regex.Matches(data ?? "", @"<script(?![^>]*\bsrc=)[^>]*>(.*?)</script>", RegexOptions.Singleline | RegexOptions.IgnoreCase))
             {
                 Evaluate(script.Groups[1].Value);
             }
+            var title = Regex.Match(data ?? "", "<title>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            Title = title.Success ? WebUtility.HtmlDecode(title.Groups[1].Value.Trim()) : Url;
+            chromeClient?.OnReceivedTitle(this, Title);
             Progress = 100;
-            client?.OnPageFinished(this, url);
+            client?.OnPageFinished(this, Url);
         }
 
         async Task Fetch(string url)
@@ -135,9 +173,7 @@ namespace Android.Webkit
             Looper.Post(() =>
             {
                 if (Url != url || Progress == 100) return;
-                Data = content;
-                Progress = 100;
-                client?.OnPageFinished(this, url);
+                Show(content);
             });
         }
 
@@ -154,6 +190,9 @@ namespace Android.Webkit
                     return JsValue.Undefined;
                 }));
             js.SetValue("console", console);
+            var document = new JsObject(js);
+            document.Set("getElementById", new ClrFunction(js, "getElementById", (_, args) => elements.GetValueOrDefault(args.ElementAtOrDefault(0)?.ToString() ?? "") ?? JsValue.Null));
+            js.SetValue("document", document);
             lock (interfaces)
             {
                 foreach (var (name, target) in interfaces)
@@ -208,10 +247,28 @@ namespace Android.Webkit
             return Evaluate(script);
         }
 
-        // A tap on an element of the page: its onclick attribute runs as the handler, given a click event.
-        public void Click(string onclick)
+        // An event on an element of the page (a tap's click, a form's submit): its handler attribute runs, given the event.
+        public void Fire(string handler, string type)
         {
-            Evaluate($"(function (event) {{ {onclick}\n}})({{ type: 'click', preventDefault: function () {{}} }});");
+            Evaluate($"(function (event) {{ {handler}\n}})({{ type: '{type}', preventDefault: function () {{}} }});");
+        }
+
+        // A property of the page's element with that id (its value, its textContent), as the page's script sees it; null where there is none.
+        public string GetElementProperty(string id, string name)
+        {
+            lock (page)
+            {
+                return elements.GetValueOrDefault(id)?.Get(name).ToString();
+            }
+        }
+
+        // The user fills in the element with that id: its value is what was typed.
+        public void SetElementProperty(string id, string name, string value)
+        {
+            lock (page)
+            {
+                elements.GetValueOrDefault(id)?.Set(name, value);
+            }
         }
 
         // The page calls interfaceName.method(args): the [JavascriptInterface] method exported under that name.

@@ -131,14 +131,29 @@ namespace Stubs.Device
                 case HybridWebView web:
                     Launch.Connect(web);
                     var platform = web.Handler?.PlatformView as Android.Webkit.WebView;
-                    list.Add(new Item($"web: {platform?.Url ?? (web.Source as UrlWebViewSource)?.Url ?? "page"}"));
+                    list.Add(new Item($"web: {platform?.Url ?? (web.Source as UrlWebViewSource)?.Url ?? "page"}{(platform?.Title is { } title ? $" — {title}" : "")}{(platform?.Error is { } error ? $" ({error})" : "")}"));
                     // The page's tiles and links: a tap runs the tile's onclick in the page, or follows the link through the web view's client.
                     foreach (System.Text.RegularExpressions.Match tile in System.Text.RegularExpressions.Regex.Matches(platform?.Data ?? "",
                         "<div class=\"tile\"\\s*(?:onclick=\"([^\"]*)\")?[^>]*>\\s*<div class=\"contentContainer\">\\s*(?:<span class=\"heading\">([^<]*)</span>)?"))
                     {
                         var onclick = System.Net.WebUtility.HtmlDecode(tile.Groups[1].Value);
-                        list.Add(new Item($"tile: {tile.Groups[2].Value}", onclick == "" ? null : () => platform.Click(onclick)));
+                        list.Add(new Item($"tile: {tile.Groups[2].Value}", onclick == "" ? null : () => platform.Fire(onclick, "click")));
                     }
+                    // Its forms: each input (by its placeholder, or what was typed) and the submit button, which fires the form's onsubmit.
+                    string Attribute(string tag, string name) => System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(tag, $"\\b{name}=\"([^\"]*)\"").Groups[1].Value);
+                    foreach (System.Text.RegularExpressions.Match form in System.Text.RegularExpressions.Regex.Matches(platform?.Data ?? "", "(<form\\b[^>]*>)(.*?)</form>", System.Text.RegularExpressions.RegexOptions.Singleline))
+                        foreach (System.Text.RegularExpressions.Match part in System.Text.RegularExpressions.Regex.Matches(form.Groups[2].Value, "<input\\b[^>]*>|<button\\b[^>]*>(.*?)</button>", System.Text.RegularExpressions.RegexOptions.Singleline))
+                        {
+                            var id = Attribute(part.Value, "id");
+                            if (part.Value.StartsWith("<input"))
+                                list.Add(new Item($"<{(platform.GetElementProperty(id, "value") is { Length: > 0 } typed ? typed : Attribute(part.Value, "placeholder"))}>", null, typed => platform.SetElementProperty(id, "value", typed)));
+                            else if (Attribute(part.Value, "type") is "" or "submit")
+                                list.Add(new Item($"[{System.Text.RegularExpressions.Regex.Replace(part.Groups[1].Value, "<[^>]*>", "").Trim()}]", () => platform.Fire(Attribute(form.Groups[1].Value, "onsubmit"), "submit")));
+                        }
+                    // The text that its script put on an element.
+                    foreach (System.Text.RegularExpressions.Match tagged in System.Text.RegularExpressions.Regex.Matches(platform?.Data ?? "", "<\\w+\\s[^>]*?\\bid=\"([^\"]*)\""))
+                        if (platform.GetElementProperty(tagged.Groups[1].Value, "textContent") is { Length: > 0 } shown)
+                            list.Add(new Item(shown));
                     foreach (System.Text.RegularExpressions.Match link in System.Text.RegularExpressions.Regex.Matches(platform?.Data ?? "",
                         "<a\\s[^>]*?href=\"([^\"]*)\"[^>]*>(.*?)</a>", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                     {
