@@ -142,9 +142,9 @@ namespace Android.Webkit
             {
                 foreach (Match element in Regex.Matches(data ?? "", "<(\\w+)\\s[^>]*?\\bid=\"([^\"]*)\"[^>]*>"))
                 {
-                    elements[element.Groups[2].Value] = new JsObject(page);
-                    elements[element.Groups[2].Value].Set("value", element.Groups[1].Value == "input" ? WebUtility.HtmlDecode(Regex.Match(element.Value, "\\bvalue=\"([^\"]*)\"").Groups[1].Value) : "");
-                    elements[element.Groups[2].Value].Set("textContent", "");
+                    var node = elements[element.Groups[2].Value] = new JsObject(page);
+                    node.Set("value", element.Groups[1].Value == "input" ? WebUtility.HtmlDecode(Regex.Match(element.Value, "\\bvalue=\"([^\"]*)\"").Groups[1].Value) : "");
+                    node.Set("textContent", "");
                 }
             }
             foreach (Match script in Regex.Matches(data ?? "", @"<script(?![^>]*\bsrc=)[^>]*>(.*?)</script>", RegexOptions.Singleline | RegexOptions.IgnoreCase))
@@ -252,6 +252,9 @@ namespace Android.Webkit
         {
             Evaluate($"(function (event) {{ {handler}\n}})({{ type: '{type}', preventDefault: function () {{}} }});");
         }
+
+        // The ids of the current page's elements, in page order.
+        public IEnumerable<string> ElementIds => elements.Keys;
 
         // A property of the page's element with that id (its value, its textContent), as the page's script sees it; null where there is none.
         public string GetElementProperty(string id, string name)

@@ -151,8 +151,8 @@ namespace Stubs.Device
                                 list.Add(new Item($"[{System.Text.RegularExpressions.Regex.Replace(part.Groups[1].Value, "<[^>]*>", "").Trim()}]", () => platform.Fire(Attribute(form.Groups[1].Value, "onsubmit"), "submit")));
                         }
                     // The text that its script put on an element.
-                    foreach (System.Text.RegularExpressions.Match tagged in System.Text.RegularExpressions.Regex.Matches(platform?.Data ?? "", "<\\w+\\s[^>]*?\\bid=\"([^\"]*)\""))
-                        if (platform.GetElementProperty(tagged.Groups[1].Value, "textContent") is { Length: > 0 } shown)
+                    foreach (var id in platform?.ElementIds ?? Enumerable.Empty<string>())
+                        if (platform.GetElementProperty(id, "textContent") is { Length: > 0 } shown)
                             list.Add(new Item(shown));
                     foreach (System.Text.RegularExpressions.Match link in System.Text.RegularExpressions.Regex.Matches(platform?.Data ?? "",
                         "<a\\s[^>]*?href=\"([^\"]*)\"[^>]*>(.*?)</a>", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase))
