@@ -283,10 +283,13 @@ namespace GalreBex
                         int modalSize = App.Navigation?.ModalStack?.Count ?? 0;
                         if (modalSize > 0)
                         {
+                            // The new page goes onto the modal's NavigationPage (see NavToModal), so
+                            // the page under it is that NavigationPage's current page.
+                            var modal = App.Navigation.ModalStack.OfType<NavigationPage>().FirstOrDefault();
+                            var under = modal?.CurrentPage;
                             NavToModal(newPage);
-                            // Uses the modal count taken before the push, so modalSize - 2 indexes
-                            // one below the old top and is negative when modalSize is 1.
-                            App.Navigation.RemovePage(App.Navigation?.ModalStack?[modalSize - 2]);
+                            if (under != null)
+                                modal.Navigation.RemovePage(under);
                         }
                         else
                         {
@@ -350,11 +353,11 @@ namespace GalreBex
             {
                 if (hasBackButton)
                 {
-                    // Later modal pushes go onto the NavigationPage at index zero of the modal
-                    // stack, which keeps a shared back stack inside the modal.
-                    if (App.Navigation?.ModalStack?.Count > 0)
+                    // Later modal pushes go onto the first NavigationPage of the modal stack (a
+                    // bare splash loader is skipped), which keeps a shared back stack inside the modal.
+                    if (App.Navigation?.ModalStack?.OfType<NavigationPage>().FirstOrDefault() is NavigationPage modalNavigation)
                     {
-                        ((NavigationPage)App.Navigation.ModalStack[0]).PushAsync(newPage);
+                        modalNavigation.PushAsync(newPage);
                     }
                     else
                     {
@@ -435,8 +438,11 @@ namespace GalreBex
                             int modalSize = App.Navigation?.ModalStack?.Count ?? 0;
                             if (modalSize > 0)
                             {
+                                var modal = App.Navigation.ModalStack.OfType<NavigationPage>().FirstOrDefault();
+                                var under = modal?.CurrentPage;
                                 NavToModal(page);
-                                App.Navigation.RemovePage(App.Navigation?.ModalStack?[modalSize - 2]);
+                                if (under != null)
+                                    modal.Navigation.RemovePage(under);
                             }
                             else
                             {
