@@ -11,6 +11,7 @@ public class PolicyView : Microsoft.Maui.Controls.StackLayout, ITileView, IHybri
     private Microsoft.Maui.Controls.BoxView divider;
     private Microsoft.Maui.Controls.Label acceptanceLabel;
     private Microsoft.Maui.Controls.Button acceptButton;
+    private EventHandler acceptHandler;
 
     public string TileAction => "LINKTOPOLICY";
 
@@ -83,9 +84,10 @@ public class PolicyView : Microsoft.Maui.Controls.StackLayout, ITileView, IHybri
         if (policyAcceptance == null)
         {
             acceptanceLabel.Text = "↓ Scroll to bottom to accept ↓";
-            // Each Refresh with an unaccepted policy adds another Clicked handler; earlier
-            // handlers are never removed.
-            acceptButton.Clicked += async (object? sender, EventArgs e) =>
+            // The Clicked handler of an earlier Refresh is replaced, so Accept runs once, for
+            // this tile.
+            acceptButton.Clicked -= acceptHandler;
+            acceptHandler = async (object? sender, EventArgs e) =>
             {
                 acceptButton.BackgroundColor = App.model.Colors.ButtonPositivePressed;
                 await Task.Delay(100);
@@ -94,6 +96,7 @@ public class PolicyView : Microsoft.Maui.Controls.StackLayout, ITileView, IHybri
                 await Task.Delay(50);
                 NavHelper.GoBack(true);
             };
+            acceptButton.Clicked += acceptHandler;
 
             // The handler removes itself after the first call, so it is declared before assignment
             // in order to refer to itself.
