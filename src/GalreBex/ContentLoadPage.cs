@@ -151,7 +151,7 @@ namespace GalreBex
         /// <summary>
         /// Always unhooks the old notifier. A new notifier is built only when the tile has
         /// downloadables; otherwise the old one is reused. The view is rebuilt either way,
-        /// replacing the bar and labels.
+        /// replacing the bar and labels, and InitalizeView ties the load task to the new bar.
         /// </summary>
         public Task Refresh(Tile newTile)
         {
@@ -167,12 +167,9 @@ namespace GalreBex
                     this.Reportables,
                     new IDownloadable[0]
                 );
-
-                // The load task is tied to the old bar here; InitalizeView then creates a new bar
-                // and calls SetLoadTask again.
-                this.SetLoadTask();
             }
 
+            this.Children.Remove(this.InnerContent);
             this.InitalizeView();
 
             return Task.CompletedTask;
