@@ -86,13 +86,13 @@ public class StageView : HybridWebView, ITileView, IHybridWebViewContainer
                 {
                     // Timer due time must fit in about 4294967294 ms (roughly 49.7 days); longer
                     // waits throw and are only logged.
-                    UpdateTimers.Add(date, new Timer(o =>
+                    UpdateTimers.Add(date, new Timer(o => Device.BeginInvokeOnMainThread(() =>
                     {
-                        // The callback runs on a thread-pool thread and re-renders using the tile
-                        // from the current model.
+                        // The callback runs on a thread-pool thread, so the re-render, using the
+                        // tile from the current model, is sent to the main thread.
                         Refresh(Model.tile);
                         UpdateTimers.Remove(date);
-                    }, null, Convert.ToInt64(timeSpan.TotalMilliseconds), -1L));
+                    }), null, Convert.ToInt64(timeSpan.TotalMilliseconds), -1L));
 
                 }
                 catch (Exception e)
