@@ -190,7 +190,7 @@ namespace GalreBex
 
         private void UpdateProgress(object sender = null, EventArgs e = null)
         {
-            this.ProgressTo(this.Notifier.DownloadPercentage);
+            Device.BeginInvokeOnMainThread(() => this.ProgressTo(this.Notifier.DownloadPercentage));
         }
 
         public static void UpdateText(string newText)
