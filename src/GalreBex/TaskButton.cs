@@ -79,8 +79,15 @@ public class TaskButton : RelativeLayout, INotifyPropertyChanged
     {
         Busy = true;
         // Busy lasts at least MinimumDelay milliseconds even when the action ends at once, so the
-        // spinner never just flickers.
-        await Task.WhenAll( Task.Delay(MinimumDelay), ButtonAction() );
+        // spinner never just flickers. A failed action is logged and the button is usable again.
+        try
+        {
+            await Task.WhenAll( Task.Delay(MinimumDelay), ButtonAction() );
+        }
+        catch (Exception ex)
+        {
+            Logger.Error(ex);
+        }
         Busy = false;
     }
 
