@@ -27,8 +27,7 @@ public class WebLoginPage : Microsoft.Maui.Controls.ContentPage
                 return null;
             }
 
-            // .Result blocks until TilePage.Create finishes.
-            return new WebLoginPage(TilePage.Create(loginTile).Result);
+            return new WebLoginPage(await TilePage.Create(loginTile));
         }
 
         return new WebLoginPage();
