@@ -470,8 +470,8 @@ namespace GalreBex
         }
 
         /// <summary>
-        /// An explicit style overrides the tile's own. The column widths read style without a null
-        /// check, so a null style at that point throws.
+        /// An explicit style overrides the tile's own. Without any style the column classes are
+        /// left empty.
         /// </summary>
         private string GenerateHTML(TileStyle style)
         {
@@ -483,7 +483,7 @@ namespace GalreBex
             style = style ?? this.TileStyle;
             var sb = new StringBuilder("", 10000);
 
-            sb.AppendFormat("<div class=\"col-md-{0} col-sm-{1} col-xsl-{2} col-xs-{3} cellSpacing {4}\">\n", style.col_md, style.col_sm, style.col_xsl, style.col_xs, style?.cssClassName);
+            sb.AppendFormat("<div class=\"col-md-{0} col-sm-{1} col-xsl-{2} col-xs-{3} cellSpacing {4}\">\n", style?.col_md, style?.col_sm, style?.col_xsl, style?.col_xs, style?.cssClassName);
 
             // A style resource replaces the standard tile body. Extensions are matched
             // case-insensitively, and any other extension leaves only the outer column div.
