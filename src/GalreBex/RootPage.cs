@@ -81,7 +81,13 @@ public class RootPage : FlyoutPage
 
     public async Task ToggleSideMenu()
     {
-        await SetSideMenuVisibility(!IsPresented);
+        // The state is read under the lock too, so a toggle queued behind another sees its result.
+        await MenuLock.WaitAsync();
+        Device.BeginInvokeOnMainThread(() =>
+        {
+            IsPresented = !IsPresented;
+            MenuLock.Release();
+        });
     }
 
     /// <summary>
