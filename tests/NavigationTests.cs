@@ -149,15 +149,18 @@ namespace Tests
             }
         }
 
-        /// <summary>Once the policy's web view reports that it reached the bottom, Accept stores the acceptance and closes the page.</summary>
+        /// <summary>Once the policy's web view reports that it reached the bottom, Accept stores the acceptance and closes the page, once even after a refresh.</summary>
         [Fact]
         public async Task APolicyScrolledToTheBottomIsAcceptedWithItsButton()
         {
             await TestApp.StartApp();
             try
             {
+                await Task.Run(() => NavHelper.NavTo(104L));
+                await Shown(p => p is TilePage { DisplayedTile.tileID: 104 }, "tile 104");
                 await Send("navigation.navTo?tileID=105");
                 var page = await Shown(p => p is TilePage { DisplayedTile.tileID: 105 } && Find<HybridWebView>(p)?.Handler != null, "the policy drawn");
+                await ((TilePage)page).Refresh();
                 var accept = await Ui(() => Find<PolicyView>(page).Children.OfType<Button>().Single());
                 await Ui(() =>
                 {
@@ -170,7 +173,9 @@ namespace Tests
                 });
                 Assert.True(await Ui(() => accept.IsEnabled));
                 await Ui(() => ((IButtonController)accept).SendClicked());
-                await Shown(p => p is TilePage { DisplayedTile.tileID: 100 }, "the home page");
+                await Until(() => NavHelper.StackCount() < 3, "the policy closed");
+                await Task.Delay(500);
+                Assert.True(await Ui(() => Screen.TopPage() is TilePage { DisplayedTile.tileID: 104 } && NavHelper.StackCount() == 2), "one step back, to tile 104");
                 Assert.True(Authentication.CurrentAccount.AcceptedPolicies.IsAccepted(App.model.GetTileByID(105L)));
             }
             finally
@@ -197,6 +202,98 @@ namespace Tests
             {
                 await Home();
             }
+        }
+
+        /// <summary>
+        /// A tile opened while the loader is shown as a modal opens as a modal over it; with overwrite, a tile or a page replaces
+        /// the page under it in that modal.
+        /// </summary>
+        [Fact]
+        public async Task ModalTilesOpenOverTheLoaderAndOverwriteThePageUnderThem()
+        {
+            await TestApp.StartApp();
+            Type[] Modal() => ((NavigationPage)App.Navigation.ModalStack.Last()).Navigation.NavigationStack.Select(p => p.GetType()).ToArray();
+            try
+            {
+                NavHelper.DisplayLoadPage();
+                await Shown(p => p is SplashLoader, "the loader");
+                await Task.Run(() => NavHelper.NavTo(103L));
+                await Shown(p => p is LordeBex.Shared.ViewModels.ContentPages.ModalPage, "tile 103 as a modal");
+                await Task.Run(() => NavHelper.NavTo(104L, true));
+                await Shown(p => p is TilePage { DisplayedTile.tileID: 104 }, "tile 104 in the modal");
+                Assert.Equal([typeof(TilePage)], await Ui(Modal));
+                await Ui(() => NavHelper.NavTo(new RecentListPage(), true));
+                await Shown(p => p is RecentListPage, "the recent list in the modal");
+                Assert.Equal([typeof(RecentListPage)], await Ui(Modal));
+            }
+            finally
+            {
+                await Home();
+                SplashLoader.ForceComplete();
+            }
+        }
+
+        /// <summary>The download view refreshed shows one bar and its labels, not a second set under the first.</summary>
+        [Fact]
+        public async Task TheDownloadViewRefreshedShowsOneBar()
+        {
+            await TestApp.StartApp();
+            var tile = App.model.GetTileByID(103L);
+            var view = await Ui(() => new ContentLoadPage(tile));
+            await view;
+            await Ui(() => view.Refresh(tile));
+            Assert.Single(await Ui(() => view.Children));
+        }
+
+        /// <summary>A stage re-renders on the main thread when a child tile's availability starts while it is shown.</summary>
+        [Fact]
+        public async Task AStageRerendersOnTheMainThreadWhenAChildTileBecomesAvailable()
+        {
+            await TestApp.StartApp();
+            var tile = App.model.GetTileByID(101L);
+            var child = tile.LinkedStage.ChildTiles.First();
+            var threads = new ConcurrentQueue<bool>();
+            child.availableStartDate = DateUtil.ToSqlDateString(DateUtil.ServerTimeNow.AddSeconds(1));
+            var view = await Ui(() => new StageView(tile));
+            view.SourceChanged += (_, _) => threads.Enqueue(UiThread.Instance.IsDispatchRequired);
+            await Until(() => threads.Count > 0, "the stage rendered again");
+            Assert.Equal([false], threads);
+        }
+
+        /// <summary>A task button whose action fails is usable again afterwards.</summary>
+        [Fact]
+        public async Task ATaskButtonWhoseActionFailsIsUsableAgain()
+        {
+            await TestApp.StartApp();
+            var button = await Ui(() => new TaskButton(() => Task.FromException(new InvalidOperationException("failed"))) { MinimumDelay = 0 });
+            await Ui(() => ((IButtonController)Find<Button>(button)).SendClicked());
+            await Until(() => !button.Busy && Find<Button>(button).IsEnabled, "the button usable again");
+        }
+
+        /// <summary>A sign-in page made on the main thread from a tile whose content was removed is made once the content is downloaded again.</summary>
+        [Fact]
+        public async Task ASignInPageFromATileStillDownloadingIsMadeOnTheMainThread()
+        {
+            await TestApp.StartApp();
+            var tile = App.model.GetTileByID(103L);
+            tile.LinkedContent.BlobResource.DeleteResource();
+            var made = UiThread.Instance.Run(() => WebLoginPage.Create(tile));
+            Assert.Same(made, await Task.WhenAny(made, Task.Delay(20000)));
+            Assert.IsType<WebLoginPage>(await made);
+        }
+
+        /// <summary>Progress reported to the loader from a background thread moves its bar on the main thread.</summary>
+        [Fact]
+        public async Task TheLoaderMovesItsBarOnTheMainThread()
+        {
+            await TestApp.StartApp();
+            var splash = await Ui(() => new SplashLoader());
+            var threads = new ConcurrentQueue<bool>();
+            Find<ProgressBar>(splash).PropertyChanged += (_, e) => { if (e.PropertyName == nameof(ProgressBar.Progress)) threads.Enqueue(UiThread.Instance.IsDispatchRequired); };
+            await Task.Run(SplashLoader.ForceComplete);
+            await splash;
+            Assert.NotEmpty(threads);
+            Assert.DoesNotContain(true, threads);
         }
 
         static MenuCell[] MenuCells() => ((Layout)((ScrollView)App.RootPage.menuPage.Content).Content).Children.OfType<MenuCell>().ToArray();
