@@ -187,5 +187,24 @@ namespace Tests
                     await UiThread.Instance.Run(() => webView.Handler = null);
             }
         }
+
+        [Fact]
+        public async Task AWindowThePageOpensOnItsOwnAddressLoadsThere()
+        {
+            await TestApp.StartApp();
+            var webView = await UiThread.Instance.Run(() => Task.FromResult(((TilePage)NavHelper.CurrentDisplayedPage()).WebView));
+            var connected = webView.Handler == null;
+            await UiThread.Instance.Run(() => Launch.Connect(webView));
+            var page = (Android.Webkit.WebView)webView.Handler.PlatformView;
+            try
+            {
+                Assert.True(await UiThread.Instance.Run(() => Task.FromResult(page.OpenWindow(page.Url))));
+            }
+            finally
+            {
+                if (connected)
+                    await UiThread.Instance.Run(() => webView.Handler = null);
+            }
+        }
     }
 }

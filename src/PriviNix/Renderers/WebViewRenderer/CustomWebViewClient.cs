@@ -28,7 +28,7 @@ namespace PriviNix.Renderers.WebViewRenderer
 
         private readonly WebView ParentWebView;
 
-        private HybridWebView WebView => Renderer.VirtualView as HybridWebView;
+        private HybridWebView WebView => Renderer?.VirtualView as HybridWebView;
 
         private HybridWebViewHandler Renderer
         {
@@ -143,7 +143,7 @@ namespace PriviNix.Renderers.WebViewRenderer
         public override void OnPageStarted(WebView view, string url, Bitmap favicon)
         {
             base.OnPageStarted(view, url, favicon);
-            WebView.IsLoading = true;
+            WebView?.IsLoading = true;
         }
 
         public async override void OnPageFinished(WebView view, string url)
@@ -160,7 +160,7 @@ namespace PriviNix.Renderers.WebViewRenderer
             }
             Renderer?.JSHandler?.InitializeMimetraAPI();
 
-            WebView.IsLoading = false;
+            WebView?.IsLoading = false;
         }
     }
 }
