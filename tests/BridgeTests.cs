@@ -189,6 +189,28 @@ namespace Tests
         }
 
         [Fact]
+        public async Task AWebsiteInTheInAppBrowserHasNoBridgeToTheApp()
+        {
+            await TestApp.StartApp();
+            await Ask("navigation.navTo?tileID=106");
+            await Until(() => NavHelper.CurrentDisplayedPage() is TilePage { DisplayedTile.tileID: 106, WebView: not null });
+            var webView = await UiThread.Instance.Run(() => Task.FromResult(((TilePage)NavHelper.CurrentDisplayedPage()).WebView));
+            await UiThread.Instance.Run(() => Launch.Connect(webView));
+            var page = (Android.Webkit.WebView)webView.Handler.PlatformView;
+            try
+            {
+                await Until(() => page.Url == "https://client.mimetra.example/pages/browser.html" && page.Progress == 100);
+
+                Assert.Throws<KeyNotFoundException>(() => page.CallInterface("jsBridge", "invokeRequest", "w2", "getErrorMessage?code=E0016"));
+            }
+            finally
+            {
+                NavHelper.GoBack(false);
+                await Until(() => NavHelper.CurrentDisplayedPage() is TilePage { DisplayedTile.tileID: 100 });
+            }
+        }
+
+        [Fact]
         public async Task AWindowThePageOpensOnItsOwnAddressLoadsThere()
         {
             await TestApp.StartApp();

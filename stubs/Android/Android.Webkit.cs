@@ -91,6 +91,15 @@ namespace Android.Webkit
             }
         }
 
+        // Pages loaded from now on are without the object, as on Android.
+        public void RemoveJavascriptInterface(string name)
+        {
+            lock (interfaces)
+            {
+                interfaces.Remove(name);
+            }
+        }
+
         public void LoadUrl(string url)
         {
             if (url.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase))

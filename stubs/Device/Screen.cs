@@ -277,7 +277,16 @@ namespace Stubs.Device
                             Console.WriteLine($"reply: {script}");
                         };
                         Android.Webkit.WebView.ScriptRun += reply;
-                        ((Android.Webkit.WebView)web.Handler.PlatformView).CallInterface("jsBridge", "invokeRequest", id, instruction);
+                        try
+                        {
+                            ((Android.Webkit.WebView)web.Handler.PlatformView).CallInterface("jsBridge", "invokeRequest", id, instruction);
+                        }
+                        catch (KeyNotFoundException e)
+                        {
+                            // A page without the bridge: its script fails, as a browser's would.
+                            Android.Webkit.WebView.ScriptRun -= reply;
+                            Console.WriteLine($"({e.Message} on this page)");
+                        }
                     });
                     break;
                 case "scroll":

@@ -82,8 +82,8 @@ namespace PriviNix.Renderers.WebViewHandlers
 			// Enable AllowFileAccess.
 			MimetraWebView.Settings.AllowFileAccess = true;
 			MimetraWebView.Settings.AllowContentAccess = true;
-			MimetraWebView.Settings.AllowFileAccessFromFileURLs = true;
-			MimetraWebView.Settings.AllowUniversalAccessFromFileURLs = true;
+			MimetraWebView.Settings.AllowFileAccessFromFileURLs = false;
+			MimetraWebView.Settings.AllowUniversalAccessFromFileURLs = false;
 			MimetraWebView.Settings.BuiltInZoomControls = true;
 			MimetraWebView.Settings.DisplayZoomControls = false;
 			MimetraWebView.Settings.LoadWithOverviewMode = true;
@@ -212,6 +212,8 @@ namespace PriviNix.Renderers.WebViewHandlers
 			{
 				// We cannot load external pdfs from content:// URI => using PdfJS heavy lifting
 				navigateTo = $"file:///android_asset/pdfjs/web/viewer.html?file={$"file:///{System.Uri.EscapeUriString(fileUri)}"}";
+				// The viewer reads the PDF and its own files from file:// URLs.
+				PlatformView.Settings.AllowFileAccessFromFileURLs = true;
 			}
 			else if (fileUri.ToLower().EndsWith("html", false) || fileUri.ToLower().EndsWith("htm", false))
 			{
@@ -260,6 +262,8 @@ namespace PriviNix.Renderers.WebViewHandlers
 						var url = $"file:///android_asset/pdfjs/web/viewer.html?file={WebUtility.UrlEncode(websiteUrl)}";
 						Device.BeginInvokeOnMainThread(() =>
 						{
+							// The viewer, a file:// page, reads the PDF from the website.
+							PlatformView.Settings.AllowUniversalAccessFromFileURLs = true;
 							PlatformView.LoadUrl(url);
 						});
 					}
@@ -294,6 +298,7 @@ namespace PriviNix.Renderers.WebViewHandlers
 								var url = $"file:///android_asset/pdfjs/web/viewer.html?file={WebUtility.UrlEncode(tempFile)}";
 								Device.BeginInvokeOnMainThread(() =>
 								{
+									PlatformView.Settings.AllowFileAccessFromFileURLs = true;
 									PlatformView.LoadUrl(url);
 								});
 							}
@@ -302,6 +307,8 @@ namespace PriviNix.Renderers.WebViewHandlers
 						{
 							Device.BeginInvokeOnMainThread(() =>
 							{
+								// The app's bridge is for its own pages only, not for a website's scripts.
+								PlatformView.RemoveJavascriptInterface("jsBridge");
 								PlatformView.LoadUrl(websiteUrl);
 							});
 						}

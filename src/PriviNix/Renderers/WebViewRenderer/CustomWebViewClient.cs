@@ -100,6 +100,8 @@ namespace PriviNix.Renderers.WebViewRenderer
 
             if (url.StartsWith("mimetra-rch-khi", false))
             {
+                // Only the app's own pages run instructions, not a website.
+                if (view.Url?.StartsWith("http", true) == true) { return true; }
                 _ = Task.Run(() =>
                 {
                     Renderer.JSHandler.HandleRequest(url, null);
@@ -122,6 +124,8 @@ namespace PriviNix.Renderers.WebViewRenderer
                 {
                     Renderer.AllowReNavigation = false;
                     RequestedUrl = url;
+                    // A website loaded in this view gets no bridge to the app.
+                    if (url.StartsWith("http", true)) { view.RemoveJavascriptInterface("jsBridge"); }
                     return false;
                 }
             }
