@@ -266,8 +266,10 @@ namespace Android.App
     [Flags]
     public enum PendingIntentFlags
     {
+        Immutable = 0x4000000,
         UpdateCurrent = 0x8000000,
         CancelCurrent = 0x10000000,
+        Mutable = 0x2000000,
     }
 
     public sealed class PendingIntent : Java.Lang.Object
@@ -284,9 +286,19 @@ namespace Android.App
         public int RequestCode { get; }
         public Intent Intent { get; }
 
-        public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(true, requestCode, intent);
+        public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(true, requestCode, Checked(intent, flags));
 
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(false, requestCode, intent);
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(false, requestCode, Checked(intent, flags));
+
+        // As Android 12 (S, API 31) and later: a PendingIntent must say whether it is mutable.
+        static Intent Checked(Intent intent, PendingIntentFlags flags)
+        {
+            if ((int)Android.OS.Build.VERSION.SdkInt >= 31 && (flags & (PendingIntentFlags.Immutable | PendingIntentFlags.Mutable)) == 0)
+            {
+                throw new Java.Lang.IllegalArgumentException("Targeting S+ (version 31 and above) requires that one of FLAG_IMMUTABLE or FLAG_MUTABLE be specified when creating a PendingIntent.");
+            }
+            return intent;
+        }
 
         // Like Android: same kind and request code, and an intent with the same action, data and component (extras ignored).
         internal bool Matches(PendingIntent other)

@@ -40,6 +40,13 @@ namespace Java.Lang
         }
     }
 
+    public class IllegalArgumentException : System.Exception
+    {
+        public IllegalArgumentException(string message) : base(message)
+        {
+        }
+    }
+
     // The process is not ended: the exit is recorded and announced so the device stand-in can close the app.
     public static class JavaSystem
     {

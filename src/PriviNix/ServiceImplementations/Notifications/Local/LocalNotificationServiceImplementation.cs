@@ -46,7 +46,7 @@ namespace PriviNix.ServiceImplementations.Notifications.Local
         public void Initialize()
         {
             // Only the first instance becomes Instance and creates the channel at construction.
-            // Later instances create the channel on their first SendNotification or Cancel.
+            // Later instances create the channel on their first SendNotification, Cancel or Show.
             if (Instance != null)
                 return;
 
@@ -75,7 +75,7 @@ namespace PriviNix.ServiceImplementations.Notifications.Local
             if (intervalDate.UtcDateTime < DateTime.UtcNow)
                 return;
 
-            var pendingIntent = CreateIntent(alarm, PendingIntentFlags.CancelCurrent);
+            var pendingIntent = CreateIntent(alarm, PendingIntentFlags.CancelCurrent | PendingIntentFlags.Immutable);
             long triggerTime = GetNotifyTime(intervalDate.UtcDateTime);
 
             // re-add alarm 
@@ -96,7 +96,7 @@ namespace PriviNix.ServiceImplementations.Notifications.Local
                 CreateNotificationChannel();
 
             Intent intent = new Intent(Android.App.Application.Context, typeof(LocalNotificationReceiver));
-            PendingIntent pendingIntent = PendingIntent.GetBroadcast(global::Android.App.Application.Context, id, intent, PendingIntentFlags.CancelCurrent);
+            PendingIntent pendingIntent = PendingIntent.GetBroadcast(global::Android.App.Application.Context, id, intent, PendingIntentFlags.CancelCurrent | PendingIntentFlags.Immutable);
             AlarmManager.Cancel(pendingIntent);
         }
 
@@ -128,10 +128,13 @@ namespace PriviNix.ServiceImplementations.Notifications.Local
 
         public void Show(int id, string title, string message)
         {
+            if (!channelInitialized)
+                CreateNotificationChannel();
+
             Intent intent = new Intent(Android.App.Application.Context, typeof(MainActivity));
             // Using the notification id as request code gives each id its own content intent.
             // UpdateCurrent refreshes that intent when the id is reused.
-            PendingIntent pendingIntent = PendingIntent.GetActivity(global::Android.App.Application.Context, id, intent, PendingIntentFlags.UpdateCurrent);
+            PendingIntent pendingIntent = PendingIntent.GetActivity(global::Android.App.Application.Context, id, intent, PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable);
 
             // Build the notification
             var builder = new NotificationCompat.Builder(Android.App.Application.Context, channelId)
