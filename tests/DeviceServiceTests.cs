@@ -242,5 +242,17 @@ namespace Tests
                 Assert.Contains("A page served by the stub server", File.ReadAllText(got.Result.Trim('"')));
             }
         }
+
+        [Fact]
+        public async Task PersistingCookiesWithNoAddressHandsEveryCookieToTheWebViews()
+        {
+            await TestApp.StartApp();
+            var store = DependencyService.Get<GalreBex.Utilities.Communication.ICookieStore>();
+            store.GetCookieContainer().Add(new System.Net.Cookie("reader", "r-7", "/", "client.mimetra.example"));
+
+            await store.PersistCookies();
+
+            Assert.Contains("reader=r-7", Android.Webkit.CookieManager.Instance.GetCookie("https://client.mimetra.example/pages/browser.html"));
+        }
     }
 }

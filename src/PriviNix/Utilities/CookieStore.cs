@@ -60,10 +60,11 @@ namespace PriviNix.Utilities
         {
             var cookieManager = CookieManager.Instance;
 
-            foreach (Cookie cookie in Container.GetCookies(uri).Cast<Cookie>())
+            // Without a uri every cookie is persisted, each under its own domain.
+            foreach (Cookie cookie in (uri == null ? Container.GetAllCookies() : Container.GetCookies(uri)).Cast<Cookie>())
             {
                 var header = cookie.ToHeaderString();
-                cookieManager.SetCookie(uri.ToString(), header);
+                cookieManager.SetCookie(uri?.ToString() ?? $"https://{cookie.Domain.TrimStart('.')}{cookie.Path}", header);
             }
 
             return Task.CompletedTask;
