@@ -255,6 +255,8 @@ namespace Android.Media
             }
         }
 
+        public void Release() => Dispose(true);
+
         public void SetVolume(float leftVolume, float rightVolume)
         {
             (LeftVolume, RightVolume) = (leftVolume, rightVolume);

@@ -159,7 +159,9 @@ namespace PriviNix.ServiceImplementations._AudioService
         {
             // Stopping first halts the position timer before the player is released.
             Stop();
+            Player.Release();
             Player.Dispose();
+            PositionMonitor.Dispose();
             Disposed?.Invoke(this, new EventArgs());
         }
 
