@@ -14,6 +14,7 @@ namespace PriviNix
 
         public long GetFreeSpace()
         {
+            FileSystem = new StatFs(AppSettings.AppDirectory);
             return FileSystem.AvailableBytes;
         }
 
