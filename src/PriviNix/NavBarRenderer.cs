@@ -123,7 +123,9 @@ namespace PriviNix
             System.Threading.Tasks.Task.Run(async () =>
             {
                 System.Collections.Generic.List<string> itemsToFind = Element.CurrentPage.ToolbarItems.Select(o => o.Text).ToList();
-                while (itemsToFind.Any())
+                // Looks through the menu again until every item shows in it, for at most 5 seconds.
+                var giveUp = DateTime.UtcNow.AddSeconds(5);
+                while (itemsToFind.Any() && DateTime.UtcNow < giveUp)
                 {
                     try
                     {
@@ -134,12 +136,12 @@ namespace PriviNix
                             if (itemsToFind.Remove(item.TitleFormatted.ToString()))
                             {
                                 GalreBex.Device.BeginInvokeOnMainThread(() => item?.Icon?.SetColorFilter(Element.BarTextColor.ToPlatform(), PorterDuff.Mode.SrcAtop));
-                                i++;
                             }
                             else
                             {
                                 await System.Threading.Tasks.Task.Delay(10);
                             }
+                            i++;
                         }
                     }
                     catch (Java.Lang.IndexOutOfBoundsException)
