@@ -9,7 +9,8 @@ namespace PriviNix
     {
         protected override View GetCellCore(MC.Cell item, View convertView, ViewGroup parent, Context context)
         {
-            var view = base.GetCellCore(item, convertView, parent, context) as ViewGroup;
+            // A recycled header that was hidden has lost its children, so it is not reused.
+            var view = base.GetCellCore(item, convertView?.Visibility == ViewStates.Gone ? null : convertView, parent, context) as ViewGroup;
 
             if (string.IsNullOrEmpty((item as MC.TextCell).Text))
             {
