@@ -51,28 +51,35 @@ namespace PriviNix.ServiceImplementations.SharePdfService
 
         public async void Show(string title, string message, string url)
         {
-            Stream document;
-            if (url.StartsWith("http"))
+            try
             {
-                document = await new HttpRequest()
+                Stream document;
+                if (url.StartsWith("http"))
                 {
-                    UseCookies = true,
-                    UriString = url,
-                    PostData = "",
-                    RequestType = HttpRequestType.GET
-                }.GetStreamAsync();
-            }
-            else
-            {
-                byte[] bytes = null;
-                using (var webClient = new System.Net.WebClient())
-                {
-                    bytes = webClient.DownloadData(url);
+                    document = await new HttpRequest()
+                    {
+                        UseCookies = true,
+                        UriString = url,
+                        PostData = "",
+                        RequestType = HttpRequestType.GET
+                    }.GetStreamAsync();
                 }
-                document = new MemoryStream(bytes);
-            }
+                else
+                {
+                    byte[] bytes = null;
+                    using (var webClient = new System.Net.WebClient())
+                    {
+                        bytes = webClient.DownloadData(url);
+                    }
+                    document = new MemoryStream(bytes);
+                }
 
-            await SharePdf(title, message, document);
+                await SharePdf(title, message, document);
+            }
+            catch (System.Exception e)
+            {
+                Logger.Error(e, $"Could not share {url}");
+            }
         }
     }
 }
