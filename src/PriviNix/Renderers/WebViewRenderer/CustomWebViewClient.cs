@@ -28,7 +28,7 @@ namespace PriviNix.Renderers.WebViewRenderer
 
         private readonly WebView ParentWebView;
 
-        private HybridWebView WebView => Renderer.VirtualView as HybridWebView;
+        private HybridWebView WebView => Renderer?.VirtualView as HybridWebView;
 
         private HybridWebViewHandler Renderer
         {
@@ -100,6 +100,8 @@ namespace PriviNix.Renderers.WebViewRenderer
 
             if (url.StartsWith("mimetra-rch-khi", false))
             {
+                // Only the app's own pages run instructions, not a website.
+                if (view.Url?.StartsWith("http", true) == true) { return true; }
                 _ = Task.Run(() =>
                 {
                     Renderer.JSHandler.HandleRequest(url, null);
@@ -122,6 +124,8 @@ namespace PriviNix.Renderers.WebViewRenderer
                 {
                     Renderer.AllowReNavigation = false;
                     RequestedUrl = url;
+                    // A website loaded in this view gets no bridge to the app.
+                    if (url.StartsWith("http", true)) { view.RemoveJavascriptInterface("jsBridge"); }
                     return false;
                 }
             }
@@ -143,7 +147,7 @@ namespace PriviNix.Renderers.WebViewRenderer
         public override void OnPageStarted(WebView view, string url, Bitmap favicon)
         {
             base.OnPageStarted(view, url, favicon);
-            WebView.IsLoading = true;
+            WebView?.IsLoading = true;
         }
 
         public async override void OnPageFinished(WebView view, string url)
@@ -160,7 +164,7 @@ namespace PriviNix.Renderers.WebViewRenderer
             }
             Renderer?.JSHandler?.InitializeMimetraAPI();
 
-            WebView.IsLoading = false;
+            WebView?.IsLoading = false;
         }
     }
 }
