@@ -1,4 +1,5 @@
 using GalreBex;
+using Stubs.Server;
 using Xunit;
 
 namespace Tests
@@ -66,6 +67,18 @@ namespace Tests
             Assert.Equal("2025-04-01 00:00:00", model.Tiles.GetObjectByID(104L).dateTimeModified);
             Assert.Equal("2025-04-01 00:00:00", Database.ExecuteQuery("SELECT extraNote FROM tile WHERE tileID = 104").Select(row => row["extraNote"].ToString()).Single());
             Assert.Equal(15, new AppModel(null).Tiles.GetAllObjects().Count());
+        }
+
+        [Fact]
+        public void AStyleLookupAfterADataResetEndsWithoutAStyle()
+        {
+            TestApp.NewDatabase();
+            // The defaults name a style the app does not hold.
+            var model = Merge(TestApp.SampleModel().Replace("<defaultTileStyleID>1<", "<defaultTileStyleID>9<"));
+            // A data reset, as a start after an upgrade runs it, removes the built-in default record too.
+            Database.EmptyNonFixedTables();
+
+            Assert.Null(model.TileStyles.GetObjectByID(999L));
         }
     }
 }

@@ -232,11 +232,11 @@ namespace GalreBex
 						// if db schema doesn't have an Id == 0 default record for non-null foreign key fields, grab the next best default record
 						if (objectID is long LObjectId && System.Convert.ToInt64(LObjectId) != 0 && HasDefaultRecord)
 						{
-							return GetObjectByID(0);
+							return GetObjectList(new object[] { 0L }).FirstOrDefault();
 						}
 						else if (objectID is int IObjectId && System.Convert.ToInt32(IObjectId) != 0 && HasDefaultRecord)
 						{
-							return GetObjectByID(0);
+							return GetObjectList(new object[] { 0L }).FirstOrDefault();
 						}
 
 						if (!ignoreMissingObject)
