@@ -80,5 +80,26 @@ namespace Tests
 
             Assert.Null(model.TileStyles.GetObjectByID(999L));
         }
+
+        [Fact]
+        public void AnOutdatedDatabaseIsBroughtUpToDateOnStart()
+        {
+            var path = TestApp.NewDatabase();
+            Merge(TestApp.SampleModel());
+            var styles = Database.ExecuteQuery("SELECT * FROM stageStyle WHERE stageStyleID != 0").Count();
+            // As an older version left it: stageStyle without its last column, alarmNotification with a nullable
+            // FirstOccurrence holding NULL, no favourite table, each recorded at an older version (the version table
+            // is missing from a database opened after another one in the same process).
+            var alarms = Database.ExecuteQuery("SELECT sql FROM sqlite_master WHERE name = 'alarmNotification'").Select(row => row.GetString(0)).Single();
+            Database.ExecuteNonQuery("ALTER TABLE stageStyle DROP COLUMN tileSpacing; DROP TABLE alarmNotification; " + alarms.Replace("\"FirstOccurrence\" TEXT NOT NULL", "\"FirstOccurrence\" TEXT")
+                + "; INSERT INTO alarmNotification (Id, Interval, synced, deleted) VALUES (1, 0, 1, 0); DROP TABLE favourite; CREATE TABLE IF NOT EXISTS tableVersion_DBMS (DBTableName TEXT PRIMARY KEY, Version TEXT);"
+                + " INSERT OR REPLACE INTO tableVersion_DBMS VALUES ('stageStyle', '2.0.2'), ('alarmNotification', '2.0.2'), ('favourite', '2.0.2');");
+
+            Database.InitializeNewDatabase(path);
+
+            Assert.Equal(styles, Database.ExecuteQuery("SELECT tileSpacing FROM stageStyle WHERE stageStyleID != 0").Count());
+            Assert.Equal("", Database.ExecuteQuery("SELECT FirstOccurrence FROM alarmNotification").Select(row => row.GetString(0)).Single());
+            Assert.Empty(Database.ExecuteQuery("SELECT * FROM favourite"));
+        }
     }
 }

@@ -257,6 +257,8 @@ namespace GalreBex
                             // Either new fields left over...
                             while (i < newFields.Count)       // new columns to add...
                             {
+                                if (Convert.ToBoolean(newTable[newFields[i]][SchemaInfo.Nullable]))
+                                    defaultedColumns.Add(newFields[i], newTable[newFields[i]][SchemaInfo.Type].StartsWith("TEXT", StringComparison.CurrentCulture) ? "\"\"" : "0");
                                 columnsToAdd.Add(newFields[i]);
                                 ++i;
                             }
@@ -284,6 +286,8 @@ namespace GalreBex
                             else
                                 DropTempTable();
                         }
+                        else
+                            BuildTable();
                     }
                     finally
                     {
@@ -294,8 +298,8 @@ namespace GalreBex
                     }
                 }
 
-                // Reached even when GetSchema found no columns, so the new version is recorded in
-                // that case too.
+                // Reached even when GetSchema found no columns, where the table has just been
+                // built, so the new version is recorded in that case too.
                 Database.VersionControl?.UpdateTableVersion(this, SCHEMA_VERSION);
             }
             catch (Exception ex)
@@ -337,9 +341,8 @@ namespace GalreBex
                 // Don't destroy data that is fine.
                 //Default the columns we are going to migrate later;
                 newColumnsString += ", " + string.Join(", ", defaultedColumns.Select(s => s.Key));
-                // The default is wrapped in double quotes again, so a "\"\"" default becomes
-                // """""" inside the SQL text.
-                columnsToMigrateString += ", " + string.Join(", ", defaultedColumns.Select(s => "COALESCE(" + s.Key + ", \"" + s.Value + "\")"));
+                // The default goes into the SQL text as is, as it does for new columns above.
+                columnsToMigrateString += ", " + string.Join(", ", defaultedColumns.Select(s => "COALESCE(" + s.Key + ", " + s.Value + ")"));
             }
 
 
