@@ -101,5 +101,14 @@ namespace Tests
             Assert.Equal("", Database.ExecuteQuery("SELECT FirstOccurrence FROM alarmNotification").Select(row => row.GetString(0)).Single());
             Assert.Empty(Database.ExecuteQuery("SELECT * FROM favourite"));
         }
+
+        [Fact]
+        public void DefaultsWithAFieldNamedLikeAColumnInAnotherCaseStillMerge()
+        {
+            TestApp.NewDatabase();
+            var model = Merge(TestApp.SampleModel().Replace("<AppDefaults>", "<AppDefaults><ApplicationName>Other</ApplicationName>"));
+
+            Assert.Equal("Sample App", model.Defaults.applicationName);
+        }
     }
 }

@@ -624,8 +624,9 @@ namespace GalreBex
 			Ready = false;
 			DatabasePath = path;
 			// Ready stays false while the tables are being registered and becomes true only after
-			// RegisterTables returns.
-			ConnectionString = "Data Source=" + DatabasePath + "; Cache=Private";
+			// RegisterTables returns. Pooling is off, so closing the connection also ends a
+			// transaction that SQL text began and a failing statement left open.
+			ConnectionString = "Data Source=" + DatabasePath + "; Cache=Private; Pooling=False";
 			Connection = new SqliteConnection(ConnectionString);
 
 			ReaderWriterLock = new System.Threading.ReaderWriterLockSlim();

@@ -191,7 +191,7 @@ namespace GalreBex
             catch (Exception e)
             {
                 // Dupicate column exception is okay, don't log.
-                if (!(e is SqliteException && e.Message.Contains("duplicate", StringComparison.CurrentCultureIgnoreCase)))
+                if (!(e.GetBaseException() is SqliteException && e.GetBaseException().Message.Contains("duplicate", StringComparison.CurrentCultureIgnoreCase)))
                     throw new MergeException("DBSingleRecordTable.MergeUpdate(): Failed to merge " + GetType().Name, e);
             }
         }
