@@ -145,6 +145,12 @@ namespace GalreBex
 						if (Enum.IsDefined(property.PropertyType, enumIntVal))
 							property.SetValue(_returnedObject, enumIntVal);
 					}
+					// Other value types (int?, Guid, decimal, float, short...) are read back with the
+					// reader's conversion for that type.
+					else if (property.PropertyType.IsValueType)
+					{
+						property.SetValue(_returnedObject, typeof(SqliteDataReader).GetMethod(nameof(SqliteDataReader.GetFieldValue)).MakeGenericMethod(Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType).Invoke(reader, new object[] { ordinal }));
+					}
 					else
 					{
 						Logger.Error("Reflection Error: (" + TableName + "->CreateObject()): typeof(" + columnName + ") == " + property.PropertyType + " not accounted for...");

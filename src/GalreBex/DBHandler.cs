@@ -139,6 +139,10 @@ namespace GalreBex
                             if (Enum.IsDefined(propertyInfo.PropertyType, value))
                                 propertyInfo.SetValue(this, value);
                         }
+                        // Other value types, nullable or not (int?, DateTime, Guid, decimal, float,
+                        // short...), are read back with the reader's conversion for that type.
+                        else if (propertyInfo.PropertyType.IsValueType)
+                            propertyInfo.SetValue(this, row.IsDBNull(row.GetOrdinal(fieldName)) ? null : typeof(SqliteDataReader).GetMethod(nameof(SqliteDataReader.GetFieldValue)).MakeGenericMethod(Nullable.GetUnderlyingType(propertyInfo.PropertyType) ?? propertyInfo.PropertyType).Invoke(row, new object[] { row.GetOrdinal(fieldName) }));
                         else
                         {
                             Logger.Error("Reflection Error: (" + TableName + "->CreateObject()): typeof(" + fieldName + ") == " + propertyInfo.PropertyType + " not accounted for...");
