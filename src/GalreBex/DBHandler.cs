@@ -283,9 +283,9 @@ namespace GalreBex
 
             try
             {
-                // The index name is "i" plus the column name, so every index on a column with that
-                // name shares one name across tables, and IF NOT EXISTS then skips it.
-                Database.ExecuteNonQuery($@"CREATE {(unique ? "UNIQUE" : "")} INDEX IF NOT EXISTS i{columnName} ON {TableName}(""{columnName}"");");
+                // The index name is "i" plus the table and column names, since index names are
+                // shared by every table of the database.
+                Database.ExecuteNonQuery($@"CREATE {(unique ? "UNIQUE" : "")} INDEX IF NOT EXISTS i{TableName}_{columnName} ON {TableName}(""{columnName}"");");
             }
             catch (Exception ex)
             {
