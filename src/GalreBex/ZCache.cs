@@ -38,11 +38,17 @@ namespace GalreBex
 
         private Func<T, long>   GetIntegralAccessor(PropertyInfo pInfo)
         {
+            // Only a long getter binds as is; int, short and byte getters are widened.
+            if (pInfo.PropertyType != typeof(long))
+                return t => Convert.ToInt64(pInfo.GetValue(t));
             return (Func<T, long>)Delegate.CreateDelegate(typeof(Func<T, long>), pInfo.GetMethod);
         }
 
         private Func<T, object> GetObjectAccessor(PropertyInfo pInfo)
         {
+            // A value-type getter cannot bind to a delegate returning object, so its value is boxed.
+            if (pInfo.PropertyType.IsValueType)
+                return t => pInfo.GetValue(t);
             return (Func<T, object>)Delegate.CreateDelegate(typeof(Func<T, object>), pInfo.GetMethod);
         }
 
@@ -267,7 +273,7 @@ namespace GalreBex
 
         public void ClearFilteredCache(string propertyName, object propertValue)
         {
-            var targets = GetFilteredCache(propertyName, propertValue);
+            var targets = GroupedIntegralCaches.ContainsKey(propertyName) ? GetFilteredCache(propertyName, Convert.ToInt64(propertValue)) : GetFilteredCache(propertyName, propertValue);
 
             // clear it backwards
             for (int i = targets.Count() - 1; i >= 0; i--)
