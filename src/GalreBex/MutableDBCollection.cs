@@ -299,7 +299,8 @@ namespace GalreBex
             // values, e.g. a changed username moves it to the new user's group.
             RemoveCachedObject(mObj.ID);
 
-            MutatedObjects.Add(mObj);
+            lock (CommitLock)
+                MutatedObjects.Add(mObj);
             CacheObject(mObj);
 
             CommitTimer.Start();
@@ -353,7 +354,9 @@ namespace GalreBex
         {
             // Deletions still waiting in the batch are not in the table yet, so they are collected
             // from memory first.
-            var deletedObjects = MutatedObjects.Where(o => o.deleted).Select(o => o.ID).ToHashSet();
+            HashSet<long> deletedObjects;
+            lock (CommitLock)
+                deletedObjects = MutatedObjects.Where(o => o.deleted).Select(o => o.ID).ToHashSet();
 
             try
             {
