@@ -122,13 +122,16 @@ namespace GalreBex
         {
             if (newObject is MutableDBObject mObject)
             {
+                // Mutations are suppressed while merging, so the merged modification time stays
+                // and no ObjectMutated is raised; the caller's setting comes back afterwards.
+                var suppressMutations = SuppressMutations;
+                SuppressMutations = true;
                 base.MergeUpdate(mObject);
 
-                // Each assignment below can raise ObjectMutated, and synced goes last so the
-                // server's value overrides the false set by PersistMutations.
                 deleted     = mObject.deleted;
                 username    = mObject.username;
                 synced      = mObject.synced;
+                SuppressMutations = suppressMutations;
             }
         }
 
