@@ -110,5 +110,13 @@ namespace Tests
 
             Assert.Equal("Sample App", model.Defaults.applicationName);
         }
+
+        [Fact]
+        public async Task APostWithoutDataIsSentWithAnEmptyBody()
+        {
+            await TestApp.StartApp();
+
+            Assert.Equal("", await new GalreBex.WebJSAPI.CommsAPI().Post(Environment.GetEnvironmentVariable("STUB_SERVER_URL") + "/ws/Ping", null));
+        }
     }
 }

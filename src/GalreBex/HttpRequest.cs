@@ -144,9 +144,8 @@ namespace GalreBex
 
         public StringContent CreateMessage()
         {
-            // Used for every non-GET request. A null _PostData is passed straight to
-            // StringContent.
-            return new StringContent(_PostData, Encoding, ContentType);
+            // Used for every non-GET request. A null _PostData is sent as an empty body.
+            return new StringContent(_PostData ?? string.Empty, Encoding, ContentType);
         }
 
         /// <summary>
