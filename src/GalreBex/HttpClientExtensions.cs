@@ -12,8 +12,8 @@ namespace GalreBex
     public static class HttpClientExtensions
     {
         /// <summary>
-        /// PATCH is built as a custom HttpMethod. On cancellation the caller gets an empty response
-        /// object rather than an exception, so check the status before trusting it.
+        /// PATCH is built as a custom HttpMethod. On cancellation the caller gets a request-timeout
+        /// response rather than an exception, so check the status before trusting it.
         /// </summary>
         public static async Task<HttpResponseMessage> PatchAsync(this HttpClient client, Uri requestUri, HttpContent iContent)
         {
@@ -23,8 +23,8 @@ namespace GalreBex
                  Content = iContent
              };
 
-            // Starts as a blank response so a cancelled send still returns non-null.
-            HttpResponseMessage response = new HttpResponseMessage();
+            // Starts as a timed-out response so a cancelled send still returns non-null, and fails.
+            HttpResponseMessage response = new HttpResponseMessage(System.Net.HttpStatusCode.RequestTimeout);
             try
             {
                 response = await client.SendAsync(request);
