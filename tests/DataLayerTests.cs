@@ -118,5 +118,21 @@ namespace Tests
 
             Assert.Equal("", await new GalreBex.WebJSAPI.CommsAPI().Post(Environment.GetEnvironmentVariable("STUB_SERVER_URL") + "/ws/Ping", null));
         }
+
+        [Fact]
+        public async Task EventsSavedWhileTheServerIsDownKeepTheirSearchTerm()
+        {
+            await TestApp.StartApp();
+            var server = AppSettings.ENTITLEMENT_BASE_URL;
+            AppSettings.ENTITLEMENT_BASE_URL = "http://127.0.0.1:1/";
+            await AnalyticsService.TrackEvent(EventCategory.Searched, "guide");
+            // The forced send on close fails, so the events go to the file; the next start reloads and sends them.
+            await AnalyticsService.TrackEvent(EventCategory.Closed);
+            AppSettings.ENTITLEMENT_BASE_URL = server;
+            await AnalyticsService.TrackEvent(EventCategory.Opened);
+            await AnalyticsService.TrackEvent(EventCategory.Closed);
+
+            Assert.Contains(TestApp.Server().Events(), e => e.EventType == "Searched" && e.Json.Contains("\"searchTerm\":\"guide\""));
+        }
     }
 }

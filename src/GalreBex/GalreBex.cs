@@ -428,23 +428,23 @@ namespace GalreBex
         [XmlIgnore]
         public Tile tile { get; set; }
         /// <summary>
-        /// Only fields marked with XmlElement survive the save file. tile, notificationID and
-        /// searchTerm are XmlIgnore, so reloaded events come back with an empty tileUuid,
-        /// searchTerm and notificationID.
+        /// Only members marked with XmlElement survive the save file. tile is XmlIgnore, so a
+        /// reloaded event keeps its tileUuid, searchTerm and notificationID but not its tile.
         /// </summary>
         [XmlElement("tileID")]
         public readonly long? tileID;
-        [XmlIgnore]
-        public string tileUuid => tile?.uuid ?? "";
+        [XmlElement("tileUuid")]
+        public string tileUuid { get => tile?.uuid ?? _tileUuid; set => _tileUuid = value; }
+        string _tileUuid = "";
 
         [XmlElement("eventType")]
         public EventCategory eventType;
         [XmlElement("eventTimestamp")]
         public string eventTimestamp;
 
-        [XmlIgnore]
+        [XmlElement("notificationID")]
         public string notificationID { get; set; } = "";
-        [XmlIgnore]
+        [XmlElement("searchTerm")]
         public string searchTerm { get; set; } = "";
         [XmlElement("eventName")]
         public string eventName;
