@@ -110,7 +110,11 @@ namespace Tests
 
             Assert.Equal("Sample App", model.Defaults.applicationName);
         }
+    }
 
+    /// <summary>Requests of the running app (a class of their own: DataLayerTests puts back the model it found).</summary>
+    public class ServerRequestTests
+    {
         [Fact]
         public async Task APostWithoutDataIsSentWithAnEmptyBody()
         {
