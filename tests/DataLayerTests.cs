@@ -1,4 +1,5 @@
 using GalreBex;
+using Stubs.Server;
 using Xunit;
 
 namespace Tests
@@ -66,6 +67,76 @@ namespace Tests
             Assert.Equal("2025-04-01 00:00:00", model.Tiles.GetObjectByID(104L).dateTimeModified);
             Assert.Equal("2025-04-01 00:00:00", Database.ExecuteQuery("SELECT extraNote FROM tile WHERE tileID = 104").Select(row => row["extraNote"].ToString()).Single());
             Assert.Equal(15, new AppModel(null).Tiles.GetAllObjects().Count());
+        }
+
+        [Fact]
+        public void AStyleLookupAfterADataResetEndsWithoutAStyle()
+        {
+            TestApp.NewDatabase();
+            // The defaults name a style the app does not hold.
+            var model = Merge(TestApp.SampleModel().Replace("<defaultTileStyleID>1<", "<defaultTileStyleID>9<"));
+            // A data reset, as a start after an upgrade runs it, removes the built-in default record too.
+            Database.EmptyNonFixedTables();
+
+            Assert.Null(model.TileStyles.GetObjectByID(999L));
+        }
+
+        [Fact]
+        public void AnOutdatedDatabaseIsBroughtUpToDateOnStart()
+        {
+            var path = TestApp.NewDatabase();
+            Merge(TestApp.SampleModel());
+            var styles = Database.ExecuteQuery("SELECT * FROM stageStyle WHERE stageStyleID != 0").Count();
+            // As an older version left it: stageStyle without its last column, alarmNotification with a nullable
+            // FirstOccurrence holding NULL, no favourite table, each recorded at an older version (the version table
+            // is missing from a database opened after another one in the same process).
+            var alarms = Database.ExecuteQuery("SELECT sql FROM sqlite_master WHERE name = 'alarmNotification'").Select(row => row.GetString(0)).Single();
+            Database.ExecuteNonQuery("ALTER TABLE stageStyle DROP COLUMN tileSpacing; DROP TABLE alarmNotification; " + alarms.Replace("\"FirstOccurrence\" TEXT NOT NULL", "\"FirstOccurrence\" TEXT")
+                + "; INSERT INTO alarmNotification (Id, Interval, synced, deleted) VALUES (1, 0, 1, 0); DROP TABLE favourite; CREATE TABLE IF NOT EXISTS tableVersion_DBMS (DBTableName TEXT PRIMARY KEY, Version TEXT);"
+                + " INSERT OR REPLACE INTO tableVersion_DBMS VALUES ('stageStyle', '2.0.2'), ('alarmNotification', '2.0.2'), ('favourite', '2.0.2');");
+
+            Database.InitializeNewDatabase(path);
+
+            Assert.Equal(styles, Database.ExecuteQuery("SELECT tileSpacing FROM stageStyle WHERE stageStyleID != 0").Count());
+            Assert.Equal("", Database.ExecuteQuery("SELECT FirstOccurrence FROM alarmNotification").Select(row => row.GetString(0)).Single());
+            Assert.Empty(Database.ExecuteQuery("SELECT * FROM favourite"));
+        }
+
+        [Fact]
+        public void DefaultsWithAFieldNamedLikeAColumnInAnotherCaseStillMerge()
+        {
+            TestApp.NewDatabase();
+            var model = Merge(TestApp.SampleModel().Replace("<AppDefaults>", "<AppDefaults><ApplicationName>Other</ApplicationName>"));
+
+            Assert.Equal("Sample App", model.Defaults.applicationName);
+        }
+    }
+
+    /// <summary>Requests of the running app (a class of their own: DataLayerTests puts back the model it found).</summary>
+    public class ServerRequestTests
+    {
+        [Fact]
+        public async Task APostWithoutDataIsSentWithAnEmptyBody()
+        {
+            await TestApp.StartApp();
+
+            Assert.Equal("", await new GalreBex.WebJSAPI.CommsAPI().Post(Environment.GetEnvironmentVariable("STUB_SERVER_URL") + "/ws/Ping", null));
+        }
+
+        [Fact]
+        public async Task EventsSavedWhileTheServerIsDownKeepTheirSearchTerm()
+        {
+            await TestApp.StartApp();
+            var server = AppSettings.ENTITLEMENT_BASE_URL;
+            AppSettings.ENTITLEMENT_BASE_URL = "http://127.0.0.1:1/";
+            await AnalyticsService.TrackEvent(EventCategory.Searched, "guide");
+            // The forced send on close fails, so the events go to the file; the next start reloads and sends them.
+            await AnalyticsService.TrackEvent(EventCategory.Closed);
+            AppSettings.ENTITLEMENT_BASE_URL = server;
+            await AnalyticsService.TrackEvent(EventCategory.Opened);
+            await AnalyticsService.TrackEvent(EventCategory.Closed);
+
+            Assert.Contains(TestApp.Server().Events(), e => e.EventType == "Searched" && e.Json.Contains("\"searchTerm\":\"guide\""));
         }
     }
 }

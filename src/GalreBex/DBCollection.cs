@@ -145,6 +145,12 @@ namespace GalreBex
 						if (Enum.IsDefined(property.PropertyType, enumIntVal))
 							property.SetValue(_returnedObject, enumIntVal);
 					}
+					// Other value types (int?, Guid, decimal, float, short...) are read back with the
+					// reader's conversion for that type.
+					else if (property.PropertyType.IsValueType)
+					{
+						property.SetValue(_returnedObject, typeof(SqliteDataReader).GetMethod(nameof(SqliteDataReader.GetFieldValue)).MakeGenericMethod(Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType).Invoke(reader, new object[] { ordinal }));
+					}
 					else
 					{
 						Logger.Error("Reflection Error: (" + TableName + "->CreateObject()): typeof(" + columnName + ") == " + property.PropertyType + " not accounted for...");
@@ -232,11 +238,11 @@ namespace GalreBex
 						// if db schema doesn't have an Id == 0 default record for non-null foreign key fields, grab the next best default record
 						if (objectID is long LObjectId && System.Convert.ToInt64(LObjectId) != 0 && HasDefaultRecord)
 						{
-							return GetObjectByID(0);
+							return GetObjectList(new object[] { 0L }).FirstOrDefault();
 						}
 						else if (objectID is int IObjectId && System.Convert.ToInt32(IObjectId) != 0 && HasDefaultRecord)
 						{
-							return GetObjectByID(0);
+							return GetObjectList(new object[] { 0L }).FirstOrDefault();
 						}
 
 						if (!ignoreMissingObject)
@@ -624,8 +630,9 @@ namespace GalreBex
 			Ready = false;
 			DatabasePath = path;
 			// Ready stays false while the tables are being registered and becomes true only after
-			// RegisterTables returns.
-			ConnectionString = "Data Source=" + DatabasePath + "; Cache=Private";
+			// RegisterTables returns. Pooling is off, so closing the connection also ends a
+			// transaction that SQL text began and a failing statement left open.
+			ConnectionString = "Data Source=" + DatabasePath + "; Cache=Private; Pooling=False";
 			Connection = new SqliteConnection(ConnectionString);
 
 			ReaderWriterLock = new System.Threading.ReaderWriterLockSlim();

@@ -139,6 +139,10 @@ namespace GalreBex
                             if (Enum.IsDefined(propertyInfo.PropertyType, value))
                                 propertyInfo.SetValue(this, value);
                         }
+                        // Other value types, nullable or not (int?, DateTime, Guid, decimal, float,
+                        // short...), are read back with the reader's conversion for that type.
+                        else if (propertyInfo.PropertyType.IsValueType)
+                            propertyInfo.SetValue(this, row.IsDBNull(row.GetOrdinal(fieldName)) ? null : typeof(SqliteDataReader).GetMethod(nameof(SqliteDataReader.GetFieldValue)).MakeGenericMethod(Nullable.GetUnderlyingType(propertyInfo.PropertyType) ?? propertyInfo.PropertyType).Invoke(row, new object[] { row.GetOrdinal(fieldName) }));
                         else
                         {
                             Logger.Error("Reflection Error: (" + TableName + "->CreateObject()): typeof(" + fieldName + ") == " + propertyInfo.PropertyType + " not accounted for...");
@@ -191,7 +195,7 @@ namespace GalreBex
             catch (Exception e)
             {
                 // Dupicate column exception is okay, don't log.
-                if (!(e is SqliteException && e.Message.Contains("duplicate", StringComparison.CurrentCultureIgnoreCase)))
+                if (!(e.GetBaseException() is SqliteException && e.GetBaseException().Message.Contains("duplicate", StringComparison.CurrentCultureIgnoreCase)))
                     throw new MergeException("DBSingleRecordTable.MergeUpdate(): Failed to merge " + GetType().Name, e);
             }
         }
@@ -279,9 +283,9 @@ namespace GalreBex
 
             try
             {
-                // The index name is "i" plus the column name, so every index on a column with that
-                // name shares one name across tables, and IF NOT EXISTS then skips it.
-                Database.ExecuteNonQuery($@"CREATE {(unique ? "UNIQUE" : "")} INDEX IF NOT EXISTS i{columnName} ON {TableName}(""{columnName}"");");
+                // The index name is "i" plus the table and column names, since index names are
+                // shared by every table of the database.
+                Database.ExecuteNonQuery($@"CREATE {(unique ? "UNIQUE" : "")} INDEX IF NOT EXISTS i{TableName}_{columnName} ON {TableName}(""{columnName}"");");
             }
             catch (Exception ex)
             {
