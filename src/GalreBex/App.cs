@@ -54,6 +54,8 @@ namespace GalreBex
         public static AppModel model;
         public static AppModel backupModel;
         public static string backupAppID;
+        public static string backupEntitlementURL;
+        public static string backupContentURL;
 
         public static INavigation Navigation { get; set; }
         public static RootPage RootPage { get; set; }
@@ -176,9 +178,11 @@ namespace GalreBex
         {
             NavHelper.DisplayLoadPage();
 
-            // The current ID is saved before it is overwritten, because RestoreBaseApp puts it
-            // back from this field.
+            // The current ID and server URLs are saved before they are overwritten, because
+            // RestoreBaseApp puts them back from these fields.
             App.backupAppID = AppSettings.AppID;
+            App.backupEntitlementURL = AppSettings.ENTITLEMENT_BASE_URL;
+            App.backupContentURL = AppSettings.CONTENT_API_BASE_URL;
             AppSettings.AppID = "com.example.mimetra." + serverName;
             AppSettings.ENTITLEMENT_BASE_URL = "https://" + serverName + ".mimetra.example";
             AppSettings.CONTENT_API_BASE_URL = "https://" + serverName + "-cc.mimetra.example";
@@ -211,8 +215,8 @@ namespace GalreBex
 
             await Authentication.Reset();
             AppSettings.AppID = App.backupAppID;
-            AppSettings.ENTITLEMENT_BASE_URL = "https://dev.mimetra.example";
-            AppSettings.CONTENT_API_BASE_URL = "https://dev-cc.mimetra.example";
+            AppSettings.ENTITLEMENT_BASE_URL = App.backupEntitlementURL;
+            AppSettings.CONTENT_API_BASE_URL = App.backupContentURL;
 
             App.model = App.backupModel;
             App.RootPage = App.backupRootPage;
