@@ -230,8 +230,8 @@ namespace GalreBex
 		}
 
 		/// <summary>
-		/// On Unauthorized, renews and retries by recursion. If renew succeeds but the server keeps
-		/// answering Unauthorized, this recurses without a bound.
+		/// On Unauthorized, renews and retries once; a second Unauthorized goes to
+		/// HandleCommunicationException.
 		/// </summary>
 		public static async Task Sync()
 		{
@@ -248,7 +248,7 @@ namespace GalreBex
 						if(ex.ErrorCode == HttpStatusCode.Unauthorized)
 						{   // Invalid token
 							await Renew();
-							await Sync();  // Retry sync
+							await DoSync();  // Retry sync once
 						}
 						else throw ex;
 					}
