@@ -25,6 +25,12 @@ public class ColorManager : DBCollection<MimetraColor>
     [XmlIgnore]
     public bool InDarkMode { get => _inDarkMode; set => _inDarkMode = value; }
 
+    /// <summary>
+    /// The colour GetColor last returned in dark mode on this thread: a property whose default is
+    /// another property gets this colour as its default, already inverted.
+    /// </summary>
+    [ThreadStatic] private static Color? _lastDarkColor;
+
     public Color MenuHeader => GetColor(AppColor.MenuHeader, DefaultBackground);
     public Color MenuBackground => GetColor(AppColor.MenuBackground, DefaultBackground);
     public Color MenuText => GetColor(AppColor.MenuText, DefaultText);
@@ -88,9 +94,10 @@ public class ColorManager : DBCollection<MimetraColor>
         else
             retValue = loadedColor.AsColor();
 
-        // Dark mode inverts luminosity of whichever colour was chosen, stored or default.
+        // Dark mode inverts luminosity of whichever colour was chosen, stored or default, once: a
+        // default that another property's GetColor has just returned is inverted already.
         if (InDarkMode)
-            return retValue.InvertLuminosity();
+            return _lastDarkColor = ReferenceEquals(retValue, _lastDarkColor) ? retValue : retValue.InvertLuminosity();
 
         return retValue;
     }
@@ -139,6 +146,7 @@ public class ColorManager : DBCollection<MimetraColor>
         if (rgba.StartsWith("#", StringComparison.CurrentCulture))
         {
             hex = rgba;
+            retval = Color.FromHex(hex);
         }
         else if (rgba.StartsWith("rgba", StringComparison.CurrentCulture))
         {
@@ -146,7 +154,7 @@ public class ColorManager : DBCollection<MimetraColor>
             var matches = Regex.Matches(rgba, pattern);
 
             if (matches.Count > 0 && matches[0].Groups.Count == 5 &&
-                double.TryParse(matches[0].Groups[4].Value, out alpha) && alpha >= 0 && alpha <= 1.0)
+                double.TryParse(matches[0].Groups[4].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out alpha) && alpha >= 0 && alpha <= 1.0)
             {
                 for (var i = 1; i < 4; i++)
                 {

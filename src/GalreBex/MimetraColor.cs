@@ -75,10 +75,10 @@ namespace GalreBex
                 base.MergeUpdate(other);
 
                 this.colorID = other.colorID;
-                // The setter parses and logs failures; the next line parses again without a catch,
-                // so a bad hex value throws out of MergeUpdate.
+                // The setter parses and logs failures; the next line parses again only when no
+                // parse has failed, so a bad hex value does not throw out of MergeUpdate.
                 this.hexValue = other.hexValue;
-                XFColor = Microsoft.Maui.Graphics.Color.FromArgb(hexValue);
+                if (!ParseFailed) XFColor = Microsoft.Maui.Graphics.Color.FromArgb(hexValue);
             }
         }
 
