@@ -46,10 +46,9 @@ namespace GalreBex
 
                 AnalyticsService.TrackEvent(EventCategory.OpenedPushNotification, result.notification);
 
-                // Indexing throws when a key is missing from additionalData; the catch below logs
-                // that and skips RegisterNotification.
-                var PushAction = additionalData?["action"]?.ToString();
-                var lastSyncDate = additionalData?["lastSyncDate"]?.ToString();
+                // A key missing from additionalData reads as null.
+                var PushAction = additionalData?.TryGetValue("action", out var action) == true ? action?.ToString() : null;
+                var lastSyncDate = additionalData?.TryGetValue("lastSyncDate", out var date) == true ? date?.ToString() : null;
 
                 LaunchManager.RegisterNotification(PushAction, lastSyncDate);
 
