@@ -351,9 +351,10 @@ namespace GalreBex {
                     CancellationTokenSource newCanceller = new CancellationTokenSource();
                     DownloadCanceller = newCanceller;
                     // Both tasks are created cold. The queue starts DownloadTask, and only
-                    // DownloadResource's finally block starts UnzipTask.
-                    DownloadTask = new Task(() => { DownloadResource(newCanceller).Wait(); });
-                    UnzipTask = new Task(() => { UnzipResource(newCanceller); });
+                    // DownloadResource's finally block starts this pair's UnzipTask.
+                    Task newUnzipTask = null;
+                    DownloadTask = new Task(() => { DownloadResource(newCanceller, newUnzipTask).Wait(); });
+                    UnzipTask = newUnzipTask = new Task(() => { UnzipResource(newCanceller); });
 
                     this.FileDownloadStatus = FileDownloadStatus.Queued; // Resource is queued to be downloaded async.
                 }
@@ -389,7 +390,7 @@ namespace GalreBex {
             }
         }
 
-        async Task DownloadResource(CancellationTokenSource canceller) {
+        async Task DownloadResource(CancellationTokenSource canceller, Task unzipTask) {
             if (FileDownloadStatus != FileDownloadStatus.Completed && FileDownloadStatus != FileDownloadStatus.Downloading && FileDownloadStatus != FileDownloadStatus.Unzipping && FileDownloadStatus != FileDownloadStatus.Paused) {
                 // Try downloading the file up to X times before cancelling the request
                 try {
@@ -448,10 +449,10 @@ namespace GalreBex {
                     }
                 }
                 finally {
-                    // UnzipTask is the task handed back to callers, so it is started on success,
-                    // failure and cancellation alike; otherwise an awaiting caller would never
-                    // resume.
-                    UnzipTask.Start();
+                    // The pair's UnzipTask is the task handed back to callers, so it is started on
+                    // success, failure and cancellation alike; otherwise an awaiting caller would
+                    // never resume.
+                    unzipTask.Start();
                 }
             }
         }
