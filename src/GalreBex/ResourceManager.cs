@@ -69,10 +69,10 @@ namespace GalreBex
           var dataFileName = resource.FilePath;
 
           // The whole body is downloaded into memory before being written, and an existing file is
-          // truncated.
-          using (var writeDataStream = new System.IO.FileStream(dataFileName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 16384, true))
+          // truncated only once the download has succeeded.
           using (var downloader = new System.Net.WebClient()) // Handle http or https depending on url
           using (var dataStream = new System.IO.MemoryStream(downloader.DownloadData(url)))
+          using (var writeDataStream = new System.IO.FileStream(dataFileName, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 16384, true))
           {
             await dataStream.CopyToAsync(writeDataStream);
             resource.bites = writeDataStream.Length;
