@@ -186,8 +186,8 @@ namespace GalreBex
         }
 
         /// <summary>
-        /// Fills the placeholders in cssBlock. The padding goes in through the current culture's
-        /// ToString, so 4.5 may come out as "4,5" on some devices.
+        /// Fills the placeholders in cssBlock. The padding goes in culture-invariant, so 4.5 comes
+        /// out as "4.5" on every device.
         /// </summary>
         public string ParsedCSS(double intendedPadding)
         {
@@ -195,15 +195,14 @@ namespace GalreBex
             string backgroundImageResourcePath = "";
 
             // Each "${P}" placeholder becomes the padding value, for example 8 becomes "8".
-            sb.Replace("${P}", intendedPadding.ToString());
+            sb.Replace("${P}", intendedPadding.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
-            // With no background image, "${backgroundImagePath}" is replaced by an empty string
-            // rather than left in the CSS.
-            if (backgroundImageID != 0)
+            // With no background image, or none found for its ID, "${backgroundImagePath}" is
+            // replaced by an empty string rather than left in the CSS.
+            if (backgroundImageID != 0 && BackgroundImage != null)
             {
                 // The tick count makes the URL different on every call, so the web view fetches
-                // the file again instead of reusing a cached copy. BackgroundImage is null when
-                // its lookup finds nothing.
+                // the file again instead of reusing a cached copy.
                 backgroundImageResourcePath = $"'{BackgroundImage.FilePath}?{DateTime.UtcNow.Ticks}'";
             }
 
