@@ -121,13 +121,13 @@ public class LocationAPI : IJSInvokeable
 
     /// <summary>
     /// Both strings must be non-empty to be used; if only one is supplied, both are ignored and the
-    /// current location is used. Parsing follows the device culture.
+    /// current location is used. Parsing is culture-invariant (a dot before the decimals).
     /// </summary>
     private async Task<LocationData?> CreateLocation(string? longitude = null, string? latitude = null)
     {
         if(!String.IsNullOrEmpty(longitude) && !String.IsNullOrEmpty(latitude))
         {
-            if(!double.TryParse(longitude, out double lng) || !double.TryParse(latitude, out double lat))
+            if(!double.TryParse(longitude, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double lng) || !double.TryParse(latitude, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double lat))
                 throw new JSException(ErrorType.InvalidCoordinates);
 
             return new LocationData(lng, lat);
