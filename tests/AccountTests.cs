@@ -164,5 +164,70 @@ namespace Tests
             Assert.Equal(1, notifier.DownloadPercentage);
             Assert.Equal(2, notifier.FailedResources.Count);
         }
+
+        [Fact]
+        public async Task ASyncStillUnauthorizedAfterARenewalRetriesOnceAndSignsOut()
+        {
+            await TestApp.StartApp();
+            Assert.True(await Authentication.SignIn(User, Password));
+            var renewed = XMLUtil.SerializeObject(Authentication.Subscriber);
+            var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            port.Start();
+            var number = ((System.Net.IPEndPoint)port.LocalEndpoint).Port;
+            port.Stop();
+            // A server that renews the token but keeps refusing the account sync.
+            using var server = new System.Net.HttpListener();
+            server.Prefixes.Add($"http://+:{number}/");
+            server.Start();
+            var syncs = 0;
+            _ = Task.Run(async () =>
+            {
+                while (server.IsListening)
+                {
+                    var context = await server.GetContextAsync();
+                    if (context.Request.Url.AbsolutePath.EndsWith("accountSync")) { Interlocked.Increment(ref syncs); context.Response.StatusCode = 401; }
+                    else if (context.Request.Url.AbsolutePath.EndsWith("authenticate")) context.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(renewed));
+                    context.Response.Close();
+                }
+            });
+            var real = Environment.GetEnvironmentVariable("STUB_SERVER_URL");
+            Environment.SetEnvironmentVariable("STUB_SERVER_URL", $"http://127.0.0.1:{number}");
+            try
+            {
+                await Assert.ThrowsAsync<CommunicationErrorException>(() => Authentication.Sync().WaitAsync(TimeSpan.FromSeconds(20)));
+                Assert.Equal(2, syncs);
+                Assert.False(Authentication.Authenticated);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("STUB_SERVER_URL", real);
+                await Authentication.SignOut();
+            }
+        }
+
+        [Fact]
+        public async Task ADownloadCancelledAndAskedForAgainBeforeItRanEndsBothRequests()
+        {
+            await TestApp.StartApp();
+            var premium = new Resource { resourceID = -3, resourceUUID = "r-505-premium", fileName = "premium.html", bites = App.model.Resources.GetObjectByID(505L).bites };
+            // Downloads that wait keep every slot of the queue busy, so the first request is still queued when cancelled.
+            var gate = new TaskCompletionSource();
+            for (var i = 0; i < AppSettings.ParallelDownloadMax; i++)
+                PriorityTaskQueue.Enqueue(new Task(() => gate.Task.Wait()), false);
+
+            var first = premium.DownloadResources();
+            premium.CancelDownload();
+            var second = premium.DownloadResources();
+            gate.SetResult();
+            try
+            {
+                await Task.WhenAll(first, second).WaitAsync(TimeSpan.FromSeconds(30));
+                Assert.Equal(FileDownloadStatus.Completed, premium.FileDownloadStatus);
+            }
+            finally
+            {
+                premium.DeleteResource();
+            }
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using GalreBex;
 using Serilog;
@@ -185,6 +186,91 @@ namespace Tests
             {
                 if (connected)
                     await UiThread.Instance.Run(() => webView.Handler = null);
+            }
+        }
+
+        [Fact]
+        public async Task AFailedOverwritingDownloadKeepsTheFileItWouldHaveReplaced()
+        {
+            await TestApp.StartApp();
+            var pages = Environment.GetEnvironmentVariable("STUB_SERVER_URL") + "/pages/";
+
+            var saved = await Ask("comms.downloadFile?fileName=kept.html&url=" + Uri.EscapeDataString(pages + "browser.html"));
+            var path = Regex.Match(saved, "\"([^\"]*kept.html)\"").Groups[1].Value;
+            var content = File.ReadAllText(path);
+            Assert.NotEmpty(content);
+
+            Assert.EndsWith(", true);", await Ask("comms.downloadFile?fileName=kept.html&overwrite=true&url=" + Uri.EscapeDataString(pages + "missing.html")));
+            Assert.Equal(content, File.ReadAllText(path));
+        }
+
+        [Fact]
+        public async Task DottedNumbersReadTheSameInACommaCulture()
+        {
+            await TestApp.StartApp();
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.StartsWith("Mimetra.resolveRequest(\"r1\", 876.2", await Ask("device.location.calculateDistance?startLongitude=13.4&startLatitude=52.5&endLongitude=2.35&endLatitude=48.86"));
+
+                var colors = new ColorManager();
+                Assert.Equal("#1F3A5F", colors.FromRGBA("#1F3A5F").ToArgbHex());
+                Assert.Equal("#B2B2B2", colors.FromRGBA("rgba(100,100,100,0.5)").ToArgbHex());
+
+                var css = App.model.TileStyles.GetObjectByID(0L).ParsedCSS(1.5);
+                Assert.Contains("(50vw - 1.5vw)", css);
+                Assert.Contains(".defaultTileStyle.tile { background-color: #32D0D1;", css);
+                Assert.Equal(".t{background:url();}", new TileStyle { cssBlock = ".t{background:url(${backgroundImagePath});}", backgroundImageID = 9999 }.ParsedCSS(1.5));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public async Task InDarkModeAMissingColourFallsBackToItsDefaultInvertedOnce()
+        {
+            await TestApp.StartApp();
+            TestApp.NewDatabase();
+            try
+            {
+                var colors = new ColorManager { InDarkMode = true };
+
+                Assert.Equal("#FFFFFF", colors.DefaultDark.ToArgbHex());
+                Assert.Equal("#FFFFFF", colors.DefaultText.ToArgbHex());
+                Assert.Equal("#FFFFFF", colors.MenuText.ToArgbHex());
+                Assert.Equal("#000000", colors.DefaultBackground.ToArgbHex());
+
+                var color = new MimetraColor { colorID = 1, hexValue = "#1F3A5F" };
+                color.MergeUpdate(new MimetraColor { colorID = 1, hexValue = "nothex" });
+                Assert.True(color.ParseFailed);
+            }
+            finally
+            {
+                Database.InitializeNewDatabase(AppSettings.DatabaseFilePath);
+            }
+        }
+
+        [Fact]
+        public async Task APushWithALastSyncDateButNoActionIsRegistered()
+        {
+            await TestApp.StartApp();
+            var sink = new Sink();
+            var previous = Log.Logger;
+            Log.Logger = new LoggerConfiguration().WriteTo.Sink(sink).WriteTo.Logger(previous).CreateLogger();
+            try
+            {
+                OneSignalSDK.DotNet.OneSignal.Default.RaiseOpened(new OneSignalSDK.DotNet.Core.Notification
+                {
+                    additionalData = new Dictionary<string, object> { ["lastSyncDate"] = "2000-01-01 00:00:00" }
+                });
+                Assert.Contains(sink.Events, e => e.MessageTemplate.Text == "LaunchManager.RegisterNotification(, 2000-01-01 00:00:00)");
+            }
+            finally
+            {
+                Log.Logger = previous;
             }
         }
     }
