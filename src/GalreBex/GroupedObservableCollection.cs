@@ -25,7 +25,7 @@ namespace GalreBex
         Func<K, bool> CurrentFilter;
 
         /// <summary>
-        /// The key objects originally instantiated in the ObservableCollection, used to filter and recall groups if necessary.
+        /// The key objects originally instantiated in the ObservableCollection, then those of groups created later, used to filter and recall groups if necessary.
         /// </summary>
         K[] OriginalOrdering;
 
@@ -159,9 +159,10 @@ namespace GalreBex
             { // The key does not exist, we have to add a new collection
                 key = new KeyGrouping<K, T>(grpkey);
                 KeyGroups.Add(grpkey, key);
+                // The key joins the end of OriginalOrdering, so Filter hides and shows it too.
+                OriginalOrdering = OriginalOrdering.Append(grpkey).ToArray();
                 // A new group is always registered in KeyGroups but shown only if the current
-                // filter allows it. It is appended at the end, not at a position from
-                // OriginalOrdering.
+                // filter allows it. It is appended at the end, as in OriginalOrdering.
                 if (CurrentFilter == null || CurrentFilter(grpkey))
                     base.Add(key);
             }
@@ -411,12 +412,13 @@ namespace GalreBex
             if (fromGroup != toGroup)
             {
                 // The list is enumerated later on the main thread, so changes to it before then
-                // are seen. An item not found in fromGroup is still added to toGroup.
+                // are seen; it is copied first, as it may be a selection taken from fromGroup. An
+                // item not found in fromGroup is still added to toGroup.
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     lock (EditLock)
                     {
-                        foreach (var item in objectListToRemove)
+                        foreach (var item in objectListToRemove.ToList())
                         {
                             try
                             {
