@@ -131,8 +131,8 @@ namespace GalreBex
                     statusLabel.Text = statusStr;
                     progBar.Progress = prog;
                     percentLabel.Text = progressStr;
-                    // The handlers are also added in OnAppearing. If both run for the same tile
-                    // without OnDisappearing in between, each event reaches this cell twice.
+                    // The handlers are also added in OnAppearing, which removes them first, so
+                    // each event reaches this cell once.
                     tile.LinkedContent.BlobResource.ProgressChanged += UpdateProgress;
                     tile.LinkedContent.BlobResource.StatusChanged += UpdateStatus;
                 } catch (Exception ex)
@@ -213,6 +213,8 @@ namespace GalreBex
                 statusLabel.Text = statusStr;
                 progBar.Progress = prog;
                 percentLabel.Text = progressStr;
+                tile.LinkedContent.BlobResource.ProgressChanged -= UpdateProgress;
+                tile.LinkedContent.BlobResource.StatusChanged -= UpdateStatus;
                 tile.LinkedContent.BlobResource.ProgressChanged += UpdateProgress;
                 tile.LinkedContent.BlobResource.StatusChanged += UpdateStatus;
             }
@@ -422,8 +424,8 @@ namespace GalreBex
             try
             {
                 // The filter and ItemsSource assignment run on the main thread, as they change what
-                // the list shows. The try/catch only covers posting the action, so an exception
-                // thrown inside it never reaches the catch below.
+                // the list shows. Both callers are on the main thread, where the action runs at
+                // once, so an exception thrown inside it reaches the catch below.
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     StatusManager.Downloads.Filter(shouldShow);
@@ -447,6 +449,14 @@ namespace GalreBex
             NavHelper.TrackNavigation(this);
 
             base.OnAppearing();
+        }
+
+        protected override void OnParentSet()
+        {
+            base.OnParentSet();
+            // A page taken off the navigation stack is not shown again.
+            if (Parent == null)
+                StatusManager.Release();
         }
 
         private void TriggerBack()
@@ -503,16 +513,15 @@ namespace GalreBex
                         {
                             tileList = new List<Tile>();
                             ResourceTileCache.Add(r, tileList);
+
+                            // The total is only added to here, once per resource.
+                            statusTracker.TotalBites += r.bites;
+                            // Subscribing once per resource means TriggerMove moves that resource's
+                            // whole tile list once.
+                            r.StatusChanged += TriggerMove;
                         }
                         tileList.Add(tile);
                         Downloads.Add(tile);
-
-                        // The total is only added to here, once per tile. A resource shared by two
-                        // tiles therefore adds its bites twice.
-                        statusTracker.TotalBites += r.bites;
-                        // Subscribing per tile means a shared resource fires TriggerMove once per
-                        // tile. Each call moves that resource's whole tile list.
-                        r.StatusChanged += TriggerMove;
                     }
                 }
             }
@@ -523,10 +532,10 @@ namespace GalreBex
         }
 
         // Release our listeners on the Downloads to prevent memory leaks
-        ~DownloadStatusManager()
+        public void Release()
         {
-            // The finalizer runs only after nothing references this manager. While the resources
-            // still hold TriggerMove, they keep it reachable.
+            // Called when the page leaves the navigation stack. While the resources still hold
+            // TriggerMove, they keep this manager, its page and its cells reachable.
             foreach (Tile tile in ContentTiles)
                 if (tile.LinkedContent?.BlobResource != null)
                     tile.LinkedContent.BlobResource.StatusChanged -= TriggerMove;
