@@ -172,7 +172,8 @@ public class ExtendedProgressBar : ProgressBar, IDisposable
         }
 
         _ = Task.Run(CheckCompletion);
-        return CurrentAnimation;
+        // An auto bar given its first value before any timer tick has no animation yet.
+        return CurrentAnimation ?? Task.CompletedTask;
     }
 
     public Task ProgressTo(double goalPercentage, uint specificFrameTime)
