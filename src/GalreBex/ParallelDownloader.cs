@@ -239,13 +239,13 @@ namespace GalreBex
             {
                 // Each terminal status is counted once, because unsubscribing right after stops
                 // repeat events.
-                --NumIncomplete;
+                Interlocked.Decrement(ref NumIncomplete);
                 r.StatusChanged -= OnStatusChanged;
                 r.ProgressChanged -= OnProgressChanged;
 
                 if (r.FileDownloadStatus != FileDownloadStatus.Completed)
                 {
-                    TotalBiteSize -= r.bites;
+                    lock (IncrementLock) TotalBiteSize -= r.bites;
                     IncrementTotalDownloaded(0 - r.TotalBitesDownloaded);
                     FailedResources.Add(r);
                 }
@@ -283,9 +283,9 @@ namespace GalreBex
 
             foreach (ProgressNotifier nextNotifier in ordereredNotifiers)
             {
-                // Each continuation returns the next notifier's Task without unwrapping it, so the
-                // result finishes when that task is handed back, not when its downloads finish.
-                result = result.ContinueWith(task => nextNotifier.Task);
+                // Each continuation returns the next notifier's Task, unwrapped, so the result
+                // finishes when its downloads finish.
+                result = result.ContinueWith(task => nextNotifier.Task).Unwrap();
             }
             return result;
         }
