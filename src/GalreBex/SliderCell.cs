@@ -5,14 +5,15 @@ namespace GalreBex
     public class SliderCell : SettingCell
     {
         /// <summary>
-        /// Handlers are wrapped so the sender is this cell, which means remove passes the unwrapped
-        /// delegate and never detaches the one that was added.
+        /// Handlers are kept here and raised with this cell as the sender, so remove detaches the
+        /// one that was added.
         /// </summary>
         public event EventHandler<ValueChangedEventArgs> ValueChanged
         {
-            add { Control.ValueChanged += (sender, e) => value(this, e); }
-            remove { Control.ValueChanged -= value; }
+            add { _ValueChanged += value; }
+            remove { _ValueChanged -= value; }
         }
+        private EventHandler<ValueChangedEventArgs> _ValueChanged;
 
         public string CurrentValueString { get { return CurrentLabel.Text; } private set { Device.BeginInvokeOnMainThread(() => CurrentLabel.Text = value); } }
         public double CurrentValue { get { return Control.Value; } set { Device.BeginInvokeOnMainThread(() => Control.Value = value); } }
@@ -62,6 +63,7 @@ namespace GalreBex
             };
 
             // Subscribing in the constructor keeps the label in step with every slider move.
+            Control.ValueChanged += (sender, e) => _ValueChanged?.Invoke(this, e);
             ValueChanged += OnValueChanged;
             TextLayout.Children.Add(Control);
             TextLayout.Children.Add(CurrentLabel);
