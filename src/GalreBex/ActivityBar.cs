@@ -35,9 +35,9 @@ public class ActivityBar : Microsoft.Maui.Controls.AbsoluteLayout
 
     public bool IsRunning
     {
-        // Running means a canceller exists and has not been cancelled; before the first start the
-        // value is false.
-        get => Canceller?.IsCancellationRequested == false;
+        // Running means a start waits for layout, or a canceller exists and has not been
+        // cancelled; before the first start the value is false.
+        get => StartOnLayout || Canceller?.IsCancellationRequested == false;
         set
         {
             if (value != IsRunning)
@@ -63,11 +63,11 @@ public class ActivityBar : Microsoft.Maui.Controls.AbsoluteLayout
         else if (Animation.IsCompleted || Canceller.IsCancellationRequested)
         {
             Canceller = new();
-            Animation = Animate();
+            Animation = Animate(Canceller);
         }
     }
 
-    Task Animate() => Device.RunOnMainThread(async () =>
+    Task Animate(CancellationTokenSource canceller) => Device.RunOnMainThread(async () =>
     {
         try
         {
@@ -78,7 +78,7 @@ public class ActivityBar : Microsoft.Maui.Controls.AbsoluteLayout
             // moves 20 units per step.
             double StepSize = Width / (700 / StepTime);
 
-            while (!Canceller.IsCancellationRequested)
+            while (!canceller.IsCancellationRequested)
             {
                 // Each pass starts fully off the left edge and runs until the image has passed the
                 // right edge.
@@ -118,6 +118,7 @@ public class ActivityBar : Microsoft.Maui.Controls.AbsoluteLayout
 
     void Stop()
     {
+        StartOnLayout = false;
         Canceller?.Cancel();
     }
 
