@@ -31,7 +31,7 @@ namespace GalreBex
                 var output = $"1. {attributes[0]}";
                 for (var i = 1; i < attributes.Length; i++)
                 {
-                    output += $"\n{i}. {attributes[i]}";
+                    output += $"\n{i + 1}. {attributes[i]}";
                 }
                 return output;
             }

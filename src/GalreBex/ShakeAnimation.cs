@@ -26,7 +26,7 @@ namespace GalreBex
 
             while (numberOfShakes > 0)
             {
-                await element.TranslateTo(0 + shakeWidth, 0, 80);
+                await element.TranslateTo(0 + shakeWidth, 0, (uint)timePerShake);
                 shakeWidth = (shakeWidth - decrement) * -1;
                 decrement = decrement * -1;
                 numberOfShakes--;
