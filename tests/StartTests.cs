@@ -67,8 +67,9 @@ namespace Tests
                 picture.FileDownloadStatus = FileDownloadStatus.Completed;
                 Assert.Equal(rows, Rows());
 
-                await App.Navigation.PushAsync(page, false);
-                await App.Navigation.PopAsync(false);
+                var navigation = new NavigationPage(new ContentPage());
+                await navigation.PushAsync(page, false);
+                await navigation.PopAsync(false);
                 picture.FileDownloadStatus = FileDownloadStatus.Downloading;
                 var followed = downloads.CountKeyGroup(FileDownloadStatus.Downloading);
                 picture.FileDownloadStatus = FileDownloadStatus.Completed;
