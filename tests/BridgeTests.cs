@@ -181,6 +181,9 @@ namespace Tests
                 page.CallInterface("jsBridge", "invokeRequest", "w1", "getErrorMessage?code=E0016");
 
                 await Until(() => page.Scripts.Contains("Mimetra.resolveRequest(\"w1\", \"The purchase failed.\", false);"));
+
+                // A window the page opens on its own address loads in a popup view of its own.
+                Assert.True(await UiThread.Instance.Run(() => Task.FromResult(page.OpenWindow(page.Url))));
             }
             finally
             {
@@ -248,25 +251,6 @@ namespace Tests
             finally
             {
                 CultureInfo.CurrentCulture = culture;
-            }
-        }
-
-        [Fact]
-        public async Task AWindowThePageOpensOnItsOwnAddressLoadsThere()
-        {
-            await TestApp.StartApp();
-            var webView = await UiThread.Instance.Run(() => Task.FromResult(((TilePage)NavHelper.CurrentDisplayedPage()).WebView));
-            var connected = webView.Handler == null;
-            await UiThread.Instance.Run(() => Launch.Connect(webView));
-            var page = (Android.Webkit.WebView)webView.Handler.PlatformView;
-            try
-            {
-                Assert.True(await UiThread.Instance.Run(() => Task.FromResult(page.OpenWindow(page.Url))));
-            }
-            finally
-            {
-                if (connected)
-                    await UiThread.Instance.Run(() => webView.Handler = null);
             }
         }
 
