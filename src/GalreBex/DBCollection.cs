@@ -149,7 +149,7 @@ namespace GalreBex
 					// reader's conversion for that type.
 					else if (property.PropertyType.IsValueType)
 					{
-						property.SetValue(_returnedObject, typeof(SqliteDataReader).GetMethod(nameof(SqliteDataReader.GetFieldValue)).MakeGenericMethod(Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType).Invoke(reader, new object[] { ordinal }));
+						property.SetValue(_returnedObject, reader.GetFieldValue(ordinal, property.PropertyType));
 					}
 					else
 					{

@@ -142,7 +142,7 @@ namespace GalreBex
                         // Other value types, nullable or not (int?, DateTime, Guid, decimal, float,
                         // short...), are read back with the reader's conversion for that type.
                         else if (propertyInfo.PropertyType.IsValueType)
-                            propertyInfo.SetValue(this, row.IsDBNull(row.GetOrdinal(fieldName)) ? null : typeof(SqliteDataReader).GetMethod(nameof(SqliteDataReader.GetFieldValue)).MakeGenericMethod(Nullable.GetUnderlyingType(propertyInfo.PropertyType) ?? propertyInfo.PropertyType).Invoke(row, new object[] { row.GetOrdinal(fieldName) }));
+                            propertyInfo.SetValue(this, row.IsDBNull(row.GetOrdinal(fieldName)) ? null : row.GetFieldValue(row.GetOrdinal(fieldName), propertyInfo.PropertyType));
                         else
                         {
                             Logger.Error("Reflection Error: (" + TableName + "->CreateObject()): typeof(" + fieldName + ") == " + propertyInfo.PropertyType + " not accounted for...");

@@ -1,3 +1,5 @@
+using Microsoft.Data.Sqlite;
+
 namespace GalreBex
 {
     public static class TypeExtensions
@@ -16,6 +18,18 @@ namespace GalreBex
         public static IEnumerable<T> Concat<T>(this IEnumerable<T> source, T item)
         {
             return source.Append(item);
+        }
+    }
+
+    public static class ReaderExtensions
+    {
+        /// <summary>
+        /// The column's value read with the reader's own conversion to the type, or to the type
+        /// under a Nullable.
+        /// </summary>
+        public static object GetFieldValue(this SqliteDataReader reader, int ordinal, Type type)
+        {
+            return typeof(SqliteDataReader).GetMethod(nameof(SqliteDataReader.GetFieldValue)).MakeGenericMethod(Nullable.GetUnderlyingType(type) ?? type).Invoke(reader, new object[] { ordinal });
         }
     }
 
