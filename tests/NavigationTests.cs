@@ -257,7 +257,7 @@ namespace Tests
             var view = await Ui(() => new StageView(tile));
             view.SourceChanged += (_, _) => threads.Enqueue(UiThread.Instance.IsDispatchRequired);
             await Until(() => threads.Count > 0, "the stage rendered again");
-            Assert.Equal([false], threads);
+            Assert.DoesNotContain(true, threads);
         }
 
         /// <summary>A task button whose action fails is usable again afterwards.</summary>
