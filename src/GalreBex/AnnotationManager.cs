@@ -44,13 +44,13 @@ public class AnnotationManager : MutableDBCollection<Annotation>
     }
     public void Delete(object anno)
     {
-        var anno2 = anno as Annotation;
+        var annotation = anno as Annotation;
         // Accepts either a note or its ID.
-        if (anno2 is null)
+        if (annotation is null)
         {
-            anno2 = GetObjectByID(anno, false);
+            annotation = GetObjectByID(anno, false);
         }
-        DeleteObject(anno2);
+        DeleteObject(annotation);
     }
 
     public void SaveFromJS(string jsonString)

@@ -432,9 +432,9 @@ namespace GalreBex
             return Tiles.GetTileByUUID(tileUUID);
         }
 
-        public Tile GetTileByID(object tileUUID, bool returnNullForMissing = false)
+        public Tile GetTileByID(object tileID, bool returnNullForMissing = false)
         {
-            return Tiles.GetObjectByID(tileUUID, returnNullForMissing);
+            return Tiles.GetObjectByID(tileID, returnNullForMissing);
         }
 
         public IEnumerable<Tile> GetAllTiles()

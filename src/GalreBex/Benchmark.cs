@@ -38,15 +38,15 @@ namespace GalreBex
 		/// </summary>
 		public static void Pause(string id)
 		{
-			Tuple<Stopwatch, long>? stopwatch = GetBenchmark(id);
+			Tuple<Stopwatch, long>? benchmark = GetBenchmark(id);
 
-			if(stopwatch != null)
+			if(benchmark != null)
 			{
-				Stopwatch timer = stopwatch.Item1;
+				Stopwatch timer = benchmark.Item1;
 				timer.Stop();
 
 				// Store elapsed time so it doesn't get overwritten later
-				activeBenchmarks[id] = new(timer, stopwatch.Item2 + timer.ElapsedMilliseconds);
+				activeBenchmarks[id] = new(timer, benchmark.Item2 + timer.ElapsedMilliseconds);
 			}
 		}
 
@@ -99,8 +99,8 @@ namespace GalreBex
 
 		private static Tuple<Stopwatch, long>? GetBenchmark(string id)
 		{
-			activeBenchmarks.TryGetValue(id, out Tuple<Stopwatch, long>? stopwatch);
-			return stopwatch;
+			activeBenchmarks.TryGetValue(id, out Tuple<Stopwatch, long>? benchmark);
+			return benchmark;
 		}
 	}
 }

@@ -68,12 +68,12 @@ namespace GalreBex
 			Cache.RemoveCachedObject(objId);
 		}
 
-		protected virtual Dictionary<object, HashSet<T>> GetIntegralCache(string propertyName)
+		protected virtual Dictionary<object, HashSet<T>> GetObjectCache(string propertyName)
 		{
 			return Cache.GetObjectCache(propertyName);
 		}
 
-		protected virtual Dictionary<long, HashSet<T>> GetObjectCache(string propertyName)
+		protected virtual Dictionary<long, HashSet<T>> GetIntegralCache(string propertyName)
 		{
 			return Cache.GetIntegralCache(propertyName);
 		}
@@ -540,7 +540,7 @@ namespace GalreBex
 				var columnNamesStr = string.Join(", ", FieldNames);
 				// Example: FieldNames [ID, Name] produces the column list "ID, Name" and the
 				// parameter list "@ID, @Name".
-				var pinnedColumnNamesStr = "@" + string.Join(", @", FieldNames);
+				var parameterNamesStr = "@" + string.Join(", @", FieldNames);
 				var sqlParameters = new SqliteParameter[FieldNames.Count];
 				foreach (var fieldName in FieldNames)
 				{
@@ -561,7 +561,7 @@ namespace GalreBex
 				}
 				// INSERT OR REPLACE writes the full row. If a row with that key exists, it is
 				// deleted and then inserted again.
-				Database.ExecuteNonQuery($"INSERT OR REPLACE INTO {TableName}({columnNamesStr}) values ({pinnedColumnNamesStr})", sqlParameters);
+				Database.ExecuteNonQuery($"INSERT OR REPLACE INTO {TableName}({columnNamesStr}) values ({parameterNamesStr})", sqlParameters);
 			}
 			catch (Exception e)
 			{

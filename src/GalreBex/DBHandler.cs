@@ -209,11 +209,11 @@ namespace GalreBex
             try
             {
                 int i = 0;
-                string queryIntroducer = string.Empty;
+                string columnNamesStr = string.Empty;
                 string queryParameters = string.Empty;
                 SqliteParameter[] parameters = new SqliteParameter[this.FieldNames.Count];
 
-                queryIntroducer = string.Join(", ", this.FieldNames);
+                columnNamesStr = string.Join(", ", this.FieldNames);
                 // For fields {a, b} this gives "@a, @b", in the same HashSet order as the column
                 // list built from it on the line above.
                 queryParameters = "@" + string.Join(", @", this.FieldNames);
@@ -237,7 +237,7 @@ namespace GalreBex
                     i++;
                 }
 
-                Database.ExecuteNonQuery("INSERT OR REPLACE INTO " + TableName + " (" + queryIntroducer + ") VALUES( " + queryParameters + ")", parameters);
+                Database.ExecuteNonQuery("INSERT OR REPLACE INTO " + TableName + " (" + columnNamesStr + ") VALUES( " + queryParameters + ")", parameters);
             }
             catch (Exception ex)
             {

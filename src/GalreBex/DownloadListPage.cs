@@ -95,7 +95,7 @@ namespace GalreBex
                         progBar
                     },
             };
-            var mainThing = new StackLayout
+            var cellLayout = new StackLayout
             {
                 BackgroundColor = App.model.Colors.ListPageBackground,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -105,7 +105,7 @@ namespace GalreBex
                 Spacing = 0
             };
 
-            View = mainThing;
+            View = cellLayout;
         }
 
         protected override void OnBindingContextChanged()

@@ -10,12 +10,12 @@ namespace GalreBex
             // Set before InitializeView, which copies the template into the list view.
             dataTemplate = new DataTemplate(typeof(FavListViewCell));
 
-            var Title = "Search Favourites";
+            var SearchPlaceholder = "Search Favourites";
         
             TileNavigator += (Tile t) => t;
             SearchableField += (Tile t) => t.SearchString;
             
-            InitializeView(Title);
+            InitializeView(SearchPlaceholder);
 		}
 
 		protected override IEnumerable<Tile> GetRefreshContent()

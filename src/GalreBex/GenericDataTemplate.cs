@@ -43,10 +43,10 @@ namespace GalreBex
 
             // GetProperties returns only public instance properties; read-only ones are included
             // as well.
-            var writableProperties = typeof(T).GetProperties();
+            var properties = typeof(T).GetProperties();
             int relativeRow = 0;
 
-            foreach (PropertyInfo propInfo in writableProperties)
+            foreach (PropertyInfo propInfo in properties)
             {
                 // Properties holding another DBObject are skipped and only logged, so nested
                 // objects get no row.

@@ -154,19 +154,19 @@ namespace GalreBex
             // Callers such as Add(T, K) and Remove(T, K) pass keys that are already aggregated, so
             // the rule is applied twice and must give the same result on an aggregated key.
             grpkey = AggregateKey(grpkey);
-            KeyGrouping<K, T> key;
-            if (!this.KeyGroups.TryGetValue(grpkey, out key))
+            KeyGrouping<K, T> grouping;
+            if (!this.KeyGroups.TryGetValue(grpkey, out grouping))
             { // The key does not exist, we have to add a new collection
-                key = new KeyGrouping<K, T>(grpkey);
-                KeyGroups.Add(grpkey, key);
+                grouping = new KeyGrouping<K, T>(grpkey);
+                KeyGroups.Add(grpkey, grouping);
                 // The key joins the end of OriginalOrdering, so Filter hides and shows it too.
                 OriginalOrdering = OriginalOrdering.Append(grpkey).ToArray();
                 // A new group is always registered in KeyGroups but shown only if the current
                 // filter allows it. It is appended at the end, as in OriginalOrdering.
                 if (CurrentFilter == null || CurrentFilter(grpkey))
-                    base.Add(key);
+                    base.Add(grouping);
             }
-            return key;
+            return grouping;
         }
 
         // returns null if the whole group doesn't exist

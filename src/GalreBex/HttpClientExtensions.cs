@@ -97,11 +97,11 @@ namespace GalreBex
         /// </summary>
         private static async Task<bool> Ping(this HttpClient client, string path)
         {
-            using (var cancellationToken = new System.Threading.CancellationTokenSource())
+            using (var cancellationTokenSource = new System.Threading.CancellationTokenSource())
             {
-                cancellationToken.CancelAfter(2000);
+                cancellationTokenSource.CancelAfter(2000);
                 try{
-                    var pingResponse = await client.GetAsync(path, cancellationToken.Token);
+                    var pingResponse = await client.GetAsync(path, cancellationTokenSource.Token);
                     return pingResponse.StatusCode == System.Net.HttpStatusCode.OK;
                 }
                 catch(Exception)

@@ -414,9 +414,9 @@ namespace GalreBex
 
     static class HttpRequestTypeExtensions
     {
-        public static HttpMethod ToHttpMethod(this HttpRequestType s1)
+        public static HttpMethod ToHttpMethod(this HttpRequestType requestType)
         {
-            return new HttpMethod(s1.ToString());
+            return new HttpMethod(requestType.ToString());
         }
     }
 }

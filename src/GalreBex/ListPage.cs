@@ -179,8 +179,8 @@ namespace GalreBex
                 {
                     if (listView.SelectedItem != null && e.SelectedItem is T)
                     {
-                        var item1 = (T)e.SelectedItem;
-                        if (TileNavigator(item1) is Tile tile)
+                        var item = (T)e.SelectedItem;
+                        if (TileNavigator(item) is Tile tile)
                         {
                             _ = Task.Run(() => NavHelper.NavTo(tile, false, true));
                         }

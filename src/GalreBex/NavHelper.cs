@@ -364,13 +364,13 @@ namespace GalreBex
                         // The first modal requires a TilePage whose content is a RefreshView. That
                         // inner content is moved into a ModalPage wrapped in a NavigationPage, and
                         // it must be detached from its old parent first.
-                        var tiletemp = ((TilePage)newPage).Content;
+                        var refreshLayout = ((TilePage)newPage).Content;
                         ((TilePage)newPage).Content = null;
 
-                        var refresh = ((RefreshView)tiletemp).Content;
-                        ((RefreshView)tiletemp).Content = null;
+                        var tileView = ((RefreshView)refreshLayout).Content;
+                        ((RefreshView)refreshLayout).Content = null;
 
-                        ModalPage modalPage = new(true) { Content = refresh };
+                        ModalPage modalPage = new(true) { Content = tileView };
                         NavigationPage navigationPage = new(modalPage);
 
                         _ = App.Navigation.PushModalAsync(navigationPage, animate);

@@ -8,11 +8,11 @@ namespace GalreBex
             // returns.
             dataTemplate = new DataTemplate(typeof(ListViewCell));
 
-            var title = "Search Newest";
+            var SearchPlaceholder = "Search Newest";
             TileNavigator += (Tile t) => t;
             SearchableField += (Tile t) => t.SearchString;
             
-            InitializeView(title);
+            InitializeView(SearchPlaceholder);
         }
 
         protected override IEnumerable<Tile> GetRefreshContent()

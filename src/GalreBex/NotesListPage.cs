@@ -7,11 +7,11 @@ namespace GalreBex
 			// Set before InitializeView. Notes use taller rows of 120.
 			this.dataTemplate = new DataTemplate(typeof(NoteViewCell));
 
-			string title = "Search Notes";
+			string SearchPlaceholder = "Search Notes";
 			TileNavigator += (Annotation n) => n.Tile;
 			SearchableField += (Annotation t) => t.SearchableString;
 
-			InitializeView(title);
+			InitializeView(SearchPlaceholder);
 		}
 
 		protected override IEnumerable<Annotation> GetRefreshContent()

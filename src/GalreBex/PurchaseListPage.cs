@@ -5,13 +5,13 @@ namespace GalreBex
         public PurchaseListPage() : base("Purchases", 80)
         {
             dataTemplate = new DataTemplate(typeof(ListViewCell));
-            var title = "Search Purchases";
+            var SearchPlaceholder = "Search Purchases";
             TileNavigator += (Tile t) => t;
             SearchableField += (Tile t) => t.SearchString;
             
             // filter false leaves the list empty until BuildListCollection runs on appearing or
             // pull-to-refresh.
-            InitializeView(title,false);
+            InitializeView(SearchPlaceholder,false);
             
            
             listView.IsPullToRefreshEnabled = true;

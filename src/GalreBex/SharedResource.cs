@@ -276,10 +276,10 @@ namespace GalreBex
 			// DistinctBy keeps only the first StageTile for each TileStyle, so a style shared by
 			// several tiles is emitted once. Children whose override points to the same style
 			// collapse into one block as well.
-			foreach (var tileStyle in this.Children.DistinctBy(o => o.TileStyle))
+			foreach (var stageTile in this.Children.DistinctBy(o => o.TileStyle))
 			{
 				output.AppendLine();
-				output.Append(tileStyle.TileStyle.ParsedCSS(this.StageStyle.tileSpacing));
+				output.Append(stageTile.TileStyle.ParsedCSS(this.StageStyle.tileSpacing));
 			}
 			output.AppendLine();
 			return output.ToString();

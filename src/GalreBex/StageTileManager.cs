@@ -24,8 +24,8 @@ namespace GalreBex
     {
       var query = $"SELECT * FROM {TableName} WHERE parentStageID = {stageID} ORDER BY sortOrder ASC";
       var stageTiles = RunQuery(query);
-      var tileUUIDs = stageTiles.Select(st => st.childTileID);
-      App.model.Tiles.GetObjectListByIDs(tileUUIDs);
+      var tileIDs = stageTiles.Select(st => st.childTileID);
+      App.model.Tiles.GetObjectListByIDs(tileIDs);
 
       return stageTiles;
     }

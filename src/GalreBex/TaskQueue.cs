@@ -137,9 +137,9 @@ namespace GalreBex
                         using (var cts = new CancellationTokenSource())
                         {
                             // Wait for timeout or new task.
-                            Task timeout = NewTasks;
+                            Task newTaskSignal = NewTasks;
                             Task delay = Task.Delay(KeepAliveTime, cts.Token);
-                            Task result = await Task.WhenAny(delay, timeout);
+                            Task result = await Task.WhenAny(delay, newTaskSignal);
                             if (result == delay)
                             {
                                 Logger.Information(Name + " TaskQueue Worker has Completed!");

@@ -53,9 +53,9 @@ namespace GalreBex
       return GetObjectByID(uuid);
     }
 
-    public virtual IEnumerable<Tile> GetTileListByUUIDs(IEnumerable<string> objectUUIDsToLoadOrig)
+    public virtual IEnumerable<Tile> GetTileListByUUIDs(IEnumerable<string> objectUUIDsToLoad)
     {
-      return GetObjectList(objectUUIDsToLoadOrig.ToArray());
+      return GetObjectList(objectUUIDsToLoad.ToArray());
     }
 
     public IEnumerable<Tile> GetAnnotatedTiles()

@@ -124,9 +124,9 @@ namespace GalreBex
             string percentString = (percentage * 100).ToString("f0") + "%";
 
             // Downloaded bytes are estimated from the fraction: 0.25 of 2,000,000 gives 500,000.
-            string b = StorageService.ConvertBitesToHumanReadable((long)(CurrentPercentage * TotalBites));
+            string downloaded = StorageService.ConvertBitesToHumanReadable((long)(CurrentPercentage * TotalBites));
             string total = StorageService.ConvertBitesToHumanReadable(TotalBites);
-            string labelStr = "Downloaded\n" + b + "/\n" + total;
+            string labelStr = "Downloaded\n" + downloaded + "/\n" + total;
 
             // Storage is queried and the percent text set only when the rounded percent changes;
             // otherwise only the downloaded label updates.
@@ -134,7 +134,7 @@ namespace GalreBex
             {
                 Microsoft.Maui.Controls.Device.BeginInvokeOnMainThread (() =>
                 {
-                    StorageUsedLabel.Text = "Device Storage\n" + GetFreeSpaceString();
+                    StorageUsedLabel.Text = "Device Storage\n" + GetUsedSpaceString();
                     PercentLabel.Text = percentString;
                     DownloadedLabel.Text = labelStr;                    
                 });
@@ -149,16 +149,16 @@ namespace GalreBex
             }
         }
 
-        private string GetFreeSpaceString()
+        private string GetUsedSpaceString()
         {
             // Without the service both values are 0, showing 0 of 0.
             long total = Microsoft.Maui.Controls.DependencyService.Get<IStorageService>()?.GetTotalSpace() ?? 0;
             long free = Microsoft.Maui.Controls.DependencyService.Get<IStorageService>()?.GetFreeSpace() ?? 0;
 
             // The first figure is used space, total minus free, not free space.
-            string converted_free = StorageService.ConvertBitesToHumanReadable(total - free);
+            string converted_used = StorageService.ConvertBitesToHumanReadable(total - free);
             string converted_total = StorageService.ConvertBitesToHumanReadable(total);
-            return converted_free + "/\n" + converted_total;
+            return converted_used + "/\n" + converted_total;
         }
     }
 }

@@ -133,9 +133,9 @@ namespace GalreBex.WebJSAPI {
                         await task;
 
                         //If this was a task with a result, unpack it into a JSResult
-                        var getResMth = task.GetType().GetProperty("Result", BindingFlags.Instance | BindingFlags.Public);
-                        if (getResMth != null) {
-                            var taskRes = getResMth.GetValue(task);
+                        var resultProperty = task.GetType().GetProperty("Result", BindingFlags.Instance | BindingFlags.Public);
+                        if (resultProperty != null) {
+                            var taskRes = resultProperty.GetValue(task);
                             return new JSResult(taskRes);
                         }
                     }

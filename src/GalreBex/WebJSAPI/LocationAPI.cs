@@ -52,15 +52,15 @@ public class LocationAPI : IJSInvokeable
                 break;
 
             case "openMap":
-                var loc2 = await CreateLocation(args["longitude"], args["latitude"]);
-                // Open and navigate return no result, and loc2/loc3 may be null if no current
+                var mapLocation = await CreateLocation(args["longitude"], args["latitude"]);
+                // Open and navigate return no result, and mapLocation/destination may be null if no current
                 // location could be found.
-                loc2.OpenInMap();
+                mapLocation.OpenInMap();
                 break;
 
             case "navigateTo":
-                var loc3 = await CreateLocation(args["longitude"], args["latitude"]);
-                loc3.NavigateTo();
+                var destination = await CreateLocation(args["longitude"], args["latitude"]);
+                destination.NavigateTo();
                 break;
 
             default:

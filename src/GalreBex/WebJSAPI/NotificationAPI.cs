@@ -84,13 +84,13 @@ public class NotificationAPI : IJSInvokeable
                 result = SendScheduled(args["title"]!, args["body"]!, scheduledTime.UtcDateTime).Id.ToJSResult();
                 break;
             case "sendRecurring":
-                var timeStr2 = args["time"];
+                var recurringTimeStr = args["time"];
                 var intervalStr = args["interval"];
 
-                if(String.IsNullOrEmpty(timeStr2) || String.IsNullOrEmpty(intervalStr))
+                if(String.IsNullOrEmpty(recurringTimeStr) || String.IsNullOrEmpty(intervalStr))
                     throw new JSException(ErrorType.MissingArgs);
 
-                if(!DateTimeOffset.TryParse(timeStr2, out var time))
+                if(!DateTimeOffset.TryParse(recurringTimeStr, out var time))
                     throw new JSException(ErrorType.InvalidDateTime);
 
                 // Enum.TryParse also accepts numeric strings, and is case-sensitive for names.
@@ -114,12 +114,12 @@ public class NotificationAPI : IJSInvokeable
                 CancelAll();
                 break;
             case "get":
-                var idStr2 = args["id"];
+                var getIdStr = args["id"];
 
-                if(String.IsNullOrEmpty(idStr2))
+                if(String.IsNullOrEmpty(getIdStr))
                     throw new JSException(ErrorType.MissingArgs);
 
-                if(!int.TryParse(idStr2, out var getID))//Don't get exception thrown for invalid id b/c we're returning a blank object if it doesn't exist.
+                if(!int.TryParse(getIdStr, out var getID))//Don't get exception thrown for invalid id b/c we're returning a blank object if it doesn't exist.
                     throw new JSException(ErrorType.InvalidIntegerFormat);
 
                 // Get may return null for an unknown id; MapAlarm passes that through as a null
