@@ -109,8 +109,7 @@ namespace GalreBex
 			// Rounds up to the first slot at or after now, e.g. 2.5 hours elapsed on an hourly
 			// alarm gives 3 intervals, FirstOccurrence plus 3 hours.
 			var intervalsElapsed = Math.Ceiling (timeElapsed.TotalMilliseconds / interval.TotalMilliseconds);
-			var next = FirstOccurrence + TimeSpan.FromMilliseconds (intervalsElapsed * interval.TotalMilliseconds);
-			return next;
+			return FirstOccurrence + TimeSpan.FromMilliseconds (intervalsElapsed * interval.TotalMilliseconds);
 		}
 	}
 }

@@ -30,8 +30,7 @@ public class AnnotationManager : MutableDBCollection<Annotation>
 
     public IEnumerable<string> GetAnnotatedTileUUIDs()
     {
-        var h = Cache.GetObjectCache("tileUUID");
-        return h.Select(kvp => (string)kvp.Key);
+        return Cache.GetObjectCache("tileUUID").Select(kvp => (string)kvp.Key);
     }
 
     public HashSet<Annotation> GetAnnotationsForTile(Tile tile)

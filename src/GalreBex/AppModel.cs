@@ -218,7 +218,7 @@ namespace GalreBex
                 await UserSettings.NotifyForCellularUseage();
             }
 
-            var resourceTree = TreeUtil.GetDownloadLevels((IDownloadable)GetHomeTile());
+            var resourceTree = TreeUtil.GetDownloadLevels(GetHomeTile());
             var endUserResrouces = GetAllHomeTiles()
                 .Concat<IDownloadable>(Resources.GetRequiredResources())
                 .Concat<IDownloadable>(NavHelper.CurrentDisplayedTile());
@@ -413,8 +413,7 @@ namespace GalreBex
         {
             // The offline model has nothing to download, so an empty notifier fills the load bar.
             SplashLoader.InjectLoadBar(new ProgressNotifier());
-            var appModel = new AppModel(null);
-            return appModel;
+            return new AppModel(null);
         }
 
         public Tile GetHomeTile()

@@ -93,8 +93,7 @@ namespace GalreBex
 
 		private static Stopwatch? GetTimer(string id)
 		{
-			Tuple<Stopwatch, long>? stopwatch = GetBenchmark(id);
-			return stopwatch?.Item1;
+			return GetBenchmark(id)?.Item1;
 		}
 
 		private static Tuple<Stopwatch, long>? GetBenchmark(string id)

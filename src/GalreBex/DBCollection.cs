@@ -129,13 +129,11 @@ namespace GalreBex
 					}
 					else if (property.PropertyType == typeof(DateTimeOffset) || property.PropertyType == typeof(DateTimeOffset?))
 					{
-						DateTimeOffset offset = DateTimeOffset.Parse(reader.GetString(ordinal));
-						property.SetValue(_returnedObject, offset);
+						property.SetValue(_returnedObject, DateTimeOffset.Parse(reader.GetString(ordinal)));
 					}
 					else if (property.PropertyType == typeof(TimeSpan) || property.PropertyType == typeof(TimeSpan?))
 					{
-						string timespan = reader.GetString(ordinal);
-						property.SetValue(_returnedObject, TimeSpan.Parse(timespan));
+						property.SetValue(_returnedObject, TimeSpan.Parse(reader.GetString(ordinal)));
 					}
 					else if (property.PropertyType.IsEnum)
 					{
@@ -236,11 +234,11 @@ namespace GalreBex
 					if (objectToReturn == null)
 					{
 						// if db schema doesn't have an Id == 0 default record for non-null foreign key fields, grab the next best default record
-						if (objectID is long LObjectId && System.Convert.ToInt64(LObjectId) != 0 && HasDefaultRecord)
+						if (objectID is long LObjectId && LObjectId != 0 && HasDefaultRecord)
 						{
 							return GetObjectList(new object[] { 0L }).FirstOrDefault();
 						}
-						else if (objectID is int IObjectId && System.Convert.ToInt32(IObjectId) != 0 && HasDefaultRecord)
+						else if (objectID is int IObjectId && IObjectId != 0 && HasDefaultRecord)
 						{
 							return GetObjectList(new object[] { 0L }).FirstOrDefault();
 						}
@@ -270,7 +268,7 @@ namespace GalreBex
 
 		public virtual List<T> GetObjectList(object[] objectIDsToLoad)
 		{
-			List<T> objectList = (List<T>)new List<T>();
+			List<T> objectList = new List<T>();
 			Dictionary<string, List<object>> unloadedIDsMap = new();
 			if (objectIDsToLoad.Any())
 				for (int i = objectIDsToLoad.Length - 1; i >= 0; i--)
@@ -300,8 +298,7 @@ namespace GalreBex
 				{
 					foreach (SqliteDataReader reader in Database.ExecuteQuery(query, queryParameters.ToArray()))
 					{
-						var t = CreateObject(reader);
-						objectList.Add(t);
+						objectList.Add(CreateObject(reader));
 					}
 				}
 				catch (Exception e)
@@ -341,7 +338,7 @@ namespace GalreBex
 
 		public List<long> GetAllObjectIDs()
 		{
-			List<long> objectList = (List<long>)new List<long>();
+			List<long> objectList = new List<long>();
 
 			try
 			{

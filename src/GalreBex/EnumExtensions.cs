@@ -41,9 +41,7 @@ namespace GalreBex
         public static string GetErrorCode(this ErrorType code)
         {
             // Pads to four digits, so 7 becomes "E0007"; values above 9999 produce longer codes.
-            var eCode = ((int)code).ToString("D4");
-
-            return "E" + eCode;
+            return "E" + ((int)code).ToString("D4");
         }
     }
 }

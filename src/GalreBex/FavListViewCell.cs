@@ -32,6 +32,6 @@ public class FavListViewCell : ListViewCell
         Tile tile = ((MenuItem)sender).CommandParameter as Tile;
         tile.ToggleFavourite();
 
-        ((ResultListView<Tile>)(object)this.Parent).ParentList.BuildListCollection();
+        ((ResultListView<Tile>)this.Parent).ParentList.BuildListCollection();
     }
 }

@@ -276,7 +276,6 @@ namespace GalreBex
                     {
                         try
                         {
-                            var item = this[i][j];
                             this[i].RemoveAt(j);
                             // Removing shifts the next item into index j, so j is stepped back to
                             // check it.

@@ -214,8 +214,7 @@ namespace GalreBex
             using (var stream = await GetStreamAsync())
             using (var reader = new StreamReader(stream, Encoding.UTF8, false, BUFFER_SIZE))
             {
-                string result = await reader.ReadToEndAsync();
-                return result;
+                return await reader.ReadToEndAsync();
             }
         }
 

@@ -83,7 +83,7 @@ namespace GalreBex
                 {
                     Margin = new Thickness(0),
                     VerticalOptions = LayoutOptions.Fill, HorizontalOptions = LayoutOptions.Fill,
-                    Padding = new Thickness(0, 0, (int)(40), 0)
+                    Padding = new Thickness(0, 0, 40, 0)
                 };
                 titleLayout.Add(new Label()
                 {

@@ -187,9 +187,7 @@ namespace GalreBex
         // get all records from the lists that are not yet uploaded to the external data source
         protected IEnumerable<T> GetUnsyncedObjects()
         {
-            var allObjects = GetAllObjects().Where(o => !o.synced);
-
-            return allObjects;
+            return GetAllObjects().Where(o => !o.synced);
         }
 
         /// <summary>

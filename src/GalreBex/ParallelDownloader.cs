@@ -182,15 +182,13 @@ namespace GalreBex
             if (PriorityDownload)
             {
                 double requiredThreshold;
-                double newEventThreshold;
                 foreach (Resource r in FlattenedResources)
                 {
                     // EventThreshold is lowered to about total/bites. Example: a 1 MB file in a 10
                     // MB set gets a threshold of 10, and a smaller existing value is kept.
                     requiredThreshold = ((1d / r.bites) * this.TotalBiteSize);
-                    newEventThreshold = requiredThreshold;
-                    if (r.EventThreshold > newEventThreshold)
-                        r.EventThreshold = newEventThreshold;
+                    if (r.EventThreshold > requiredThreshold)
+                        r.EventThreshold = requiredThreshold;
                 }
             }
         }

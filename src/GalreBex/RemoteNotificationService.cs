@@ -40,8 +40,6 @@ namespace GalreBex
         {
             try
             {
-                // Reads the body but does not use it.
-                var body = result.notification.body;
                 var additionalData = result.notification.additionalData;
 
                 AnalyticsService.TrackEvent(EventCategory.OpenedPushNotification, result.notification);

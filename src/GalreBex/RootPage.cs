@@ -33,8 +33,7 @@ public class RootPage : FlyoutPage
         NavigationPage.SetHasNavigationBar(Detail, detailPage.DisplayedTile.enableNavBar);
         NavigationPage.SetHasNavigationBar(detailPage, detailPage.DisplayedTile.enableNavBar);
 
-        var r = NavBarContainer.Navigation;
-        App.Navigation = r;
+        App.Navigation = NavBarContainer.Navigation;
         // Subscribed only after Detail exists, because Refresh touches the detail navigation bar.
         Authentication.AuthStateChanged += Refresh;
     }

@@ -386,8 +386,7 @@ namespace GalreBex
                     }
                     else
                     {
-                        var view = new OfflineView();
-                        await SetInternalContent(view);
+                        await SetInternalContent(new OfflineView());
                     }
                 }
                 else
@@ -427,8 +426,7 @@ namespace GalreBex
                                     }
                                     else
                                     {
-                                        var view = new GalreBex.ViewModels.ContentView(DisplayedTile);
-                                        await SetInternalContent(view);
+                                        await SetInternalContent(new GalreBex.ViewModels.ContentView(DisplayedTile));
                                     }
                                     break;
                                 }

@@ -15,7 +15,6 @@ namespace GalreBex
         {
             var seen = new HashSet<IDownloadable>();
             var resources = new List<Resource>();
-            var tiles = new List<IDownloadable>();
             var level = roots.Where(r => r != null && seen.Add(r)).ToList();
             for (int depth = 0; level.Count > 0 && depth <= levels; depth++)
             {

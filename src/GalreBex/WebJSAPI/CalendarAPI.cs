@@ -34,12 +34,10 @@ public class CalendarAPI : IJSInvokeable
                 await DeleteEvent(args["id"]!);
             	break;
             case "getEvent":
-                var x   = await GetEvent(args["id"]!);
-                result = x.ToJSResult();
+                result = (await GetEvent(args["id"]!)).ToJSResult();
                 break;
             case "getAllEvents":
-                var y   = await GetCalendar();
-                result = y.ToJSResult();
+                result = (await GetCalendar()).ToJSResult();
                 break;
 
             default:

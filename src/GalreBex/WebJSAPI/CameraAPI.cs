@@ -71,7 +71,7 @@ public class CameraAPI : IJSInvokeable
 		  {
 		    var bytes = new byte[stream.Length];
 		    // A single Read assumes the stream returns all of its bytes at once.
-		    stream.Read(bytes, 0, (int)bytes.Length);
+		    stream.Read(bytes, 0, bytes.Length);
 		    return Convert.ToBase64String(bytes);
 		  }
 		}

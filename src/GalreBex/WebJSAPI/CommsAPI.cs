@@ -10,13 +10,11 @@ namespace GalreBex.WebJSAPI {
         public Microsoft.Maui.Networking.ConnectionProfile ConnectionType => Device.NetworkState;
         
         public async Task<string> Get(string url, string accepts = null) {
-            string response;
-            response = await new HttpRequest {
+            return await new HttpRequest {
                 UriString = url,
                 RequestType =  HttpRequestType.GET,
                 Accepts = accepts
             }.SendAsync();
-            return response;
         }
 
         public async Task<string> Post(string url, string data, string sendDataType = "application/json", string accepts = null) {
@@ -113,7 +111,7 @@ namespace GalreBex.WebJSAPI {
                         throw new MissingMemberException("CommsAPI does not contain member: " + next);
                 }
             } catch(CommunicationErrorException cEx) {
-                return ((Exception)cEx).ToJSResult();
+                return cEx.ToJSResult();
             }
         }
 

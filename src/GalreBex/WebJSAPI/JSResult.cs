@@ -106,16 +106,15 @@ namespace GalreBex.WebJSAPI {
 
                     foreach (var param in method.GetParameters()) {
                         var arg = args.Get(i.ToString());
-                        var decodedParam = arg;
                         object argValue = null;
                         try {
-                            argValue = Convert.ChangeType(decodedParam, param.ParameterType);
+                            argValue = Convert.ChangeType(arg, param.ParameterType);
                         } catch (Exception ex) {
-                            var trimParam = decodedParam.TrimStart();
+                            var trimParam = arg.TrimStart();
                             if (!trimParam.StartsWith('{') && !trimParam.StartsWith('[')) {
                                 throw ex;
                             }
-                            argValue = JsonConvert.DeserializeObject(decodedParam, param.ParameterType);
+                            argValue = JsonConvert.DeserializeObject(arg, param.ParameterType);
                         }
                         argList.Add(argValue);
                         i++;

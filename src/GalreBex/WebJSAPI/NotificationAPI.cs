@@ -19,16 +19,12 @@ public class NotificationAPI : IJSInvokeable
     public AlarmNotification SendScheduled(string title, string body, DateTime time)
     {
         var acc = Authentication.CurrentAccount;
-        var alarm = acc.Alarms.ScheduleOneTimeAlarm(title, body, time);
-
-        return alarm;
+        return acc.Alarms.ScheduleOneTimeAlarm(title, body, time);
     }
     public AlarmNotification SendRecurring(string title, string body, DateTime time, AlarmInterval interval)
     {
         var acc = Authentication.CurrentAccount;
-        var alarm = acc.Alarms.ScheduleRecurringAlarm(title, body, time, interval);
-
-        return alarm;
+        return acc.Alarms.ScheduleRecurringAlarm(title, body, time, interval);
     }
     public void Cancel(AlarmNotification alarm)
     {
