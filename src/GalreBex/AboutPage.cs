@@ -48,7 +48,7 @@ namespace GalreBex
             MimetraVersion = new InfoCell()
             {
                 Name = "Mimetra version",
-                Description = "2.0.3"
+                Description = AppSettings.MimetraVersion
             };
 
             // Built with IsEnabled false and never added to Section, so this cell does not appear

@@ -143,7 +143,7 @@ namespace GalreBex
                 new InfoCell()
                 {
                     Name = "Mimetra version",
-                    Description = "2.0.3"
+                    Description = AppSettings.MimetraVersion
                 }
             };
 

@@ -153,7 +153,7 @@ namespace GalreBex
                             Writer.WriteValue(AppSettings.AppVersion);
 
                             Writer.WritePropertyName("mimetraVersion");
-                            Writer.WriteValue("2.0.3");
+                            Writer.WriteValue(AppSettings.MimetraVersion);
                         }
                         Writer.WriteEndObject(); // Close appData subobject
                     }

@@ -49,7 +49,7 @@ public class LogoCell : ViewCell
     public void Layout()
     {
         // Centres the logo in a 200-high band: with height 180 there are 10 units above and below.
-        Logo.Margin = new Thickness(0, (200 - ImageHeight) / 2, 0, (200 - ImageHeight) / 2);
+        Logo.Margin = new Thickness(0, (AppSettings.MenuBannerHeight - ImageHeight) / 2, 0, (AppSettings.MenuBannerHeight - ImageHeight) / 2);
 
     }
 
