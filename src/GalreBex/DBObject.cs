@@ -65,7 +65,3 @@ namespace GalreBex
         }
     }
 }
-
-namespace GalreBex.Extensions { }
-
-namespace GalreBex.XamarinFormsSQLite { }

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GLCanvas = System.Int32;
-using Paint = System.Int32;
-using Path = System.Int32;
 using Microsoft.Maui.Graphics;
-using GalreBex.XamarinFormsSQLite;
 using System.Xml.Serialization;
 
 namespace GalreBex

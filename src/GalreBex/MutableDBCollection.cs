@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 using Microsoft.Data.Sqlite;
-using GalreBex.Extensions;
 using System.Timers;
 using Timer = System.Timers.Timer;
-using zs = GalreBex;
 
 namespace GalreBex
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Web;
 using System.Xml.Serialization;
-using GalreBex.XamarinFormsSQLite;
 
 namespace GalreBex
 {
