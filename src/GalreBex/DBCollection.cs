@@ -398,7 +398,7 @@ namespace GalreBex
 							// dateTimeModified differs.
 							if (!Cache.TryGetValue(loadedObject.ID, out T currentObject) || loadedObject.dateTimeModified != currentObject.dateTimeModified)
 							{
-								//issue-6944: check for any unknown properties and attempt to add the appropriate column prior to inserting any records
+								//check for any unknown properties and attempt to add the appropriate column prior to inserting any records
 								if (loadedObject.UnknownElements != null)
 								{
 									var unknownColumns = GetNewUnknownColumnNames(loadedObject.UnknownElements);

@@ -93,7 +93,7 @@ namespace GalreBex
                         Application.Current.MainPage = new SplashLoader();
 
                     else
-                        NavToModal(new SplashLoader(), false, false); ;
+                        NavToModal(new SplashLoader(), false, false);
                 }
             });
         }
