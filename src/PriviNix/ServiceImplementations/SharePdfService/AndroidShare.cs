@@ -20,8 +20,8 @@ namespace PriviNix.ServiceImplementations.SharePdfService
 
         public async Task SharePdf(string title, string message, Stream stream)
         {
-            var cacheDirectory = context.GetExternalFilesDir("shared");
-            var tempFile = new Java.IO.File(cacheDirectory, "temp.pdf");
+            var sharedDirectory = context.GetExternalFilesDir("shared");
+            var tempFile = new Java.IO.File(sharedDirectory, "temp.pdf");
             using (var fileStream = new FileStream(tempFile.Path, FileMode.Create, FileAccess.Write))
             {
                 await stream.CopyToAsync(fileStream);

@@ -58,10 +58,10 @@ namespace PriviNix.ServiceImplementations.Calendar.Models
         /// </summary>
         public bool TryGetEvent(string id, out ACEvent evt)
         {
-            if (ACEvent.TryGetById(id, out var evtTemp)
-                && evtTemp.CalendarId == Id)
+            if (ACEvent.TryGetById(id, out var found)
+                && found.CalendarId == Id)
             {
-                evt = evtTemp;
+                evt = found;
                 return true;
             }
             evt = null;
