@@ -154,7 +154,7 @@ namespace PriviNix
 
         private void UpdateToolbarBackgroundColor()
         {
-            ((Android.Views.View)ActionBar).SetBackgroundColor(Element.BarBackgroundColor.ToPlatform());
+            ActionBar.SetBackgroundColor(Element.BarBackgroundColor.ToPlatform());
         }
 
         private void UpdateBarTextColor()
@@ -163,23 +163,23 @@ namespace PriviNix
             {
                 var textColor = Element.BarTextColor.ToPlatform();
                 var filter = new PorterDuffColorFilter(Element.BarTextColor.ToPlatform(), PorterDuff.Mode.SrcAtop);
-                for (var i = 0; i < ((ViewGroup)ActionBar).ChildCount; i++)
+                for (var i = 0; i < ActionBar.ChildCount; i++)
                 {
-                    var imageButton = ((ViewGroup)ActionBar).GetChildAt(i) as ImageButton;
+                    var imageButton = ActionBar.GetChildAt(i) as ImageButton;
                     if (imageButton != null)
                     {
                         imageButton.SetColorFilter(filter);
                     }
                     else
                     {
-                        var imageView = ((ViewGroup)ActionBar).GetChildAt(i) as ImageView;
+                        var imageView = ActionBar.GetChildAt(i) as ImageView;
                         if (imageView != null)
                         {
                             imageView.SetColorFilter(filter);
                         }
                         else
                         {
-                            var textView = ((ViewGroup)ActionBar).GetChildAt(i) as TextView;
+                            var textView = ActionBar.GetChildAt(i) as TextView;
                             if (textView != null)
                             {
                                 var font = GalreBex.AppSettings.defaultBoldFont.Split('#')[0];

@@ -11,8 +11,7 @@ namespace PriviNix
         {
             var intent = new Intent("android.settings.APPLICATION_DETAILS_SETTINGS");
             intent.AddFlags(ActivityFlags.NewTask);
-            var appId = AppSettings.AppID;
-            var uri = Android.Net.Uri.FromParts("package", appId, null);
+            var uri = Android.Net.Uri.FromParts("package", AppSettings.AppID, null);
             intent.SetData(uri);
             Android.App.Application.Context.StartActivity(intent);
         }

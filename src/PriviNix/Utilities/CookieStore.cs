@@ -1,7 +1,6 @@
 using System.Net;
 using Android.Webkit;
 using GalreBex.Utilities.Communication;
-using System.Linq;
 using System;
 using System.Threading.Tasks;
 
@@ -61,7 +60,7 @@ namespace PriviNix.Utilities
             var cookieManager = CookieManager.Instance;
 
             // Without a uri every cookie is persisted, each under its own domain.
-            foreach (Cookie cookie in (uri == null ? Container.GetAllCookies() : Container.GetCookies(uri)).Cast<Cookie>())
+            foreach (Cookie cookie in uri == null ? Container.GetAllCookies() : Container.GetCookies(uri))
             {
                 var header = cookie.ToHeaderString();
                 cookieManager.SetCookie(uri?.ToString() ?? $"https://{cookie.Domain.TrimStart('.')}{cookie.Path}", header);

@@ -54,7 +54,7 @@ namespace PriviNix.Renderers.WebViewHandlers
 
 		private void VirtualView_RequestEvaluateJavaScript(object sender, EvaluateJavaScriptAsyncRequest e)
 		{
-			sync.Post(x => PlatformView.EvaluateJavascript(e.Script, null), null); ;
+			sync.Post(x => PlatformView.EvaluateJavascript(e.Script, null), null);
 		}
 
 		/******Handler Event Initialisation Methods******/

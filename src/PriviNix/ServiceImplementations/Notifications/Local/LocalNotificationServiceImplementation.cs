@@ -156,8 +156,7 @@ namespace PriviNix.ServiceImplementations.Notifications.Local
 
             // The alarm id is the request code. Cancel(id) builds a matching broadcast intent,
             // because PendingIntent matching ignores extras.
-            var pendingIntent = PendingIntent.GetBroadcast(global::Android.App.Application.Context, alarm.Id, intent, flags);
-            return pendingIntent;
+            return PendingIntent.GetBroadcast(global::Android.App.Application.Context, alarm.Id, intent, flags);
         }
 
         void CreateNotificationChannel()
@@ -188,7 +187,7 @@ namespace PriviNix.ServiceImplementations.Notifications.Local
         {
             DateTime utcTime = TimeZoneInfo.ConvertTimeToUtc(notifyTime);
             // Seconds from DateTime.MinValue to the Unix epoch, which is 62135596800.
-            double epochDiff = (new DateTime(1970, 1, 1) - DateTime.MinValue).TotalSeconds;
+            double epochDiff = (DateTime.UnixEpoch - DateTime.MinValue).TotalSeconds;
             long utcAlarmTimeInMilliseconds = utcTime.AddSeconds(-epochDiff).Ticks / TimeSpan.TicksPerMillisecond;
             return utcAlarmTimeInMilliseconds;
         }
