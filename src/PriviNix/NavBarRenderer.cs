@@ -57,13 +57,13 @@ namespace PriviNix
                 var group = child as ViewGroup;
                 if (group != null)
                 {
-                    var child2 = group.GetChildAt(j);
-                    while (child2 != null)
+                    var grandchild = group.GetChildAt(j);
+                    while (grandchild != null)
                     {
-                        var toolbar = child2 as Toolbar;
+                        var toolbar = grandchild as Toolbar;
                         if (toolbar != null) return toolbar;
                         j++;
-                        child2 = group.GetChildAt(j);
+                        grandchild = group.GetChildAt(j);
                     }
                 }
                 j = 0;
